@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Builds everything, then runs all tests under Mono inside a network namespace of their own
+# (loopback only, Xvfb for the windows) and ends with a line "N passed, N failed".
+set -u
+cd "$(dirname "$0")"
+dotnet build ElraTro.slnx -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+out=tests/ElraTro.Tests/bin/Debug/net48
+rm -f "$out/results.xml"
+unshare -n bash -c '
+  ip link set lo up
+  if [ -z "${DISPLAY:-}" ]; then Xvfb :91 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!; export DISPLAY=:91; sleep 1; fi
+  export MONO_IOMAP=all
+  mono "$1" "$2/ElraTro.Tests.dll" -noappdomain -parallel none -xml "$2/results.xml" "${@:3}"
+  rc=$?
+  [ -n "${xvfb:-}" ] && kill $xvfb
+  exit $rc' _ "$runner" "$out" "$@"
+rc=$?
+if [ -f "$out/results.xml" ]; then
+  total=$(grep -o '<assembly [^>]*' "$out/results.xml" | grep -o ' total="[0-9]*"' | grep -o '[0-9]*')
+  failed=$(grep -o '<assembly [^>]*' "$out/results.xml" | grep -o ' failed="[0-9]*"' | grep -o '[0-9]*')
+  errors=$(grep -o '<assembly [^>]*' "$out/results.xml" | grep -o ' errors="[0-9]*"' | grep -o '[0-9]*')
+  skipped=$(grep -o '<assembly [^>]*' "$out/results.xml" | grep -o ' skipped="[0-9]*"' | grep -o '[0-9]*')
+  echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
+  [ "$rc" = 0 ] && [ "$((failed + errors))" = 0 ] && [ "$total" -gt 0 ]
+else
+  echo "0 passed, 1 failed"
+  exit 1
+fi
