@@ -9,7 +9,10 @@ out=tests/ElraTro.Tests/bin/Debug/net48
 rm -f "$out/results.xml"
 unshare -n bash -c '
   ip link set lo up
-  if [ -z "${DISPLAY:-}" ]; then Xvfb :91 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!; export DISPLAY=:91; sleep 1; fi
+  if [ -z "${DISPLAY:-}" ]; then
+    n=91; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
+    Xvfb :$n -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!; export DISPLAY=:$n; sleep 1
+  fi
   export MONO_IOMAP=all
   mono "$1" "$2/ElraTro.Tests.dll" -noappdomain -parallel none -xml "$2/results.xml" "${@:3}"
   rc=$?
