@@ -60,6 +60,43 @@ namespace ElraTro.WebSetup.Services
         }
 
         /// <summary>
+        /// Creates the database unless one of that name exists (false then). With a data folder its
+        /// data and log files are placed there as name.mdf and name_log.ldf; without one SQL
+        /// Server uses its own data folder.
+        /// </summary>
+        public static async Task<bool> EnsureDatabaseAsync(SqlLogin admin, string database, string dataFolder)
+        {
+            using (SqlConnection connection = await admin.OpenAsync("master", 30))
+            {
+                using (SqlCommand check = new SqlCommand("SELECT DB_ID(@db)", connection) { CommandTimeout = 60 })
+                {
+                    check.Parameters.AddWithValue("@db", database);
+                    object id = await check.ExecuteScalarAsync();
+                    if (id != null && !(id is DBNull))
+                    {
+                        SetupLog.Info("Database " + database + " already exists on " + admin.Server);
+                        return false;
+                    }
+                }
+
+                // DDL takes no parameters: the name is bracket-quoted, the logical names and file
+                // paths are literals through EscapeLiteral.
+                string sql = "CREATE DATABASE " + Quote(database);
+                if (!string.IsNullOrWhiteSpace(dataFolder))
+                {
+                    string mdf = System.IO.Path.Combine(dataFolder, database + ".mdf");
+                    string ldf = System.IO.Path.Combine(dataFolder, database + "_log.ldf");
+                    sql += " ON PRIMARY (NAME = N'" + EscapeLiteral(database) + "', FILENAME = N'" + EscapeLiteral(mdf) + "')" +
+                           " LOG ON (NAME = N'" + EscapeLiteral(database + "_log") + "', FILENAME = N'" + EscapeLiteral(ldf) + "')";
+                }
+                await ExecAsync(connection, sql, 300);
+                SetupLog.Info("Created database " + database + " on " + admin.Server +
+                              (string.IsNullOrWhiteSpace(dataFolder) ? " in SQL Server's data folder" : " in " + dataFolder));
+                return true;
+            }
+        }
+
+        /// <summary>
         /// Owns the database and may create objects in it.
         /// </summary>
         private static async Task GrantOwnerAsync(SqlLogin admin, string database, string login, bool windowsLogin,
