@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ElraTro.Common;
 using ElraTro.Licensing;
 using ElraTro.WebSetup.Services;
 

@@ -1,0 +1,148 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace ElraTro.WebSetup.Pages;
+
+/// <summary>
+/// A panel that lays its visible children top to bottom, <see cref="Gap"/> pixels apart and
+/// <see cref="Inset"/> inside its edges. Hidden children take no room. Blocks (panels, lists,
+/// banners, cards, multi-line boxes) take the full width; labels wrap to it; other controls keep
+/// their own width. A stack inside a stack is as tall as its content.
+/// </summary>
+internal class Stack : Panel
+{
+    private int _gap = 8;
+    private Padding _inset = Padding.Empty;
+    private bool _arranging;
+
+    public Stack()
+    {
+        SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+    }
+
+    /// <summary>Pixels between two visible children.</summary>
+    public int Gap
+    {
+        get => _gap;
+        set { _gap = value; PerformLayout(); }
+    }
+
+    /// <summary>Space between the edges of the stack and its children.</summary>
+    public Padding Inset
+    {
+        get => _inset;
+        set { _inset = value; PerformLayout(); }
+    }
+
+    protected override void OnControlAdded(ControlEventArgs e)
+    {
+        base.OnControlAdded(e);
+        // A label's height follows its text, so a new text lays the stack out again.
+        if (e.Control is Label) e.Control.TextChanged += OnChildChanged;
+        PerformLayout();
+    }
+
+    protected override void OnControlRemoved(ControlEventArgs e)
+    {
+        base.OnControlRemoved(e);
+        e.Control.TextChanged -= OnChildChanged;
+        PerformLayout();
+    }
+
+    private void OnChildChanged(object? sender, EventArgs e) => PerformLayout();
+
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        if (Visible) PerformLayout();
+    }
+
+    protected override void OnLayout(LayoutEventArgs levent)
+    {
+        // Control.Visible reads false for every child while the stack itself is not shown, so
+        // a hidden stack is laid out when it is shown (OnVisibleChanged).
+        if (!_arranging && Visible)
+        {
+            _arranging = true;
+            try { Arrange(ClientSize.Width, true); }
+            finally { _arranging = false; }
+        }
+        base.OnLayout(levent);
+    }
+
+    /// <summary>The height the children need at the given width.</summary>
+    public int HeightFor(int width) => Arrange(width, false);
+
+    public override Size GetPreferredSize(Size proposedSize)
+    {
+        var width = proposedSize.Width > 0 && proposedSize.Width < int.MaxValue ? proposedSize.Width : Width;
+        return new Size(width, HeightFor(width));
+    }
+
+    /// <summary>
+    /// Places the children (place = true) or only measures them, and returns the height used.
+    /// </summary>
+    private int Arrange(int width, bool place)
+    {
+        var scroll = place ? AutoScrollPosition : Point.Empty;
+        var inner = Math.Max(0, width - _inset.Horizontal - (place && VerticalScroll.Visible ? SystemInformation.VerticalScrollBarWidth : 0));
+        int y = _inset.Top;
+        bool first = true;
+        foreach (Control child in Controls)
+        {
+            if (!child.Visible) continue;
+            if (!first) y += _gap;
+            first = false;
+            var m = child.Margin;
+            var avail = Math.Max(1, inner - m.Horizontal);
+            var size = Measure(child, avail);
+            if (place)
+            {
+                child.SetBounds(_inset.Left + m.Left + scroll.X, y + m.Top + scroll.Y, size.Width, size.Height);
+            }
+            y += m.Top + size.Height + m.Bottom;
+        }
+        y += _inset.Bottom;
+        if (place && !AutoScroll && Height != y && Parent is not null && !(Dock == DockStyle.Fill))
+            Height = y;
+        if (place && AutoScroll) AutoScrollMinSize = new Size(0, y);
+        return y;
+    }
+
+    private static Size Measure(Control child, int avail)
+    {
+        switch (child)
+        {
+            case Stack stack:
+                return new Size(avail, stack.HeightFor(avail));
+            case Banner banner:
+                return new Size(avail, banner.HeightFor(avail));
+            case InfoRow row:
+                return new Size(avail, row.HeightFor(avail));
+            case ChoiceCard card:
+                return new Size(avail, card.HeightFor(avail));
+            case Label label:
+                {
+                    // Wrapped to the width; a label keeps its own size only inside rows.
+                    label.AutoSize = false;
+                    var text = label.Text.Length == 0 ? " " : label.Text;
+                    var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
+                    var measured = TextRenderer.MeasureText(text, label.Font, new Size(avail, int.MaxValue), flags);
+                    return new Size(avail, measured.Height + label.Padding.Vertical + 2);
+                }
+            case CheckBox or RadioButton:
+                {
+                    var preferred = child.GetPreferredSize(Size.Empty);
+                    return new Size(Math.Min(avail, Math.Max(preferred.Width, child.Width)), Math.Max(preferred.Height, child.Height));
+                }
+            case TextBox { Multiline: false }:
+            case ComboBox:
+            case Button:
+                return new Size(Math.Min(avail, child.Width), child.Height);
+            default:
+                // Panels, rows, lists, progress bars and multi-line boxes take the full width.
+                return new Size(avail, child.Height);
+        }
+    }
+}
