@@ -119,8 +119,20 @@ internal static class AppInstaller
     /// </summary>
     public static int RedirectOldShortcuts(string exe)
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
-        if (shellType is null)
+        Type? shellType;
+        object? shell;
+        try
+        {
+            // Null, or an exception, where the Windows Script Host is missing or switched off.
+            shellType = Type.GetTypeFromProgID("WScript.Shell");
+            shell = shellType is null ? null : Activator.CreateInstance(shellType);
+        }
+        catch (Exception ex)
+        {
+            SetupLog.Warn($"Shortcuts not checked (Windows Script Host: {ex.Message})");
+            return 0;
+        }
+        if (shellType is null || shell is null)
         {
             SetupLog.Info("No Windows Script Host - shortcuts not checked.");
             return 0;
@@ -133,7 +145,6 @@ internal static class AppInstaller
             Environment.SpecialFolder.Startup, Environment.SpecialFolder.CommonStartup
         }.Select(Environment.GetFolderPath).Where(f => !string.IsNullOrEmpty(f) && Directory.Exists(f)).Distinct(StringComparer.OrdinalIgnoreCase);
 
-        var shell = Activator.CreateInstance(shellType);
         var count = 0;
         foreach (var folder in folders)
         {
