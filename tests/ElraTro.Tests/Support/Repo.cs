@@ -12,7 +12,7 @@ namespace ElraTro.Tests.Support
 
         static string Find()
         {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(Repo).Assembly.Location));
             while (dir != null && !System.IO.File.Exists(Path.Combine(dir.FullName, "ElraTro.slnx")))
                 dir = dir.Parent;
             return dir?.FullName ?? throw new InvalidOperationException("ElraTro.slnx not found above the test assembly.");
