@@ -157,6 +157,8 @@ internal static class Downloader
             int read;
             while ((read = await source.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)) > 0)
             {
+                // Checked here too, because a network stream may finish a read it began before ct was cancelled.
+                ct.ThrowIfCancellationRequested();
                 await output.WriteAsync(buffer, 0, read, ct).ConfigureAwait(false);
                 bytes += read;
                 if (progress is not null && DateTime.UtcNow - lastReport >= ReportEvery)
