@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ElraTro.Licensing;
+using ElraTro.Tests.Support;
+using ElraTro.WebSetup.Pages;
+using ElraTro.WebSetup.Services;
+using Xunit;
+
+namespace ElraTro.Tests
+{
+    /// <summary>
+    /// The install run (issue 7): ProgressPage's plan from the first step to FinishPage, through the
+    /// feed and installer stand-ins (stubs/Installer), begun behind the licence page.
+    /// </summary>
+    public class InstallRunTests : IDisposable
+    {
+        private readonly string _temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "elratro-run-" + Guid.NewGuid().ToString("N"))).FullName;
+        private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
+        private readonly string _folderBefore = Environment.CurrentDirectory;
+        private readonly bool _dataFolderExisted = Directory.Exists(MachineSetup.DataFolder);
+        private readonly HashSet<string> _dataBefore = Files(MachineSetup.DataFolder);
+        private readonly string _folder;
+
+        public InstallRunTests()
+        {
+            _folder = Path.Combine(_temp, "ElraTro Pro");
+            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", FeedTests.FeedFolder);
+            // Both .NET 8 runtimes laid out as installed. Prerequisites looks in ProgramFiles\dotnet\shared,
+            // which under Mono (no ProgramFiles) is dotnet/shared below the current folder.
+            foreach (var framework in new[] { "Microsoft.NETCore.App", "Microsoft.AspNetCore.App" })
+            {
+                var folder = Directory.CreateDirectory(Path.Combine(_temp, "dotnet", "shared", framework, "8.0.11")).FullName;
+                File.WriteAllText(Path.Combine(folder, framework + ".deps.json"), "{}");
+            }
+            Environment.CurrentDirectory = _temp;
+        }
+
+        public void Dispose()
+        {
+            var uninstaller = Path.Combine(_folder, "unins000.exe");
+            if (File.Exists(uninstaller)) ProcessRunner.RunAsync(uninstaller, "/VERYSILENT").Wait();
+            if (!_dataFolderExisted) Directory.Delete(MachineSetup.DataFolder, true);
+            else foreach (var file in Files(MachineSetup.DataFolder).Where(f => !_dataBefore.Contains(f))) File.Delete(file);
+            Environment.CurrentDirectory = _folderBefore;
+            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", _feedBefore);
+            Directory.Delete(_temp, true);
+        }
+
+        private static HashSet<string> Files(string folder) =>
+            new HashSet<string>(Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories) : new string[0]);
+
+        /// <summary>A context as the pages before ProgressPage leave it for an online (VPS) install.</summary>
+        private SetupContext OnlineContext()
+        {
+            var ctx = new SetupContext { Mode = InstallMode.OnlineVps, InstallFolder = _folder, DesktopIcon = true, AutoStart = false };
+            ctx.TargetVersion = Feed.AllVersions(ctx.FeedTask.Result.Manifest)[0];
+            return ctx;
+        }
+
+        /// <summary>Shows the page in a window of its own (on the window thread) and enters it.</summary>
+        private static T Show<T>(T page) where T : WizardPage
+        {
+            var window = new Form { Width = 900, Height = 800 };
+            page.Dock = DockStyle.Fill;
+            window.Controls.Add(page);
+            window.Show();
+            page.OnEnter();
+            return page;
+        }
+
+        /// <summary>Shows ProgressPage, lets it run its plan and waits until it is done or stopped.</summary>
+        private static async Task<ProgressPage> RunPlan(SetupContext ctx)
+        {
+            var page = Show(new ProgressPage(ctx));
+            await UiThread.Until(() => page.CanGoNext, "the end of the plan", 60000);
+            return page;
+        }
+
+        /// <summary>Only a runtime that is missing becomes a step; it is downloaded from the feed and then refused, as under Mono its signature cannot be checked.</summary>
+        [Fact]
+        public void OnlyMissingPrerequisitesBecomeSteps()
+        {
+            var ctx = OnlineContext();
+            var runtimes = Feed.PrerequisitesOf(ctx.FeedTask.Result.Manifest);
+            var core = Path.Combine(_temp, "dotnet", "shared", "Microsoft.NETCore.App");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(core, "8.0.2")).FullName, "Microsoft.NETCore.App.deps.json"), "{}");
+            Directory.CreateDirectory(Path.Combine(core, "8.0.30"));
+            Assert.Equal("8.0.11", Prerequisites.InstalledVersion(runtimes[0]));
+            Directory.Delete(Path.Combine(_temp, "dotnet", "shared", "Microsoft.AspNetCore.App", "8.0.11"), true);
+            Assert.Null(Prerequisites.InstalledVersion(runtimes[1]));
+
+            UiThread.Run(async () =>
+            {
+                var page = await RunPlan(ctx);
+                var texts = UiThread.Texts(page);
+                Assert.DoesNotContain("Install .NET 8 Runtime (x64)", texts);
+                Assert.Contains("Install ASP.NET Core 8 Runtime (x64) failed", texts);
+                Assert.Contains(texts, t => t.StartsWith("Microsoft ASP.NET Core 8 Runtime (x64): the downloaded file is not a genuine Microsoft installer"));
+                page.FindForm().Close();
+            }, 90);
+            Assert.False(File.Exists(Path.Combine(MachineSetup.DownloadFolder, "aspnetcore-runtime-8-win-x64.exe")));
+        }
+
+        /// <summary>The installer stand-in run silently with the folder, type, tasks, log and data folder.</summary>
+        [Fact]
+        public void InstallerRunsSilentlyWithTheChosenOptions()
+        {
+            var logs = Path.Combine(_temp, "logs");
+            var installer = Path.Combine(FeedTests.FeedFolder, "ElraTro-Setup-2.3.0.exe");
+            var exe = AppInstaller.InstallAsync(installer, "server", _folder,
+                perUser: true, desktopIcon: true, autoStart: true, logs, Path.Combine(_folder, "Data")).Result;
+
+            Assert.Equal(Path.Combine(_folder, "ElraTro.Desktop.App.exe"), exe);
+            Assert.Equal("2.3.0", AppInstaller.InstalledVersion(exe));
+            var log = File.ReadAllText(Directory.GetFiles(logs, "ElraTro-Install-*.log").Single());
+            Assert.Contains("Setup type: server", log);
+            Assert.Contains("Selected tasks: desktopicon,autostart", log);
+            Assert.Contains("Install mode: current user", log);
+            Assert.Contains("Data folder: " + Path.Combine(_folder, "Data"), log);
+            Assert.True(new SetupContext().Existing.PerUser);
+            Assert.Equal(0, AppInstaller.RedirectOldShortcuts(exe));
+
+            var blocked = Path.Combine(_temp, "blocked");
+            File.WriteAllText(blocked, "a file where the folder should be");
+            var failed = Assert.Throws<AggregateException>(() => AppInstaller.InstallAsync(installer, "server", blocked, true, false, false, logs, null).Wait());
+            Assert.StartsWith("The ElraTro installer stopped (exit code 4).", failed.InnerException.Message);
+        }
+
+        /// <summary>
+        /// An online install from the first step to the Finish page: settings and licence saved, the
+        /// log copied, the texts for the mode, and "Start ElraTro now" starts the installed program.
+        /// </summary>
+        [Fact]
+        public void OnlineInstallRunsToTheFinishPage()
+        {
+            var ctx = OnlineContext();
+            var licence = new LicenseInfo { Customer = "Test Traders", LicenseKey = "TEST" };
+            ctx.SetLicense(TestSigning.Sign(licence), licence);
+
+            UiThread.Run(async () =>
+            {
+                var page = await RunPlan(ctx);
+                Assert.Equal("Installation complete", page.Title);
+                var texts = UiThread.Texts(page);
+                Assert.Equal(3, texts.Count(t => t == "✔"));
+                Assert.Contains("Download ElraTro 2.4.1", texts);
+                page.FindForm().Close();
+            }, 90);
+
+            Assert.Equal(Path.Combine(_folder, "ElraTro.Desktop.App.exe"), ctx.InstalledExe);
+            var setup = LicenseJson.Deserialize<SetupInfo>(File.ReadAllText(LicenseEndpoints.SetupFilePath));
+            Assert.Equal(("OnlineVps", "2.4.1", _folder, null, null), (setup.RunMode, setup.InstalledVersion, setup.InstallFolder, setup.SqlServer, setup.SqlPasswordProtected));
+            Assert.Equal("Test Traders", LicenseCodec.Verify(MachineSetup.ReadLicense(), TestSigning.PublicKey).Customer);
+            Assert.True(File.Exists(Path.Combine(MachineSetup.LogFolder, Path.GetFileName(SetupLog.FilePath))));
+            Assert.Contains("Setup type: online", File.ReadAllText(Directory.GetFiles(MachineSetup.LogFolder, "ElraTro-Install-*.log").Last()));
+            Assert.Empty(Directory.GetFiles(MachineSetup.DownloadFolder));
+
+            UiThread.Run(async () =>
+            {
+                var finish = Show(new FinishPage(ctx));
+                var texts = UiThread.Texts(finish);
+                Assert.Contains("Licensed to Test Traders.  Installed in " + _folder, texts);
+                Assert.Contains(texts, t => t.StartsWith("When ElraTro starts, enter the VPS address"));
+                Assert.True(await finish.OnNextAsync());
+                finish.FindForm().Close();
+            });
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(_folder, "started.log")), TimeSpan.FromSeconds(20)), "ElraTro was not started.");
+        }
+
+        /// <summary>A failed step stops the plan with its message; Retry repeats only the steps not done.</summary>
+        [Fact]
+        public void RetryRepeatsOnlyTheStepsNotDone()
+        {
+            var ctx = OnlineContext();
+            var latest = ctx.TargetVersion;
+            ctx.TargetVersion = new VersionEntry { Version = "2.3.0", Installer = latest.Installer };
+
+            UiThread.Run(async () =>
+            {
+                var page = await RunPlan(ctx);
+                Assert.Equal(("Setup could not finish", "Retry"), (page.Title, page.NextText));
+                Assert.Contains("The installer put ElraTro 2.4.1 in " + _folder + ", but 2.3.0 was expected. The setup package is out of date - publish it again (Publish-AppUpdate.ps1) and click Retry.",
+                    string.Join(Environment.NewLine, UiThread.Texts(page)));
+
+                ctx.TargetVersion = latest;
+                var logBefore = new FileInfo(SetupLog.FilePath).Length;
+                Assert.False(await page.OnNextAsync());
+                Assert.Equal("Installation complete", page.Title);
+                var log = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(SetupLog.FilePath).Skip((int)logBefore).ToArray());
+                Assert.DoesNotContain("Step: Download", log);
+                Assert.Contains("Step: Install ElraTro", log);
+                Assert.Contains("Step: Save settings and license", log);
+                page.FindForm().Close();
+            }, 90);
+        }
+    }
+}
