@@ -22,7 +22,6 @@ namespace ElraTro.Tests
         private readonly string _temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "elratro-run-" + Guid.NewGuid().ToString("N"))).FullName;
         private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
         private readonly string _folderBefore = Environment.CurrentDirectory;
-        private readonly bool _dataFolderExisted = Directory.Exists(MachineSetup.DataFolder);
         private readonly HashSet<string> _dataBefore = Files(MachineSetup.DataFolder);
         private readonly string _folder;
 
@@ -44,8 +43,9 @@ namespace ElraTro.Tests
         {
             var uninstaller = Path.Combine(_folder, "unins000.exe");
             if (File.Exists(uninstaller)) ProcessRunner.RunAsync(uninstaller, "/VERYSILENT").Wait();
-            if (!_dataFolderExisted) Directory.Delete(MachineSetup.DataFolder, true);
-            else foreach (var file in Files(MachineSetup.DataFolder).Where(f => !_dataBefore.Contains(f))) File.Delete(file);
+            foreach (var file in Files(MachineSetup.DataFolder).Where(f => !_dataBefore.Contains(f))) File.Delete(file);
+            foreach (var folder in new[] { MachineSetup.DownloadFolder, MachineSetup.LogFolder, MachineSetup.DataFolder })
+                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
             Environment.CurrentDirectory = _folderBefore;
             Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", _feedBefore);
             Directory.Delete(_temp, true);
@@ -170,6 +170,32 @@ namespace ElraTro.Tests
                 finish.FindForm().Close();
             });
             Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(_folder, "started.log")), TimeSpan.FromSeconds(20)), "ElraTro was not started.");
+        }
+
+        /// <summary>
+        /// A LAN server's Finish page shows the key and copies it with "Copy details"; without an
+        /// installed program nothing is started.
+        /// </summary>
+        [Fact]
+        public void FinishPageOfALanServerCopiesItsDetails()
+        {
+            var ctx = new SetupContext { Mode = InstallMode.LanServer, InstallFolder = _folder, LanServerName = @"OFFICE-PC\SQLEXPRESS", LanKey = "K7QD-MW2P-XZ4T-9B3F" };
+            UiThread.Run(async () =>
+            {
+                var finish = Show(new FinishPage(ctx));
+                var texts = UiThread.Texts(finish);
+                Assert.Contains("Installation complete", texts);
+                Assert.Contains("Connection key:  K7QD-MW2P-XZ4T-9B3F", texts);
+                Assert.Contains(texts, t => t.StartsWith(@"When ElraTro starts it opens the company database 'ElraTro' on localhost\SQLEXPRESS - confirm, create the owner account"));
+
+                var copy = UiThread.Find<Button>(finish, "Copy details");
+                copy.PerformClick();
+                Assert.Equal("Copied", copy.Text);
+                Assert.Equal("ElraTro LAN server: OFFICE-PC\\SQLEXPRESS" + Environment.NewLine + "Connection key: K7QD-MW2P-XZ4T-9B3F", Clipboard.GetText());
+                Assert.False(UiThread.Find<CheckBox>(finish, "Start ElraTro now").Enabled);
+                Assert.True(await finish.OnNextAsync());
+                finish.FindForm().Close();
+            });
         }
 
         /// <summary>A failed step stops the plan with its message; Retry repeats only the steps not done.</summary>
