@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace ElraTro.Tests.Support
+{
+    /// <summary>
+    /// One message loop for every window test (WinForms under Mono, on the DISPLAY ./test.sh gives):
+    /// <see cref="Run"/> runs a test body on it and waits for it, so that awaits inside the body come
+    /// back to the window thread. Helpers find controls by their text and type, and answer the modal
+    /// dialogs (message boxes, the open-file dialog) that the pages show.
+    /// </summary>
+    public static class UiThread
+    {
+        private static readonly Control Loop = Start();
+
+        private static Control Start()
+        {
+            Control loop = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                loop = new Control();
+                loop.CreateControl();
+                _ = loop.Handle;
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true, Name = "window tests" };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return loop;
+        }
+
+        /// <summary>Runs the body on the window thread and rethrows what it throws.</summary>
+        public static void Run(Func<Task> body, int timeoutSeconds = 60)
+        {
+            var done = new TaskCompletionSource<bool>();
+            Loop.BeginInvoke(new Action(async () =>
+            {
+                try
+                {
+                    await body();
+                    done.SetResult(true);
+                }
+                catch (Exception ex)
+                {
+                    done.SetException(ex);
+                }
+            }));
+            if (!done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)) && !done.Task.IsCompleted)
+                throw new TimeoutException("The window test did not finish in " + timeoutSeconds + " s.");
+            if (done.Task.Exception != null)
+                ExceptionDispatchInfo.Capture(done.Task.Exception.InnerException).Throw();
+        }
+
+        /// <summary>Waits (letting the window work) until the condition holds.</summary>
+        public static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("Waited in vain for " + what + ".");
+                await Task.Delay(20);
+            }
+        }
+
+        /// <summary>Every control under root, depth first.</summary>
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (var grandChild in All(child)) yield return grandChild;
+            }
+        }
+
+        public static T Find<T>(Control root, string text) where T : Control =>
+            All(root).OfType<T>().FirstOrDefault(c => c.Text == text)
+            ?? throw new InvalidOperationException("No " + typeof(T).Name + " '" + text + "' under " + root.GetType().Name + ".");
+
+        /// <summary>True when a visible label under root shows exactly this text.</summary>
+        public static bool Shows(Control root, string text) =>
+            All(root).Any(c => c is Label && c.Visible && c.Text == text);
+
+        /// <summary>The texts of the visible labels under root.</summary>
+        public static List<string> Texts(Control root) =>
+            All(root).Where(c => c is Label && c.Visible).Select(c => c.Text).ToList();
+
+        /// <summary>
+        /// Starts watching for the next modal window with this caption (a message box); when it
+        /// opens, hands its texts to the caller and clicks the button with the given text.
+        /// </summary>
+        public static Task<string> Answer(string caption, string button)
+        {
+            var seen = new TaskCompletionSource<string>();
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption && f.Visible);
+                if (box == null) return;
+                timer.Stop();
+                timer.Dispose();
+                seen.SetResult(MessageText(box));
+                Find<Button>(box, button).PerformClick();
+            };
+            timer.Start();
+            return seen.Task;
+        }
+
+        /// <summary>A message box draws its text itself; Mono keeps it in a field of the form.</summary>
+        private static string MessageText(Form box)
+        {
+            var field = box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            return field?.GetValue(box) as string ?? string.Join("\n", Texts(box));
+        }
+    }
+}
