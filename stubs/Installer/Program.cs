@@ -53,7 +53,6 @@ namespace ElraTro.Stubs.Installer
             catch (Exception ex)
             {
                 Log("Fatal error: " + ex.Message);
-                Console.Error.WriteLine(ex.Message);
                 // Inno Setup: 4 = a fatal error during the installation (uninstall: non-zero).
                 return 4;
             }
