@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Runtime.Serialization;
 
 namespace ElraTro.WebSetup.Services
@@ -16,11 +15,7 @@ namespace ElraTro.WebSetup.Services
         /// <summary>Set by LocationPage for its list ("latest", "earlier version", ...); not part of the feed.</summary>
         public string Note { get; set; }
 
-        /// <summary>The version list shows the entry itself, e.g. "2.4.1  (latest, 12-Nov-2026)".</summary>
-        public override string ToString()
-        {
-            var extra = string.Join(", ", new[] { Note, ReleaseDate }.Where(s => !string.IsNullOrWhiteSpace(s)));
-            return extra.Length == 0 ? Version : Version + "  (" + extra + ")";
-        }
+        /// <summary>The version list shows the entry itself, e.g. "2.4.1  (latest)".</summary>
+        public override string ToString() => string.IsNullOrWhiteSpace(Note) ? Version : Version + "  (" + Note + ")";
     }
 }
