@@ -208,7 +208,8 @@ internal sealed class WizardForm : Form
         if (page == null || IsDisposed) return;
         _title.Text = page.Title;
         _subtitle.Text = page.Subtitle;
-        _back.Enabled = !_busy && page.CanGoBack && NextApplicable(_index, -1) >= 0;
+        _back.Visible = NextApplicable(_index, -1) >= 0;
+        _back.Enabled = !_busy && page.CanGoBack;
         _next.Enabled = !_busy && page.CanGoNext;
         _next.Text = page.NextText;
         _cancel.Enabled = page.CanCancel;

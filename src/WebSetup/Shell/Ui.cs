@@ -113,9 +113,15 @@ internal static class Ui
         };
         if (primary)
         {
-            button.BackColor = Brand;
-            button.ForeColor = Color.White;
-            button.FlatAppearance.BorderColor = BrandDark;
+            // Greyed when disabled: white on the brand colour would still look clickable.
+            void Paint()
+            {
+                button.BackColor = button.Enabled ? Brand : Color.FromArgb(214, 218, 224);
+                button.ForeColor = button.Enabled ? Color.White : Muted;
+                button.FlatAppearance.BorderColor = button.Enabled ? BrandDark : Color.FromArgb(200, 204, 210);
+            }
+            Paint();
+            button.EnabledChanged += (_, _) => Paint();
         }
         else if (secondary)
         {

@@ -113,6 +113,34 @@ namespace ElraTro.Tests.Support
             return seen.Task;
         }
 
+
+        /// <summary>
+        /// Starts watching for the next open-file dialog with this title; when it opens, types the
+        /// file into its name box and clicks Open. (Mono's dialog keeps both in fields of its own.)
+        /// </summary>
+        public static Task ChooseFile(string title, string file)
+        {
+            var done = new TaskCompletionSource<bool>();
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+                if (dialog == null) return;
+                timer.Stop();
+                timer.Dispose();
+                var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+                var fileDialog = typeof(CommonDialog).Assembly.GetType("System.Windows.Forms.CommonDialog+DialogForm")
+                    .GetField("owner", flags).GetValue(dialog);
+                var name = (ComboBox)typeof(FileDialog).GetField("fileNameComboBox", flags).GetValue(fileDialog);
+                var open = (Button)typeof(FileDialog).GetField("openSaveButton", flags).GetValue(fileDialog);
+                name.Text = file;
+                open.PerformClick();
+                done.SetResult(true);
+            };
+            timer.Start();
+            return done.Task;
+        }
+
         /// <summary>A message box draws its text itself; Mono keeps it in a field of the form.</summary>
         private static string MessageText(Form box)
         {

@@ -1,0 +1,35 @@
+#!/usr/bin/env bash
+# Starts ElraTro Setup under Mono against the stand-ins on this machine, inside a network
+# namespace of its own (loopback only, so nothing leaves this machine):
+#   - the licence server stand-in (stubs/LicenseServer) on 127.0.0.1:5080, passed with --license-server;
+#   - the SQL Server stand-in (stubs/SqlServer) on 127.0.0.1, when it is built; its sa password is printed;
+#   - the download feed folder built by stubs/Installer (ELRATRO_DOWNLOAD_FEED);
+#   - Xvfb when there is no DISPLAY (then the window is only on that virtual screen).
+# Usage: ./start.sh            (builds first; extra arguments go to the setup program)
+set -eu
+cd "$(dirname "$0")"
+dotnet build ElraTro.slnx -nologo -v q -clp:ErrorsOnly
+if [ -f stubs/SqlServer/SqlServer.csproj ]; then dotnet build stubs/SqlServer/SqlServer.csproj -nologo -v q -clp:ErrorsOnly || echo "The SQL Server stand-in did not build: setup runs without it"; fi
+exec unshare -n bash -c '
+  set -u
+  ip link set lo up
+  pids=()
+  trap '\''for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done'\'' EXIT
+  licence=$(ls stubs/LicenseServer/bin/Debug/*/LicenseServer.dll | head -1)
+  dotnet "$licence" 5080 & pids+=($!)
+  sql=$(ls stubs/SqlServer/bin/Debug/*/SqlServer.dll 2>/dev/null | head -1 || true)
+  if [ -n "$sql" ]; then
+    sa=$(head -c 12 /dev/urandom | base64 | tr -d "/+=")Aa1!
+    echo "SQL Server stand-in: sa password $sa"
+    dotnet "$sql" --sa-password "$sa" & pids+=($!)
+  fi
+  if [ -z "${DISPLAY:-}" ]; then
+    n=91; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
+    Xvfb :$n -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
+    export DISPLAY=:$n
+    echo "No display: the setup window is on the virtual screen $DISPLAY"
+  fi
+  sleep 1
+  export ELRATRO_DOWNLOAD_FEED=$PWD/stubs/Installer/bin/feed MONO_IOMAP=all
+  mono src/WebSetup/bin/Debug/net48/ElraTro.WebSetup.exe --license-server http://127.0.0.1:5080/ "$@"
+' _ "$@"
