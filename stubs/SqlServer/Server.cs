@@ -1,0 +1,99 @@
+// A stand-in for SQL Server: the TCP listener, its sessions and the databases' SQLite files.
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Data.Sqlite;
+
+namespace ElraTro.Stubs.SqlServer;
+
+sealed class Server
+{
+    public const string ProductVersion = "16.0.1000.6";
+    public const string Collation = "SQL_Latin1_General_CP1_CI_AS";
+    public static string VersionText =>
+        $"Microsoft SQL Server 2022 (RTM) - {ProductVersion} (X64) \n\tOct  8 2022 05:58:25 \n\tCopyright (C) 2022 Microsoft Corporation\n\tExpress Edition (64-bit) on Linux (stand-in over SQLite)\n";
+
+    public ServerState State { get; }
+    public string InstanceName { get; }
+    public string ServerName => InstanceName.Equals("MSSQLSERVER", StringComparison.OrdinalIgnoreCase)
+        ? Environment.MachineName : Environment.MachineName + "\\" + InstanceName;
+    public int Port { get; private set; }
+    public bool Verbose { get; set; }
+
+    readonly List<Session> _sessions = new();
+    int _nextSpid = 51;
+    long _nextTransaction = 1;
+
+    public Server(ServerState state, string instanceName)
+    {
+        State = state; InstanceName = instanceName;
+    }
+
+    public long NextTransactionId() => Interlocked.Increment(ref _nextTransaction);
+
+    public void Log(string line)
+    {
+        if (Verbose) Console.Error.WriteLine(line);
+    }
+
+    public async Task RunAsync(int port, CancellationToken ct)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        ct.Register(listener.Stop);
+        Ready?.Invoke();
+        while (!ct.IsCancellationRequested)
+        {
+            TcpClient client;
+            try { client = await listener.AcceptTcpClientAsync(ct); }
+            catch (Exception) when (ct.IsCancellationRequested) { break; }
+            client.NoDelay = true;
+            var session = new Session(this, client, Interlocked.Increment(ref _nextSpid));
+            lock (_sessions) _sessions.Add(session);
+            _ = Task.Run(async () =>
+            {
+                try { await session.RunAsync(ct); }
+                finally
+                {
+                    lock (_sessions) _sessions.Remove(session);
+                    session.Dispose();
+                }
+            });
+        }
+    }
+
+    public event Action Ready;
+
+    public List<Session> SessionsIn(Database db, Session except)
+    {
+        lock (_sessions) return _sessions.Where(s => s != except && s.Database == db).ToList();
+    }
+
+    public bool IsOffline(Database db) => db.Offline;
+
+    public void CheckCanOpen(Session s, Database db)
+    {
+        if (IsOffline(db)) throw new SqlError(942, 14, $"Database '{db.Name}' cannot be opened because it is offline.");
+        if (!State.CanOpen(db, s.Login))
+            throw new SqlError(916, 14, $"The server principal \"{s.Login.Name}\" is not able to access the database \"{db.Name}\" under the current security context.");
+        if (db.SingleUser && SessionsIn(db, s).Count > 0)
+            throw new SqlError(924, 14, $"Database '{db.Name}' is already open and can only have one user at a time.");
+    }
+
+    /// <summary>Opens a database's data file (a SQLite file), creating it when the database is new.</summary>
+    public SqliteConnection OpenFile(Database db)
+    {
+        var c = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = db.DataFile,
+            Mode = db.ReadOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWriteCreate,
+            Pooling = false,
+            DefaultTimeout = 30
+        }.ToString());
+        c.Open();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "PRAGMA busy_timeout = 30000;";
+        cmd.ExecuteNonQuery();
+        return c;
+    }
+}

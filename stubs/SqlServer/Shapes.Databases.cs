@@ -1,0 +1,534 @@
+// A stand-in for SQL Server: shapes of database statements - CREATE / DROP / ALTER DATABASE, BACKUP DATABASE,
+// RESTORE HEADERONLY / FILELISTONLY / VERIFYONLY / LABELONLY / DATABASE - on the databases' SQLite files.
+using System.Text.RegularExpressions;
+using Microsoft.Data.Sqlite;
+
+namespace ElraTro.Stubs.SqlServer;
+
+static partial class Engine
+{
+    const string FileSpec = @"\( (?:[^()']|'(?:[^']|'')*')+ \)";
+
+    static void DatabaseShapes()
+    {
+        Add("CREATE DATABASE", $@"CREATE DATABASE (?<db>{{N}})(?: ON(?: PRIMARY)? (?<data>{FileSpec})(?: , {FileSpec})*)?(?: LOG ON (?<log>{FileSpec})(?: , {FileSpec})*)?(?: COLLATE (?<collate>\w+))?(?<attach> FOR (?:ATTACH|ATTACH_REBUILD_LOG))?", CreateDatabase);
+        Add("DROP DATABASE", @"DROP DATABASE(?<ifexists> IF EXISTS)? (?<dbs>{N}(?: , {N})*)", DropDatabase);
+        Add("ALTER DATABASE SET access / state", @"ALTER DATABASE (?<db>{N}) SET (?<opt>SINGLE_USER|RESTRICTED_USER|MULTI_USER|OFFLINE|ONLINE|READ_ONLY|READ_WRITE)(?: WITH (?<term>ROLLBACK IMMEDIATE|ROLLBACK AFTER \d+(?: SECONDS)?|NO_WAIT))?", AlterDatabaseState);
+        Add("ALTER DATABASE SET RECOVERY", @"ALTER DATABASE (?<db>{N}) SET RECOVERY (?<v>SIMPLE|FULL|BULK_LOGGED)", c =>
+        {
+            var db = AlterableDatabase(c);
+            lock (c.State.Sync) { db.Recovery = c.M.Groups["v"].Value.ToUpperInvariant(); c.State.Save(); }
+            c.Done();
+        });
+        Add("ALTER DATABASE SET COMPATIBILITY_LEVEL", @"ALTER DATABASE (?<db>{N}) SET COMPATIBILITY_LEVEL = (?<v>\d+)", c =>
+        {
+            var db = AlterableDatabase(c);
+            int level = int.Parse(c.M.Groups["v"].Value);
+            if (level is not (100 or 110 or 120 or 130 or 140 or 150 or 160))
+                throw new SqlError(15048, 16, "Valid values of the database compatibility level are 100, 110, 120, 130, 140, 150, or 160.");
+            lock (c.State.Sync) { db.CompatibilityLevel = level; c.State.Save(); }
+            c.Done();
+        });
+        Add("ALTER DATABASE SET option ON / OFF", @"ALTER DATABASE (?<db>{N}) SET (?<k>AUTO_CLOSE|AUTO_SHRINK|AUTO_CREATE_STATISTICS|AUTO_UPDATE_STATISTICS|AUTO_UPDATE_STATISTICS_ASYNC|ANSI_NULLS|ANSI_PADDING|ANSI_WARNINGS|ARITHABORT|QUOTED_IDENTIFIER|RECURSIVE_TRIGGERS|TRUSTWORTHY|ALLOW_SNAPSHOT_ISOLATION|READ_COMMITTED_SNAPSHOT|DB_CHAINING) (?<v>ON|OFF)(?: WITH (?:ROLLBACK IMMEDIATE|NO_WAIT))?", c =>
+        {
+            var db = AlterableDatabase(c);
+            lock (c.State.Sync) { db.Options[c.M.Groups["k"].Value.ToUpperInvariant()] = c.M.Groups["v"].Value.ToUpperInvariant(); c.State.Save(); }
+            c.Done();
+        });
+        Add("ALTER DATABASE SET PAGE_VERIFY", @"ALTER DATABASE (?<db>{N}) SET PAGE_VERIFY (?<v>CHECKSUM|TORN_PAGE_DETECTION|NONE)", c =>
+        {
+            var db = AlterableDatabase(c);
+            lock (c.State.Sync) { db.Options["PAGE_VERIFY"] = c.M.Groups["v"].Value.ToUpperInvariant(); c.State.Save(); }
+            c.Done();
+        });
+        Add("ALTER DATABASE MODIFY NAME", @"ALTER DATABASE (?<db>{N}) MODIFY NAME = (?<new>{N})", c =>
+        {
+            var db = AlterableDatabase(c);
+            string name = c.Name("new");
+            lock (c.State.Sync)
+            {
+                if (c.State.FindDatabase(name) != null) throw new SqlError(1801, 16, $"Database '{name}' already exists. Choose a different database name.");
+                db.Name = name;
+                c.State.Save();
+            }
+            c.Info($"The database name '{name}' has been set.");
+            c.Done();
+        });
+        Add("ALTER DATABASE MODIFY FILE NEWNAME", @"ALTER DATABASE (?<db>{N}) MODIFY FILE \( NAME = (?<old>{V}|{N}) , NEWNAME = (?<new>{V}|{N}) \)", c =>
+        {
+            var db = AlterableDatabase(c);
+            string old = Logical(c, "old"), name = Logical(c, "new");
+            lock (c.State.Sync)
+            {
+                if (old.Equals(db.LogicalData, StringComparison.OrdinalIgnoreCase)) db.LogicalData = name;
+                else if (old.Equals(db.LogicalLog, StringComparison.OrdinalIgnoreCase)) db.LogicalLog = name;
+                else throw new SqlError(5041, 16, $"MODIFY FILE failed. File '{old}' does not exist.");
+                c.State.Save();
+            }
+            c.Info($"The file name '{name}' has been set.");
+            c.Done();
+        });
+
+        Add("BACKUP DATABASE", @"BACKUP DATABASE (?<db>{N}) TO DISK = (?<file>{V})(?: WITH (?<opts>.+))?", BackupDatabase);
+        Add("RESTORE HEADERONLY / FILELISTONLY / VERIFYONLY / LABELONLY", @"RESTORE (?<kind>HEADERONLY|FILELISTONLY|VERIFYONLY|LABELONLY) FROM DISK = (?<file>{V})(?: WITH (?<opts>.+))?", RestoreInfo);
+        Add("RESTORE DATABASE", @"RESTORE DATABASE (?<db>{N}) FROM DISK = (?<file>{V})(?: WITH (?<opts>.+))?", RestoreDatabase);
+    }
+
+    static string Logical(Ctx c, string group)
+    {
+        string v = c.M.Groups[group].Value;
+        return v.StartsWith("[") || v.StartsWith("\"") ? Unquote(v) : c.Value(v);
+    }
+
+    /// <summary>Items of a WITH list, split at the commas outside parentheses; each as its tokens' text.</summary>
+    static List<List<Token>> WithOptions(Ctx c)
+    {
+        var result = new List<List<Token>>();
+        int at = c.Tokens.FindIndex(t => t.Is("WITH"));
+        if (at < 0) return result;
+        var current = new List<Token>();
+        for (int i = at + 1; i < c.Tokens.Count; i++)
+        {
+            if (c.Tokens[i].IsSym(",")) { result.Add(current); current = new List<Token>(); }
+            else current.Add(c.Tokens[i]);
+        }
+        result.Add(current);
+        return result;
+    }
+
+    static bool CanCreateDatabases(Ctx c) => c.State.InServerRole(c.S.Login, "dbcreator");
+
+    static bool OwnsOrCreates(Ctx c, Database db) =>
+        CanCreateDatabases(c) || string.Equals(db.OwnerSid, c.S.Login.Sid, StringComparison.OrdinalIgnoreCase);
+
+    static Database AlterableDatabase(Ctx c)
+    {
+        string name = c.Name("db");
+        var db = c.State.FindDatabase(name);
+        if (db == null || !OwnsOrCreates(c, db))
+            throw new SqlError(5011, 14, $"User does not have permission to alter database '{name}', the database does not exist, or the database is not in a state that allows access checks.")
+                { Next = new SqlError(5069, 16, "ALTER DATABASE statement failed.") };
+        return db;
+    }
+
+    /// <summary>The path as this machine sees it; a file SQL Server cannot place fails as it does on a missing folder.</summary>
+    static void CheckFolder(string path, SqlError next)
+    {
+        string dir = Path.GetDirectoryName(path);
+        if (string.IsNullOrEmpty(dir) || !Path.IsPathRooted(path) || !Directory.Exists(dir))
+            throw new SqlError(5133, 16, $"Directory lookup for the file \"{path}\" failed with the operating system error 2(The system cannot find the file specified.).") { Next = next };
+    }
+
+    static Dictionary<string, string> Spec(Ctx c, string spec)
+    {
+        var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (Match m in Regex.Matches(spec, $@"(?<k>\w+) = (?<v>{V}|{N}(?: ?(?:KB|MB|GB|TB|%))?)", RegexOptions.IgnoreCase))
+        {
+            string v = m.Groups["v"].Value;
+            result[m.Groups["k"].Value] = v.StartsWith("'") || v.StartsWith("N'", StringComparison.OrdinalIgnoreCase) || v.StartsWith("@") ? c.Value(v) : Unquote(v);
+        }
+        return result;
+    }
+
+    static void CreateDatabase(Ctx c)
+    {
+        string name = c.Name("db");
+        if (!CanCreateDatabases(c)) throw new SqlError(262, 14, "CREATE DATABASE permission denied in database 'master'.");
+        var failed = new SqlError(1802, 16, "CREATE DATABASE failed. Some file names listed could not be created. Check related errors.");
+        var data = c.Has("data") ? Spec(c, c.M.Groups["data"].Value) : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var log = c.Has("log") ? Spec(c, c.M.Groups["log"].Value) : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        bool attach = c.Has("attach");
+        if (c.Has("collate") && !c.M.Groups["collate"].Value.Equals(Server.Collation, StringComparison.OrdinalIgnoreCase) &&
+            !Regex.IsMatch(c.M.Groups["collate"].Value, @"^\w+_C[IS]_A[IS]\w*$", RegexOptions.IgnoreCase))
+            throw new SqlError(448, 16, $"Invalid collation '{c.M.Groups["collate"].Value}'.");
+        string dataFile = data.GetValueOrDefault("FILENAME") ?? Path.Combine(c.State.Folder, name + ".mdf");
+        string logFile = log.GetValueOrDefault("FILENAME") ?? (attach && data.ContainsKey("FILENAME")
+            ? Path.Combine(Path.GetDirectoryName(dataFile) ?? "", Path.GetFileNameWithoutExtension(dataFile) + "_log.ldf")
+            : Path.Combine(c.State.Folder, name + "_log.ldf"));
+        if (attach && !data.ContainsKey("FILENAME")) throw new SqlError(1828, 16, "The FOR ATTACH option requires that at least the primary file be specified.");
+        lock (c.State.Sync)
+        {
+            if (c.State.FindDatabase(name) != null) throw new SqlError(1801, 16, $"Database '{name}' already exists. Choose a different database name.");
+            CheckFolder(dataFile, failed);
+            CheckFolder(logFile, failed);
+            foreach (var other in c.State.Databases)
+                foreach (var f in new[] { other.DataFile, other.LogFile })
+                    if (string.Equals(Path.GetFullPath(f), Path.GetFullPath(dataFile), StringComparison.Ordinal) || string.Equals(Path.GetFullPath(f), Path.GetFullPath(logFile), StringComparison.Ordinal))
+                        throw new SqlError(1834, 16, $"The file '{f}' cannot be overwritten.  It is being used by database '{other.Name}'.") { Next = failed };
+            var db = new Database
+            {
+                Name = name, Id = c.State.NextDatabaseId++, DataFile = dataFile, LogFile = logFile,
+                LogicalData = data.GetValueOrDefault("NAME") ?? name, LogicalLog = log.GetValueOrDefault("NAME") ?? name + "_log",
+                OwnerSid = c.S.Login.Sid
+            };
+            if (attach)
+            {
+                if (!File.Exists(dataFile))
+                    throw new SqlError(5120, 16, $"Unable to open the physical file \"{dataFile}\". Operating system error 2: \"2(The system cannot find the file specified.)\".") { Next = failed };
+                var header = new byte[16];
+                using (var f = File.OpenRead(dataFile)) f.ReadExactly(header, 0, Math.Min(16, (int)f.Length));
+                if (System.Text.Encoding.ASCII.GetString(header) != "SQLite format 3\0")
+                    throw new SqlError(5172, 16, $"The header for file '{dataFile}' is not a valid database file header. The FILE SIZE property is incorrect.") { Next = failed };
+                if (!File.Exists(logFile))
+                {
+                    WriteLog(logFile, name);
+                    c.Info($"New log file '{logFile}' was created.", 5007);
+                }
+            }
+            else
+            {
+                foreach (var f in new[] { dataFile, logFile })
+                    if (File.Exists(f))
+                        throw new SqlError(5170, 16, $"Cannot create file '{f}' because it already exists. Change the file path or the file name, and retry the operation.") { Next = failed };
+                using (var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dataFile, Pooling = false }.ToString()))
+                {
+                    conn.Open();
+                    using var cmd = conn.CreateCommand();
+                    cmd.CommandText = "PRAGMA user_version = 1;";
+                    cmd.ExecuteNonQuery();
+                }
+                WriteLog(logFile, name);
+            }
+            c.State.Databases.Add(db);
+            c.State.Save();
+        }
+        c.Done();
+    }
+
+    static void WriteLog(string path, string database) =>
+        File.WriteAllText(path, $"Transaction log of the SQL Server stand-in for database '{database}' (the data lives in the SQLite data file).\n");
+
+    static void DropDatabase(Ctx c)
+    {
+        var names = Regex.Matches(c.M.Groups["dbs"].Value, N).Select(m => Unquote(m.Value)).ToList();
+        foreach (var name in names)
+        {
+            lock (c.State.Sync)
+            {
+                var db = c.State.FindDatabase(name);
+                if (db == null || !OwnsOrCreates(c, db))
+                {
+                    if (db == null && c.Has("ifexists")) continue;
+                    throw new SqlError(3701, 11, $"Cannot drop the database '{name}', because it does not exist or you do not have permission.");
+                }
+                if (db.IsSystem) throw new SqlError(3708, 16, $"Cannot drop the database '{db.Name}' because it is a system database.");
+                if (c.S.Database == db || c.S.Server.SessionsIn(db, c.S).Count > 0)
+                    throw new SqlError(3702, 16, $"Cannot drop database \"{db.Name}\" because it is currently in use.");
+                c.State.Databases.Remove(db);
+                c.State.Save();
+                SqliteConnection.ClearAllPools();
+                foreach (var f in new[] { db.DataFile, db.LogFile })
+                    try { File.Delete(f); } catch (IOException) { }
+            }
+        }
+        c.Done();
+    }
+
+    static void AlterDatabaseState(Ctx c)
+    {
+        var db = AlterableDatabase(c);
+        string opt = c.M.Groups["opt"].Value.ToUpperInvariant();
+        string term = c.M.Groups["term"].Value.ToUpperInvariant();
+        if (db.IsSystem) throw new SqlError(5058, 16, $"Option '{opt}' cannot be set in database '{db.Name}'.") { Next = new SqlError(5069, 16, "ALTER DATABASE statement failed.") };
+        // Every option but MULTI_USER / ONLINE needs the other sessions out of the database.
+        var others = c.S.Server.SessionsIn(db, c.S);
+        if (opt is not ("MULTI_USER" or "ONLINE") && others.Count > 0)
+        {
+            if (!term.StartsWith("ROLLBACK"))
+                throw new SqlError(5061, 16, $"ALTER DATABASE failed because a lock could not be placed on database '{db.Name}'. Try again later.") { Next = new SqlError(5069, 16, "ALTER DATABASE statement failed.") };
+            foreach (var s in others) s.Kill();
+            c.Info($"Nonqualified transactions are being rolled back. Estimated rollback completion: 100%.", 5060);
+        }
+        lock (c.State.Sync)
+        {
+            switch (opt)
+            {
+                case "SINGLE_USER": db.SingleUser = true; break;
+                case "RESTRICTED_USER": case "MULTI_USER": db.SingleUser = false; break;
+                case "OFFLINE":
+                    if (c.S.Database == db) throw new SqlError(5064, 16, $"Changes to the state or options of database '{db.Name}' cannot be made at this time. The database is in single-user mode, and a user is currently connected to it.");
+                    db.Offline = true; break;
+                case "ONLINE": db.Offline = false; break;
+                case "READ_ONLY": db.ReadOnly = true; break;
+                case "READ_WRITE": db.ReadOnly = false; break;
+            }
+            c.State.Save();
+        }
+        if (c.S.Database == db && opt is "READ_ONLY" or "READ_WRITE") c.S.Use(db, null);
+        c.Done();
+    }
+
+    static void BackupDatabase(Ctx c)
+    {
+        string name = c.Name("db");
+        string path = c.Value(c.M.Groups["file"]);
+        var terminating = BackupFile.Terminating("BACKUP DATABASE");
+        var db = c.State.FindDatabase(name)
+            ?? throw new SqlError(911, 16, $"Database '{name}' does not exist. Make sure that the name is entered correctly.") { Next = terminating };
+        if (db.Name.Equals("tempdb", StringComparison.OrdinalIgnoreCase)) throw new SqlError(3147, 16, "Backup and restore operations are not allowed on database tempdb.") { Next = terminating };
+        if (!c.State.IsSysAdmin(c.S.Login) && !c.State.InDatabaseRole(db, c.S.Login, "db_owner") && !c.State.InDatabaseRole(db, c.S.Login, "db_backupoperator"))
+            throw new SqlError(262, 14, $"BACKUP DATABASE permission denied in database '{db.Name}'.") { Next = terminating };
+        if (c.S.Server.IsOffline(db)) throw new SqlError(942, 14, $"Database '{db.Name}' cannot be opened because it is offline.") { Next = terminating };
+        bool init = false, copyOnly = false, checksum = false;
+        string backupName = null, description = null;
+        foreach (var o in WithOptions(c))
+        {
+            string key = o[0].Text.ToUpperInvariant();
+            switch (key)
+            {
+                case "INIT": case "FORMAT": init = true; break;
+                case "NOINIT": case "NOFORMAT": case "SKIP": case "NOSKIP": case "NOREWIND": case "REWIND": case "NOUNLOAD": case "UNLOAD":
+                case "COMPRESSION": case "NO_COMPRESSION": case "STOP_ON_ERROR": case "CONTINUE_AFTER_ERROR": case "NO_CHECKSUM": break;
+                case "STATS": case "BUFFERCOUNT": case "MAXTRANSFERSIZE": case "BLOCKSIZE": case "MEDIANAME": case "MEDIADESCRIPTION": case "RETAINDAYS": break;
+                case "COPY_ONLY": copyOnly = true; break;
+                case "CHECKSUM": checksum = true; break;
+                case "NAME": backupName = c.Value(o[^1].Text); break;
+                case "DESCRIPTION": description = c.Value(o[^1].Text); break;
+                default: throw SqlError.Syntax(o[0].Text);
+            }
+        }
+        if (string.IsNullOrEmpty(path) || !Path.IsPathRooted(path) || !Directory.Exists(Path.GetDirectoryName(path)))
+            throw BackupFile.CannotOpen(path ?? "", new DirectoryNotFoundException(), "BACKUP DATABASE");
+        byte[] data = Snapshot(db);
+        var start = DateTime.Now;
+        var set = new BackupSet
+        {
+            BackupName = backupName, BackupDescription = description, DatabaseName = db.Name,
+            ServerName = c.S.Server.ServerName, MachineName = Environment.MachineName, UserName = c.S.Login.Name,
+            BackupStart = start, BackupFinish = DateTime.Now, DatabaseCreated = db.Created, Recovery = db.Recovery,
+            CompatibilityLevel = db.CompatibilityLevel, LogicalData = db.LogicalData, LogicalLog = db.LogicalLog,
+            DataFile = db.DataFile, LogFile = db.LogFile, LogSize = File.Exists(db.LogFile) ? new FileInfo(db.LogFile).Length : 0,
+            CopyOnly = copyOnly, HasChecksum = checksum, OwnerSid = db.OwnerSid, Users = db.Users,
+            BackupSetGuid = Guid.NewGuid(), FamilyGuid = Guid.NewGuid(), FirstLsn = DateTime.UtcNow.Ticks / 10000
+        };
+        try { set = BackupFile.Write(path, set, data, init); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            throw BackupFile.CannotOpen(path, e, "BACKUP DATABASE");
+        }
+        int pages = data.Length / 8192 + 1;
+        c.Info($"Processed {pages} pages for database '{db.Name}', file '{db.LogicalData}' on file {set.Position}.", 4035);
+        c.Info($"Processed 1 pages for database '{db.Name}', file '{db.LogicalLog}' on file {set.Position}.", 4035);
+        c.Info($"BACKUP DATABASE successfully processed {pages + 1} pages in 0.010 seconds ({data.Length / 1048576.0 / 0.01:0.000} MB/sec).", 3014);
+        c.Done();
+    }
+
+    /// <summary>A consistent copy of a database's SQLite file, taken with SQLite's online backup.</summary>
+    static byte[] Snapshot(Database db)
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "sqlstandin-" + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            using (var src = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = db.DataFile, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString()))
+            using (var dst = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = tmp, Pooling = false }.ToString()))
+            {
+                src.Open(); dst.Open();
+                src.BackupDatabase(dst);
+            }
+            return File.ReadAllBytes(tmp);
+        }
+        finally { try { File.Delete(tmp); } catch (IOException) { } }
+    }
+
+    static (List<BackupSet> Sets, BackupSet Set) ReadSet(Ctx c, string path, string operation, bool withData)
+    {
+        int file = 1;
+        foreach (var o in WithOptions(c))
+            if (o[0].Is("FILE") && o.Count == 3) file = int.Parse(c.Value(o[2].Text));
+        var sets = BackupFile.Read(path, withData);
+        foreach (var s in sets) s.BackupDescription ??= null;
+        if (file < 1 || file > sets.Count)
+            throw new SqlError(3206, 16, $"No entry in sysdevices for backup device '{path}'. Update sysdevices and rerun statement.") { Next = BackupFile.Terminating(operation) };
+        return (sets, sets[file - 1]);
+    }
+
+    static void RestoreInfo(Ctx c)
+    {
+        string kind = c.M.Groups["kind"].Value.ToUpperInvariant();
+        string path = c.Value(c.M.Groups["file"]) ?? "";
+        string operation = kind switch { "VERIFYONLY" => "VERIFY DATABASE", "FILELISTONLY" => "RESTORE FILELIST", "LABELONLY" => "RESTORE LABELONLY", _ => "RESTORE HEADERONLY" };
+        if (!CanCreateDatabases(c) && !c.State.InServerRole(c.S.Login, "sysadmin"))
+            throw new SqlError(262, 14, "CREATE DATABASE permission denied in database 'master'.") { Next = BackupFile.Terminating(operation) };
+        foreach (var o in WithOptions(c))
+            if (!(o[0].Is("FILE") || o[0].Is("CHECKSUM") || o[0].Is("NO_CHECKSUM") || o[0].Is("LOADHISTORY") || o[0].Is("NOUNLOAD") || o[0].Is("NOREWIND") || o[0].Is("STATS") || o[0].Is("CONTINUE_AFTER_ERROR") || o[0].Is("STOP_ON_ERROR")))
+                throw SqlError.Syntax(o[0].Text);
+        switch (kind)
+        {
+            case "HEADERONLY":
+            {
+                var sets = BackupFile.Read(path, withData: false);
+                c.Results(Header(sets, path));
+                break;
+            }
+            case "LABELONLY":
+            {
+                var sets = BackupFile.Read(path, withData: false);
+                var rs = new ResultSet();
+                rs.Columns.AddRange(new[] { new Column("MediaName", SqlType.NVarChar), new Column("MediaSetId", SqlType.Guid), new Column("FamilyCount", SqlType.Int),
+                    new Column("FamilySequenceNumber", SqlType.Int), new Column("MediaFamilyId", SqlType.Guid), new Column("MediaSequenceNumber", SqlType.Int),
+                    new Column("MediaLabelPresent", SqlType.TinyInt), new Column("MediaDescription", SqlType.NVarChar), new Column("SoftwareName", SqlType.NVarChar),
+                    new Column("SoftwareVendorId", SqlType.Int), new Column("MediaDate", SqlType.DateTime) });
+                rs.Rows.Add(new object[] { null, sets[0].FamilyGuid, 1, 1, sets[0].FamilyGuid, 1, 0, null, "Microsoft SQL Server", 4608, sets[0].BackupStart });
+                c.Results(rs);
+                break;
+            }
+            case "FILELISTONLY":
+            {
+                var (_, set) = ReadSet(c, path, operation, withData: false);
+                c.Results(FileList(set, path));
+                break;
+            }
+            case "VERIFYONLY":
+            {
+                var (_, set) = ReadSet(c, path, operation, withData: true);
+                var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(set.Data));
+                if (!hash.Equals(set.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new SqlError(3189, 16, $"Damage to the backup set was detected.") { Next = BackupFile.Terminating(operation) };
+                c.Info($"The backup set on file {set.Position} is valid.");
+                c.Done();
+                break;
+            }
+        }
+    }
+
+    static ResultSet Header(List<BackupSet> sets, string path)
+    {
+        var rs = new ResultSet();
+        void Col(string name, SqlType type, int precision = 0) =>
+            rs.Columns.Add(new Column(name, type) { Precision = precision == 0 ? 38 : precision, Scale = 0 });
+        Col("BackupName", SqlType.NVarChar); Col("BackupDescription", SqlType.NVarChar); Col("BackupType", SqlType.SmallInt);
+        Col("ExpirationDate", SqlType.DateTime); Col("Compressed", SqlType.TinyInt); Col("Position", SqlType.SmallInt);
+        Col("DeviceType", SqlType.TinyInt); Col("UserName", SqlType.NVarChar); Col("ServerName", SqlType.NVarChar);
+        Col("DatabaseName", SqlType.NVarChar); Col("DatabaseVersion", SqlType.Int); Col("DatabaseCreationDate", SqlType.DateTime);
+        Col("BackupSize", SqlType.Decimal, 20); Col("FirstLSN", SqlType.Decimal, 25); Col("LastLSN", SqlType.Decimal, 25);
+        Col("CheckpointLSN", SqlType.Decimal, 25); Col("DatabaseBackupLSN", SqlType.Decimal, 25); Col("BackupStartDate", SqlType.DateTime);
+        Col("BackupFinishDate", SqlType.DateTime); Col("SortOrder", SqlType.SmallInt); Col("CodePage", SqlType.SmallInt);
+        Col("UnicodeLocaleId", SqlType.Int); Col("UnicodeComparisonStyle", SqlType.Int); Col("CompatibilityLevel", SqlType.TinyInt);
+        Col("SoftwareVendorId", SqlType.Int); Col("SoftwareVersionMajor", SqlType.Int); Col("SoftwareVersionMinor", SqlType.Int);
+        Col("SoftwareVersionBuild", SqlType.Int); Col("MachineName", SqlType.NVarChar); Col("Flags", SqlType.Int);
+        Col("BindingID", SqlType.Guid); Col("RecoveryForkID", SqlType.Guid); Col("Collation", SqlType.NVarChar);
+        Col("FamilyGUID", SqlType.Guid); Col("HasBulkLoggedData", SqlType.Bit); Col("IsSnapshot", SqlType.Bit);
+        Col("IsReadOnly", SqlType.Bit); Col("IsSingleUser", SqlType.Bit); Col("HasBackupChecksums", SqlType.Bit);
+        Col("IsDamaged", SqlType.Bit); Col("BeginsLogChain", SqlType.Bit); Col("HasIncompleteMetaData", SqlType.Bit);
+        Col("IsForceOffline", SqlType.Bit); Col("IsCopyOnly", SqlType.Bit); Col("FirstRecoveryForkID", SqlType.Guid);
+        Col("ForkPointLSN", SqlType.Decimal, 25); Col("RecoveryModel", SqlType.NVarChar); Col("DifferentialBaseLSN", SqlType.Decimal, 25);
+        Col("DifferentialBaseGUID", SqlType.Guid); Col("BackupTypeDescription", SqlType.NVarChar); Col("BackupSetGUID", SqlType.Guid);
+        Col("CompressedBackupSize", SqlType.BigInt); Col("Containment", SqlType.TinyInt);
+        var v = Server.ProductVersion.Split('.').Select(int.Parse).ToArray();
+        long fileSize = File.Exists(path) ? new FileInfo(path).Length : 0;
+        foreach (var s in sets)
+        {
+            long size = s.LastLsn - s.FirstLsn;
+            rs.Rows.Add(new object[]
+            {
+                s.BackupName, s.BackupDescription, 1, null, 0, s.Position, 2, s.UserName, s.ServerName, s.DatabaseName, 957, s.DatabaseCreated,
+                size * 8192m, s.FirstLsn * 100000m, s.LastLsn * 100000m, s.FirstLsn * 100000m, 0m, s.BackupStart,
+                s.BackupFinish, 52, 0, 1033, 196609, s.CompatibilityLevel, 4608, v[0], v[1], v[2], s.MachineName, s.HasChecksum ? 528 : 512,
+                s.FamilyGuid, s.FamilyGuid, Server.Collation, s.FamilyGuid, false, false, false, false, s.HasChecksum, false, false, false,
+                false, s.CopyOnly, s.FamilyGuid, null, s.Recovery, null, null, "Database", s.BackupSetGuid, fileSize, 0
+            });
+        }
+        return rs;
+    }
+
+    static ResultSet FileList(BackupSet s, string path)
+    {
+        var rs = new ResultSet();
+        void Col(string name, SqlType type, int precision = 0) =>
+            rs.Columns.Add(new Column(name, type) { Precision = precision == 0 ? 38 : precision, Scale = 0 });
+        Col("LogicalName", SqlType.NVarChar); Col("PhysicalName", SqlType.NVarChar); Col("Type", SqlType.NVarChar);
+        Col("FileGroupName", SqlType.NVarChar); Col("Size", SqlType.Decimal, 20); Col("MaxSize", SqlType.Decimal, 20);
+        Col("FileId", SqlType.BigInt); Col("CreateLSN", SqlType.Decimal, 25); Col("DropLSN", SqlType.Decimal, 25);
+        Col("UniqueId", SqlType.Guid); Col("ReadOnlyLSN", SqlType.Decimal, 25); Col("ReadWriteLSN", SqlType.Decimal, 25);
+        Col("BackupSizeInBytes", SqlType.BigInt); Col("SourceBlockSize", SqlType.Int); Col("FileGroupId", SqlType.Int);
+        Col("LogGroupGUID", SqlType.Guid); Col("DifferentialBaseLSN", SqlType.Decimal, 25); Col("DifferentialBaseGUID", SqlType.Guid);
+        Col("IsReadOnly", SqlType.Bit); Col("IsPresent", SqlType.Bit); Col("TDEThumbprint", SqlType.VarBinary); Col("SnapshotUrl", SqlType.NVarChar);
+        long dataSize = (s.LastLsn - s.FirstLsn) * 8192;
+        rs.Rows.Add(new object[] { s.LogicalData, s.DataFile, "D", "PRIMARY", (decimal)dataSize, 35184372080640m, 1L, 0m, 0m, s.FamilyGuid, 0m, 0m, dataSize, 512, 1, null, 0m, null, false, true, null, null });
+        rs.Rows.Add(new object[] { s.LogicalLog, s.LogFile, "L", null, (decimal)s.LogSize, 2199023255552m, 2L, 0m, 0m, s.BackupSetGuid, 0m, 0m, 0L, 512, 0, null, 0m, null, false, true, null, null });
+        return rs;
+    }
+
+    static void RestoreDatabase(Ctx c)
+    {
+        string name = c.Name("db");
+        string path = c.Value(c.M.Groups["file"]) ?? "";
+        const string operation = "RESTORE DATABASE";
+        var planning = new SqlError(3119, 16, "Problems were identified while planning for the RESTORE statement. Previous messages provide details.") { Next = BackupFile.Terminating(operation) };
+        bool replace = false;
+        var moves = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var o in WithOptions(c))
+        {
+            string key = o[0].Text.ToUpperInvariant();
+            switch (key)
+            {
+                case "REPLACE": replace = true; break;
+                case "MOVE":
+                    if (o.Count != 4 || !o[2].Is("TO")) throw SqlError.Syntax(o[0].Text);
+                    moves[c.Value(o[1].Text) ?? ""] = c.Value(o[3].Text);
+                    break;
+                case "FILE": case "RECOVERY": case "STATS": case "CHECKSUM": case "NO_CHECKSUM": case "NOUNLOAD": case "NOREWIND": case "UNLOAD":
+                case "KEEP_REPLICATION": case "KEEP_CDC": case "BUFFERCOUNT": case "MAXTRANSFERSIZE": case "BLOCKSIZE": case "CONTINUE_AFTER_ERROR": case "STOP_ON_ERROR":
+                case "ENABLE_BROKER": case "NEW_BROKER": case "ERROR_BROKER_CONVERSATIONS": break;
+                default: throw SqlError.Syntax(o[0].Text);
+            }
+        }
+        var (_, set) = ReadSet(c, path, operation, withData: true);
+        lock (c.State.Sync)
+        {
+            var existing = c.State.FindDatabase(name);
+            if (!CanCreateDatabases(c) && !(existing != null && c.State.InDatabaseRole(existing, c.S.Login, "db_owner")))
+                throw new SqlError(3110, 14, $"User does not have permission to RESTORE database '{name}'.") { Next = BackupFile.Terminating(operation) };
+            if (existing != null)
+            {
+                if (existing.IsSystem) throw new SqlError(3108, 16, "To restore the master database, the server must be running in single-user mode.") { Next = BackupFile.Terminating(operation) };
+                if (!replace && !existing.Name.Equals(set.DatabaseName, StringComparison.OrdinalIgnoreCase))
+                    throw new SqlError(3154, 16, $"The backup set holds a backup of a database other than the existing '{existing.Name}' database.") { Next = BackupFile.Terminating(operation) };
+                if (c.S.Database == existing)
+                    throw new SqlError(3102, 16, $"RESTORE cannot process database '{existing.Name}' because it is in use by this session. It is recommended that the master database be used when performing this operation.") { Next = BackupFile.Terminating(operation) };
+                if (c.S.Server.SessionsIn(existing, c.S).Count > 0)
+                    throw new SqlError(3101, 16, "Exclusive access could not be obtained because the database is in use.") { Next = BackupFile.Terminating(operation) };
+            }
+            string dataFile = moves.GetValueOrDefault(set.LogicalData) ?? existing?.DataFile ?? set.DataFile;
+            string logFile = moves.GetValueOrDefault(set.LogicalLog) ?? existing?.LogFile ?? set.LogFile;
+            foreach (var logical in moves.Keys)
+                if (!logical.Equals(set.LogicalData, StringComparison.OrdinalIgnoreCase) && !logical.Equals(set.LogicalLog, StringComparison.OrdinalIgnoreCase))
+                    throw new SqlError(3234, 16, $"Logical file '{logical}' is not part of database '{set.DatabaseName}'. Use RESTORE FILELISTONLY to list the logical file names.") { Next = BackupFile.Terminating(operation) };
+            foreach (var (logical, file) in new[] { (set.LogicalData, dataFile), (set.LogicalLog, logFile) })
+            {
+                var cannot = new SqlError(3156, 16, $"File '{logical}' cannot be restored to '{file}'. Use WITH MOVE to identify a valid location for the file.") { Next = planning };
+                CheckFolder(file, cannot);
+                var user = c.State.Databases.FirstOrDefault(d => d != existing &&
+                    (Same(d.DataFile, file) || Same(d.LogFile, file)));
+                if (user != null)
+                    throw new SqlError(1834, 16, $"The file '{file}' cannot be overwritten.  It is being used by database '{user.Name}'.") { Next = cannot };
+                if (existing == null && !replace && File.Exists(file))
+                    throw new SqlError(3142, 16, $"File \"{logical}\" cannot be restored over the existing \"{file}\". Reissue the RESTORE statement using WITH REPLACE to overwrite pre-existing files, or WITH MOVE to identify an alternate location.") { Next = planning };
+            }
+            SqliteConnection.ClearAllPools();
+            File.WriteAllBytes(dataFile, set.Data);
+            WriteLog(logFile, name);
+            if (existing != null && !Same(existing.DataFile, dataFile)) try { File.Delete(existing.DataFile); } catch (IOException) { }
+            var db = existing ?? new Database { Name = name, Id = c.State.NextDatabaseId++ };
+            db.DataFile = dataFile; db.LogFile = logFile;
+            db.LogicalData = set.LogicalData; db.LogicalLog = set.LogicalLog;
+            db.OwnerSid = c.S.Login.Sid;
+            db.Created = set.DatabaseCreated;
+            db.Recovery = set.Recovery ?? "SIMPLE";
+            db.CompatibilityLevel = set.CompatibilityLevel == 0 ? 160 : set.CompatibilityLevel;
+            db.Users = set.Users ?? new List<DbUser>();
+            db.NextPrincipalId = Math.Max(5, db.Users.Select(u => u.PrincipalId + 1).DefaultIfEmpty(5).Max());
+            db.ReadOnly = false; db.SingleUser = false; db.Offline = false;
+            if (existing == null) c.State.Databases.Add(db);
+            c.State.Save();
+        }
+        int pages = set.Data.Length / 8192 + 1;
+        c.Info($"Processed {pages} pages for database '{name}', file '{set.LogicalData}' on file {set.Position}.", 4035);
+        c.Info($"Processed 1 pages for database '{name}', file '{set.LogicalLog}' on file {set.Position}.", 4035);
+        c.Info($"RESTORE DATABASE successfully processed {pages + 1} pages in 0.010 seconds ({set.Data.Length / 1048576.0 / 0.01:0.000} MB/sec).", 3014);
+        c.Done();
+    }
+
+    static bool Same(string a, string b) =>
+        a != null && b != null && string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.Ordinal);
+}

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace ElraTro.Tests.Support
+{
+    /// <summary>
+    /// One running SQL Server stand-in (stubs/SqlServer) shared by every database test of the run.
+    /// Use it like this:
+    /// <code>
+    /// [Collection(SqlServerCollection.Name)]
+    /// public class MyTests
+    /// {
+    ///     readonly SqlServerStandIn _sql;
+    ///     public MyTests(SqlServerStandIn sql) { _sql = sql; }
+    ///
+    ///     [Fact]
+    ///     public void Something()
+    ///     {
+    ///         string db = _sql.NewDatabase("My");                       // an empty database of its own
+    ///         var login = new SqlLogin(_sql.ServerName, "sa", _sql.SaPassword);   // 127.0.0.1,PORT
+    ///         var named = new SqlLogin(_sql.InstanceServer, "sa", _sql.SaPassword); // localhost\SQLEXPRESS
+    ///         using (var c = new SqlConnection(_sql.ConnectionString(db))) { ... }
+    ///     }
+    /// }
+    /// </code>
+    /// All tests share ONE instance (UDP 1434, the SQL Server Browser port, can be bound once per network
+    /// namespace), so give each test its own database (NewDatabase) and its own login names.
+    /// The instance runs on a free loopback port with a temporary data folder (DataFolder, where its databases'
+    /// files and default Backup folder live) and a random sa password; it is stopped and its folder deleted at
+    /// the end of the run. Inside ./test.sh (a network namespace of its own) its Browser also answers
+    /// broadcasts, so LanDiscovery finds it once an interface with a broadcast address exists.
+    /// </summary>
+    public sealed class SqlServerStandIn : IDisposable
+    {
+        readonly Process _process;
+        readonly List<string> _log = new List<string>();
+        int _databases;
+
+        public string InstanceName { get; } = "SQLEXPRESS";
+        public int Port { get; }
+        public string SaPassword { get; }
+        public string DataFolder { get; }
+
+        /// <summary>True when its SQL Server Browser answers on UDP 1434 (false when another process holds that port).</summary>
+        public bool BrowserAvailable { get; }
+
+        /// <summary>"127.0.0.1,PORT": reaches the instance without the Browser. Usable as SqlLogin's server.</summary>
+        public string ServerName => "127.0.0.1," + Port;
+
+        /// <summary>"localhost\SQLEXPRESS" (found through the Browser), as SqlInstance.ServerName gives it; ServerName when no Browser runs.</summary>
+        public string InstanceServer => BrowserAvailable ? @"localhost\" + InstanceName : ServerName;
+
+        public SqlServerStandIn()
+        {
+            string dll = new[] { "Debug", "Release" }
+                .Select(c => Repo.File("stubs", "SqlServer", "bin", c, "net10.0", "SqlServerStandIn.dll"))
+                .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault()
+                ?? throw new InvalidOperationException("Build stubs/SqlServer first (dotnet build ElraTro.slnx).");
+            DataFolder = Path.Combine(Path.GetTempPath(), "sqlstandin-" + Guid.NewGuid().ToString("N"));
+            SaPassword = "Sa!" + Guid.NewGuid().ToString("N").Substring(0, 16) + "9Q";
+            // Alone in a network namespace (./test.sh) the Browser listens on every address, so broadcasts reach it.
+            bool isolated = NetworkInterface.GetAllNetworkInterfaces().All(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+            var start = new ProcessStartInfo("dotnet",
+                $"\"{dll}\" 0 {InstanceName} \"{DataFolder}\" \"{SaPassword}\" --exit-on-stdin-close" + (isolated ? " --browser-any" : ""))
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            _process = Process.Start(start);
+            _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Add(e.Data); };
+            _process.BeginErrorReadLine();
+            var ready = new ManualResetEventSlim();
+            string line = null;
+            var reader = new Thread(() => { line = _process.StandardOutput.ReadLine(); ready.Set(); }) { IsBackground = true };
+            reader.Start();
+            var m = ready.Wait(TimeSpan.FromSeconds(60)) && line != null ? Regex.Match(line, @"ready on 127\.0\.0\.1,(\d+) \((browser|no browser)") : Match.Empty;
+            if (!m.Success)
+            {
+                Dispose();
+                throw new InvalidOperationException("The SQL Server stand-in did not start: " + line + " " + string.Join(Environment.NewLine, _log));
+            }
+            Port = int.Parse(m.Groups[1].Value);
+            BrowserAvailable = m.Groups[2].Value == "browser";
+        }
+
+        /// <summary>A connection string for a SQL login (sa by default) to a database.</summary>
+        public string ConnectionString(string database = "master", string user = "sa", string password = null, bool viaInstance = false) =>
+            new SqlConnectionStringBuilder
+            {
+                DataSource = viaInstance ? InstanceServer : ServerName,
+                InitialCatalog = database,
+                UserID = user,
+                Password = password ?? SaPassword,
+                ConnectTimeout = 15
+            }.ConnectionString;
+
+        /// <summary>Creates an empty database with a name of its own (prefix + number) and gives the name.</summary>
+        public string NewDatabase(string prefix)
+        {
+            string name = prefix + "_" + Interlocked.Increment(ref _databases) + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Execute("CREATE DATABASE [" + name + "]");
+            return name;
+        }
+
+        /// <summary>Runs one statement as sa; gives the first column of the first row (null when none).</summary>
+        public object Execute(string sql, string database = "master")
+        {
+            using (var c = new SqlConnection(ConnectionString(database)))
+            using (var cmd = new SqlCommand(sql, c))
+            {
+                c.Open();
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        public void Dispose()
+        {
+            SqlConnection.ClearAllPools();
+            try
+            {
+                if (!_process.HasExited)
+                {
+                    _process.StandardInput.Close();
+                    if (!_process.WaitForExit(5000)) _process.Kill();
+                    _process.WaitForExit(5000);
+                }
+            }
+            catch (InvalidOperationException) { }
+            _process.Dispose();
+            try { if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true); }
+            catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition(Name)]
+    public sealed class SqlServerCollection : ICollectionFixture<SqlServerStandIn>
+    {
+        public const string Name = "SqlServer";
+    }
+}
