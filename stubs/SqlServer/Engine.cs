@@ -163,7 +163,8 @@ static partial class Engine
     public static SqlError Map(SqliteException e, Session s)
     {
         string m = e.Message;
-        Match x;
+        Match x = Regex.Match(m, @"^SQLite Error \d+: '(.*)'\.?$", RegexOptions.Singleline);
+        if (x.Success) m = x.Groups[1].Value;
         if ((x = Regex.Match(m, @"no such table: (?:\w+\.)?(\S+)")).Success) return new SqlError(208, 16, $"Invalid object name '{x.Groups[1].Value.Trim('\'')}'.");
         if ((x = Regex.Match(m, @"no such column: (\S+)")).Success) return new SqlError(207, 16, $"Invalid column name '{x.Groups[1].Value.Split('.').Last().Trim('\'')}'.");
         if ((x = Regex.Match(m, @"table ""?([^"" ]+)""? already exists")).Success) return new SqlError(2714, 16, $"There is already an object named '{x.Groups[1].Value}' in the database.");
@@ -175,11 +176,14 @@ static partial class Engine
         if ((x = Regex.Match(m, @"FOREIGN KEY constraint failed")).Success) return new SqlError(547, 16, "The statement conflicted with a FOREIGN KEY constraint.", abortsBatch: false);
         if ((x = Regex.Match(m, @"near ""([^""]*)"": syntax error")).Success) return SqlError.Syntax(x.Groups[1].Value);
         if ((x = Regex.Match(m, @"no such function: (\w+)")).Success) return new SqlError(195, 15, $"'{x.Groups[1].Value}' is not a recognized built-in function name.");
+        if (m.Contains("file is not a database") || m.Contains("disk I/O error") || m.Contains("unable to open database file") || m.Contains("database disk image is malformed"))
+            return Server.Inaccessible(s.Database);
         if (m.Contains("readonly database")) return new SqlError(3906, 16, $"Failed to update database \"{s.Database.Name}\" because the database is read-only.");
         if (m.Contains("database is locked")) return new SqlError(1222, 16, "Lock request time out period exceeded.");
         if (m.Contains("incomplete input")) return new SqlError(102, 15, "Incorrect syntax near the end of the batch.");
         s.Server.Log("sqlite: " + m);
-        return new SqlError(102, 15, "Incorrect syntax near '" + m + "'.");
+        x = Regex.Match(m, @"""([^""]+)""");
+        return x.Success ? SqlError.Syntax(x.Groups[1].Value) : new SqlError(102, 15, "Incorrect syntax near the end of the statement.");
     }
 
     public static string Unquote(string name)
@@ -246,6 +250,9 @@ static partial class Engine
             if (present.All(v => v is long)) return new Column(name, present.All(v => (long)v is >= int.MinValue and <= int.MaxValue) ? SqlType.Int : SqlType.BigInt);
             if (present.All(v => v is long or double)) return new Column(name, SqlType.Float);
             if (present.All(v => v is byte[])) return new Column(name, SqlType.VarBinary, present.Any(v => ((byte[])v).Length > 8000));
+            // An expression over a date column (MAX(VoucherDate)) carries the stored ISO text: typed as the date it is.
+            if (present.All(v => v is string s && IsoDate.IsMatch(s)))
+                return new Column(name, SqlType.DateTime2);
             return Text(name, present);
         }
         if (t.Contains("BIGINT")) return new Column(name, SqlType.BigInt);
@@ -270,6 +277,8 @@ static partial class Engine
         if (t.StartsWith("FLOAT") || t.StartsWith("REAL") || t.StartsWith("DOUBLE")) return new Column(name, SqlType.Float);
         return Text(name, present);
     }
+
+    static readonly Regex IsoDate = new(@"^\d{4}-\d{2}-\d{2}(?: \d{2}:\d{2}:\d{2}(?:\.\d{1,7})?)?$");
 
     static Column Text(string name, List<object> present) =>
         new(name, SqlType.NVarChar, present.Any(v => Convert.ToString(v, CultureInfo.InvariantCulture).Length > 4000));

@@ -147,6 +147,7 @@ static class Functions
     public static object ObjectId(SqliteConnection c, string name, string type)
     {
         using var cmd = c.CreateCommand();
+        if (name.StartsWith("__standin", StringComparison.OrdinalIgnoreCase)) return null;
         cmd.CommandText = "SELECT rowid, type FROM sqlite_master WHERE name = $n COLLATE NOCASE AND type IN ('table','view','trigger','index')";
         cmd.Parameters.AddWithValue("$n", name);
         using var r = cmd.ExecuteReader();
@@ -287,7 +288,7 @@ static class SysViews
                 case "information_schema_tables":
                 {
                     using var cmd = c.CreateCommand();
-                    cmd.CommandText = "SELECT name, rowid, type FROM main.sqlite_master WHERE type IN ('table','view') AND name NOT LIKE 'sqlite_%'";
+                    cmd.CommandText = "SELECT name, rowid, type FROM main.sqlite_master WHERE type IN ('table','view') AND name NOT LIKE 'sqlite_%' AND name NOT LIKE '__standin%'";
                     using var r = cmd.ExecuteReader();
                     while (r.Read())
                     {

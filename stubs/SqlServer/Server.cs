@@ -69,6 +69,24 @@ sealed class Server
         lock (_sessions) return _sessions.Where(s => s != except && s.Database == db).ToList();
     }
 
+    /// <summary>Whether no other session uses the database; sessions whose client just closed are given a moment to go.</summary>
+    public bool FreeOf(Database db, Session except)
+    {
+        for (int i = 0; i < 40; i++)
+        {
+            if (SessionsIn(db, except).Count == 0) return true;
+            Thread.Sleep(50);
+        }
+        return false;
+    }
+
+    /// <summary>Ends a session at once (ALTER DATABASE ... WITH ROLLBACK IMMEDIATE): it no longer counts as using its database.</summary>
+    public void Kill(Session s)
+    {
+        lock (_sessions) _sessions.Remove(s);
+        s.Kill();
+    }
+
     public bool IsOffline(Database db) => db.Offline;
 
     public void CheckCanOpen(Session s, Database db)
@@ -80,20 +98,41 @@ sealed class Server
             throw new SqlError(924, 14, $"Database '{db.Name}' is already open and can only have one user at a time.");
     }
 
-    /// <summary>Opens a database's data file (a SQLite file), creating it when the database is new.</summary>
+    /// <summary>Opens a database's data file (a SQLite file). A missing or damaged file fails as SQL Server fails on inaccessible files.</summary>
     public SqliteConnection OpenFile(Database db)
     {
         var c = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = db.DataFile,
-            Mode = db.ReadOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWriteCreate,
+            Mode = db.ReadOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite,
             Pooling = false,
             DefaultTimeout = 30
         }.ToString());
-        c.Open();
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = "PRAGMA busy_timeout = 30000;";
+        try
+        {
+            c.Open();
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = "PRAGMA busy_timeout = 30000; SELECT count(*) FROM sqlite_master;";
+            cmd.ExecuteScalar();
+            return c;
+        }
+        catch (SqliteException)
+        {
+            c.Dispose();
+            throw Inaccessible(db);
+        }
+    }
+
+    public static SqlError Inaccessible(Database db) =>
+        new(945, 14, $"Database '{db.Name}' cannot be opened due to inaccessible files or insufficient memory or disk space.  See the SQL Server errorlog for details.");
+
+    /// <summary>Creates an empty data file (a new SQLite file) for a new database.</summary>
+    public static void CreateFile(string path)
+    {
+        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "PRAGMA user_version = 1;";
         cmd.ExecuteNonQuery();
-        return c;
     }
 }

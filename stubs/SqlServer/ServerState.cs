@@ -109,6 +109,11 @@ sealed class ServerState
                     DataFile = Path.Combine(folder, name + ".mdf"), LogFile = Path.Combine(folder, name + "log.ldf"),
                     LogicalData = name == "master" ? "master" : name + "dev", LogicalLog = name + "log"
                 });
+        foreach (var db in state.Databases.Where(d => d.IsSystem && !File.Exists(d.DataFile)))
+        {
+            Server.CreateFile(db.DataFile);
+            File.WriteAllText(db.LogFile, $"Transaction log of the SQL Server stand-in for database '{db.Name}'.\n");
+        }
         state.Save();
         return state;
     }

@@ -11,7 +11,7 @@ static partial class Engine
 
     static void DatabaseShapes()
     {
-        Add("CREATE DATABASE", $@"CREATE DATABASE (?<db>{{N}})(?: ON(?: PRIMARY)? (?<data>{FileSpec})(?: , {FileSpec})*)?(?: LOG ON (?<log>{FileSpec})(?: , {FileSpec})*)?(?: COLLATE (?<collate>\w+))?(?<attach> FOR (?:ATTACH|ATTACH_REBUILD_LOG))?", CreateDatabase);
+        Add("CREATE DATABASE", $@"CREATE DATABASE (?<db>{{N}})(?: ON(?: PRIMARY)? (?<data>{FileSpec})(?: , (?<more>{FileSpec}))*)?(?: LOG ON (?<log>{FileSpec})(?: , {FileSpec})*)?(?: COLLATE (?<collate>\w+))?(?<attach> FOR (?:ATTACH|ATTACH_REBUILD_LOG))?", CreateDatabase);
         Add("DROP DATABASE", @"DROP DATABASE(?<ifexists> IF EXISTS)? (?<dbs>{N}(?: , {N})*)", DropDatabase);
         Add("ALTER DATABASE SET access / state", @"ALTER DATABASE (?<db>{N}) SET (?<opt>SINGLE_USER|RESTRICTED_USER|MULTI_USER|OFFLINE|ONLINE|READ_ONLY|READ_WRITE)(?: WITH (?<term>ROLLBACK IMMEDIATE|ROLLBACK AFTER \d+(?: SECONDS)?|NO_WAIT))?", AlterDatabaseState);
         Add("ALTER DATABASE SET RECOVERY", @"ALTER DATABASE (?<db>{N}) SET RECOVERY (?<v>SIMPLE|FULL|BULK_LOGGED)", c =>
@@ -69,6 +69,17 @@ static partial class Engine
             c.Done();
         });
 
+        Add("EXEC sp_detach_db", @"EXEC(?:UTE)? (?:(?:master \. )?(?:dbo|sys) \. )?sp_detach_db(?: @dbname =)? (?<db>{V})(?: , (?:@skipchecks = )?{V})?(?: , (?:@keepfulltextindexfile = )?{V})?", Detach);
+        Add("EXEC xp_fileexist", @"EXEC(?:UTE)? (?:master \. )?(?:dbo \. |sys \. )?xp_fileexist (?<path>{V})", c =>
+        {
+            // The path as this server's machine sees it: file exists, is a directory, parent directory exists.
+            string path = c.Value(c.M.Groups["path"]) ?? "";
+            string parent = Path.GetDirectoryName(path);
+            var rs = new ResultSet();
+            rs.Columns.AddRange(new[] { new Column("File Exists", SqlType.Int), new Column("File is a Directory", SqlType.Int), new Column("Parent Directory Exists", SqlType.Int) });
+            rs.Rows.Add(new object[] { File.Exists(path) ? 1 : 0, Directory.Exists(path) ? 1 : 0, !string.IsNullOrEmpty(parent) && Directory.Exists(parent) ? 1 : 0 });
+            c.Results(rs);
+        });
         Add("BACKUP DATABASE", @"BACKUP DATABASE (?<db>{N}) TO DISK = (?<file>{V})(?: WITH (?<opts>.+))?", BackupDatabase);
         Add("RESTORE HEADERONLY / FILELISTONLY / VERIFYONLY / LABELONLY", @"RESTORE (?<kind>HEADERONLY|FILELISTONLY|VERIFYONLY|LABELONLY) FROM DISK = (?<file>{V})(?: WITH (?<opts>.+))?", RestoreInfo);
         Add("RESTORE DATABASE", @"RESTORE DATABASE (?<db>{N}) FROM DISK = (?<file>{V})(?: WITH (?<opts>.+))?", RestoreDatabase);
@@ -138,6 +149,13 @@ static partial class Engine
         var data = c.Has("data") ? Spec(c, c.M.Groups["data"].Value) : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var log = c.Has("log") ? Spec(c, c.M.Groups["log"].Value) : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         bool attach = c.Has("attach");
+        // Further files in the ON list: a log file (.ldf) listed there is the log, as when attaching an .mdf with its .ldf.
+        foreach (Capture more in c.M.Groups["more"].Captures)
+        {
+            var spec = Spec(c, more.Value);
+            if (spec.TryGetValue("FILENAME", out var f) && f.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase) && !log.ContainsKey("FILENAME")) log = spec;
+            else throw new SqlError(5009, 16, "This server keeps a database in one data file and one log file; list one data file and one log file.") { Next = failed };
+        }
         if (c.Has("collate") && !c.M.Groups["collate"].Value.Equals(Server.Collation, StringComparison.OrdinalIgnoreCase) &&
             !Regex.IsMatch(c.M.Groups["collate"].Value, @"^\w+_C[IS]_A[IS]\w*$", RegexOptions.IgnoreCase))
             throw new SqlError(448, 16, $"Invalid collation '{c.M.Groups["collate"].Value}'.");
@@ -169,6 +187,11 @@ static partial class Engine
                 using (var f = File.OpenRead(dataFile)) f.ReadExactly(header, 0, Math.Min(16, (int)f.Length));
                 if (System.Text.Encoding.ASCII.GetString(header) != "SQLite format 3\0")
                     throw new SqlError(5172, 16, $"The header for file '{dataFile}' is not a valid database file header. The FILE SIZE property is incorrect.") { Next = failed };
+                try { ReadCatalog(db); }
+                catch (SqliteException)
+                {
+                    throw new SqlError(5172, 16, $"The header for file '{dataFile}' is not a valid database file header. The FILE SIZE property is incorrect.") { Next = failed };
+                }
                 if (!File.Exists(logFile))
                 {
                     WriteLog(logFile, name);
@@ -180,19 +203,63 @@ static partial class Engine
                 foreach (var f in new[] { dataFile, logFile })
                     if (File.Exists(f))
                         throw new SqlError(5170, 16, $"Cannot create file '{f}' because it already exists. Change the file path or the file name, and retry the operation.") { Next = failed };
-                using (var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dataFile, Pooling = false }.ToString()))
-                {
-                    conn.Open();
-                    using var cmd = conn.CreateCommand();
-                    cmd.CommandText = "PRAGMA user_version = 1;";
-                    cmd.ExecuteNonQuery();
-                }
+                Server.CreateFile(dataFile);
                 WriteLog(logFile, name);
             }
             c.State.Databases.Add(db);
             c.State.Save();
         }
         c.Done();
+    }
+
+    /// <summary>sp_detach_db: the database leaves the server, its files stay; what the server knew of it (logical names,
+    /// users) is written into the data file, as SQL Server keeps it in the .mdf, and read back by FOR ATTACH.</summary>
+    static void Detach(Ctx c)
+    {
+        string name = c.Value(c.M.Groups["db"]) ?? "";
+        lock (c.State.Sync)
+        {
+            var db = c.State.FindDatabase(name);
+            if (db == null || !(c.State.IsSysAdmin(c.S.Login) || c.State.InDatabaseRole(db, c.S.Login, "db_owner")))
+                throw new SqlError(15010, 16, $"The database '{name}' does not exist. Supply a valid database name. To see available databases, use sys.databases.");
+            if (db.IsSystem) throw new SqlError(7940, 16, "System databases master, model, msdb, and tempdb cannot be detached.");
+            if (c.S.Database == db || !c.S.Server.FreeOf(db, c.S))
+                throw new SqlError(3703, 16, $"Cannot detach the database '{db.Name}' because it is currently in use.");
+            using (var conn = c.S.Server.OpenFile(db))
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = $"CREATE TABLE IF NOT EXISTS {Catalog} (key TEXT PRIMARY KEY, value TEXT); INSERT OR REPLACE INTO {Catalog} VALUES ('database', $v);";
+                cmd.Parameters.AddWithValue("$v", System.Text.Json.JsonSerializer.Serialize(new Database
+                {
+                    Name = db.Name, LogicalData = db.LogicalData, LogicalLog = db.LogicalLog, Users = db.Users, Created = db.Created,
+                    Recovery = db.Recovery, CompatibilityLevel = db.CompatibilityLevel, NextPrincipalId = db.NextPrincipalId, OwnerSid = db.OwnerSid
+                }));
+                cmd.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+            c.State.Databases.Remove(db);
+            c.State.Save();
+        }
+        c.Done();
+    }
+
+    /// <summary>The table inside a detached data file that carries the database's catalog; hidden from queries.</summary>
+    public const string Catalog = "__standin_catalog";
+
+    static void ReadCatalog(Database db)
+    {
+        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = db.DataFile, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = $"SELECT value FROM {Catalog} WHERE key = 'database'";
+        object json;
+        try { json = cmd.ExecuteScalar(); }
+        catch (SqliteException) { return; } // never detached by this server: only dbo
+        if (json is not string text) return;
+        var saved = System.Text.Json.JsonSerializer.Deserialize<Database>(text);
+        db.LogicalData = saved.LogicalData ?? db.LogicalData; db.LogicalLog = saved.LogicalLog ?? db.LogicalLog;
+        db.Users = saved.Users ?? new List<DbUser>(); db.Created = saved.Created; db.Recovery = saved.Recovery ?? "SIMPLE";
+        db.CompatibilityLevel = saved.CompatibilityLevel; db.NextPrincipalId = saved.NextPrincipalId;
     }
 
     static void WriteLog(string path, string database) =>
@@ -212,7 +279,7 @@ static partial class Engine
                     throw new SqlError(3701, 11, $"Cannot drop the database '{name}', because it does not exist or you do not have permission.");
                 }
                 if (db.IsSystem) throw new SqlError(3708, 16, $"Cannot drop the database '{db.Name}' because it is a system database.");
-                if (c.S.Database == db || c.S.Server.SessionsIn(db, c.S).Count > 0)
+                if (c.S.Database == db || !c.S.Server.FreeOf(db, c.S))
                     throw new SqlError(3702, 16, $"Cannot drop database \"{db.Name}\" because it is currently in use.");
                 c.State.Databases.Remove(db);
                 c.State.Save();
@@ -231,12 +298,13 @@ static partial class Engine
         string term = c.M.Groups["term"].Value.ToUpperInvariant();
         if (db.IsSystem) throw new SqlError(5058, 16, $"Option '{opt}' cannot be set in database '{db.Name}'.") { Next = new SqlError(5069, 16, "ALTER DATABASE statement failed.") };
         // Every option but MULTI_USER / ONLINE needs the other sessions out of the database.
+        if (opt is not ("MULTI_USER" or "ONLINE")) c.S.Server.FreeOf(db, c.S);
         var others = c.S.Server.SessionsIn(db, c.S);
         if (opt is not ("MULTI_USER" or "ONLINE") && others.Count > 0)
         {
             if (!term.StartsWith("ROLLBACK"))
                 throw new SqlError(5061, 16, $"ALTER DATABASE failed because a lock could not be placed on database '{db.Name}'. Try again later.") { Next = new SqlError(5069, 16, "ALTER DATABASE statement failed.") };
-            foreach (var s in others) s.Kill();
+            foreach (var s in others) c.S.Server.Kill(s);
             c.Info($"Nonqualified transactions are being rolled back. Estimated rollback completion: 100%.", 5060);
         }
         lock (c.State.Sync)
@@ -289,7 +357,9 @@ static partial class Engine
         }
         if (string.IsNullOrEmpty(path) || !Path.IsPathRooted(path) || !Directory.Exists(Path.GetDirectoryName(path)))
             throw BackupFile.CannotOpen(path ?? "", new DirectoryNotFoundException(), "BACKUP DATABASE");
-        byte[] data = Snapshot(db);
+        byte[] data;
+        try { data = Snapshot(db); }
+        catch (SqliteException) { throw new SqlError(945, 14, Server.Inaccessible(db).Message) { Next = terminating }; }
         var start = DateTime.Now;
         var set = new BackupSet
         {
@@ -486,7 +556,7 @@ static partial class Engine
                     throw new SqlError(3154, 16, $"The backup set holds a backup of a database other than the existing '{existing.Name}' database.") { Next = BackupFile.Terminating(operation) };
                 if (c.S.Database == existing)
                     throw new SqlError(3102, 16, $"RESTORE cannot process database '{existing.Name}' because it is in use by this session. It is recommended that the master database be used when performing this operation.") { Next = BackupFile.Terminating(operation) };
-                if (c.S.Server.SessionsIn(existing, c.S).Count > 0)
+                if (!c.S.Server.FreeOf(existing, c.S))
                     throw new SqlError(3101, 16, "Exclusive access could not be obtained because the database is in use.") { Next = BackupFile.Terminating(operation) };
             }
             string dataFile = moves.GetValueOrDefault(set.LogicalData) ?? existing?.DataFile ?? set.DataFile;

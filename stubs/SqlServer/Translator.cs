@@ -105,7 +105,7 @@ sealed class Translator
                         i = ColumnType(t, i, sb, table, t[i - 1].Value);
                         break;
                     }
-                    if (tok.Value.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase)) throw new SqlError(208, 16, $"Invalid object name '{tok.Value}'.");
+                    if (tok.Value.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase) || tok.Value.StartsWith("__standin", StringComparison.OrdinalIgnoreCase)) throw new SqlError(208, 16, $"Invalid object name '{tok.Value}'.");
                     if (tok.Is("CURRENT_TIMESTAMP")) { Append(sb, "t_getdate()"); break; }
                     if (tok.Kind == Tok.Quoted || !IsKeyword(tok.Text)) Append(sb, Quote(tok.Value));
                     else Append(sb, tok.Text);
@@ -317,8 +317,14 @@ sealed class Translator
 
     static bool IdentityColumn(List<Token> t, int i)
     {
-        for (int k = i - 1; k >= 0 && !t[k].IsSym(",") && !t[k].IsSym("("); k--)
-            if (t[k].Is("IDENTITY")) return true;
+        int depth = 0;
+        for (int k = i - 1; k >= 0; k--)
+        {
+            if (t[k].IsSym(")")) depth++;
+            else if (t[k].IsSym("(") && depth-- == 0) return false;
+            else if (t[k].IsSym(",") && depth == 0) return false;
+            else if (t[k].Is("IDENTITY")) return true;
+        }
         return false;
     }
 

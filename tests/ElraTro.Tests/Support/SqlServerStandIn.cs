@@ -109,6 +109,11 @@ namespace ElraTro.Tests.Support
             return name;
         }
 
+        /// <summary>The data file (a SQLite file standing in for the .mdf) of a database, as sys.master_files lists it.
+        /// Deleting or garbling it makes the database inaccessible (error 945), as files lost behind SQL Server's back do.</summary>
+        public string DataFile(string database) =>
+            Execute("SELECT physical_name FROM sys.master_files WHERE database_id = DB_ID(N'" + database.Replace("'", "''") + "') AND type = 0") as string;
+
         /// <summary>Runs one statement as sa; gives the first column of the first row (null when none).</summary>
         public object Execute(string sql, string database = "master")
         {
