@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using ElraTro.Tests.Support;
@@ -14,14 +17,20 @@ namespace ElraTro.Tests
     /// Reinstall over an existing ElraTro (issue 6): finding it, the safety backup and removing it,
     /// through the installer stand-in (stubs/Installer and its feed) and the SQL Server stand-in.
     /// </summary>
+    [Collection(SqlServerCollection.Name)]
     public class ReinstallTests : IDisposable
     {
+        private readonly SqlServerStandIn _sql;
         private static readonly string FeedFolder = Repo.File("stubs", "Installer", "bin", "feed");
         private readonly string _temp = Path.Combine(Path.GetTempPath(), "elratro-reinstall-" + Guid.NewGuid().ToString("N"));
         private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
 
-        public ReinstallTests()
+        /// <summary>What ProgramData\ElraTro Pro held before the test: everything else is removed after it.</summary>
+        private readonly HashSet<string> _programData = Entries(MachineSetup.DataFolder);
+
+        public ReinstallTests(SqlServerStandIn sql)
         {
+            _sql = sql;
             Directory.CreateDirectory(_temp);
             // SetupContext loads the feed at once: the stand-in's, never the real server.
             Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", FeedFolder);
@@ -31,6 +40,87 @@ namespace ElraTro.Tests
         {
             Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", _feedBefore);
             try { Directory.Delete(_temp, true); } catch (IOException) { }
+            if (_programData == null) { if (Directory.Exists(MachineSetup.DataFolder)) Directory.Delete(MachineSetup.DataFolder, true); }
+            else
+                foreach (var entry in Entries(MachineSetup.DataFolder).Where(e => !_programData.Contains(e)).OrderByDescending(e => e.Length))
+                    if (File.Exists(entry)) File.Delete(entry); else if (!Directory.EnumerateFileSystemEntries(entry).Any()) Directory.Delete(entry);
+        }
+
+        private static HashSet<string> Entries(string folder) =>
+            Directory.Exists(folder) ? new HashSet<string>(Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories)) : null;
+
+        private static void Write(string file)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, Path.GetFileName(file));
+        }
+
+        /// <summary>OldInstall's own steps that SQL Server's Windows service control keeps from running here.</summary>
+        private static Task<T> Step<T>(string name, params object[] args) =>
+            (Task<T>)typeof(OldInstall).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+
+        [Fact]
+        public async Task The_safety_backup_keeps_every_company_database_and_the_settings()
+        {
+            var standIn = new SqlInstance { Name = _sql.InstanceName, ServiceStatus = "Running" };
+            var sa = new SqlLogin(_sql.InstanceServer, "sa", _sql.SaPassword);
+            var lines = new List<string>();
+
+            // The instance the owner chose must be backed up; its service is started first - which
+            // is Windows service control, so here it stops there, before anything is removed.
+            var stopped = await Assert.ThrowsAsync<InvalidOperationException>(() => OldInstall.BackupAsync(new[] { standIn }, standIn, sa, lines.Add, CancellationToken.None));
+            Assert.StartsWith("Your data on " + standIn.ServerName + " could not be backed up (SQL Server (" + standIn.ServerName + ") is installed but its service could not be started", stopped.Message);
+
+            // The settings: ProgramData without Backups, Setup and Logs, this user's AppData without Logs.
+            using (var user = new UserDataFolder())
+            {
+                var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElraTro Pro");
+                foreach (var file in new[] { "lan-test.json", Path.Combine("Setup", "setup-test.exe"), Path.Combine("Logs", "log-test.log") })
+                    Write(Path.Combine(MachineSetup.DataFolder, file));
+                Write(Path.Combine(appData, "columns-test.json"));
+                Write(Path.Combine(appData, "Logs", "app-test.log"));
+
+                var other = new SqlInstance { Name = "OLDSQL", ServiceStatus = "Stopped" };
+                var backup = await OldInstall.BackupAsync(new[] { other }, null, null, lines.Add, CancellationToken.None);
+
+                Assert.StartsWith(Path.Combine(MachineSetup.DataFolder, "Backups", "Before-reinstall-"), backup.Folder);
+                Assert.Empty(backup.Databases);
+                Assert.True(File.Exists(Path.Combine(backup.Folder, "ProgramData", "lan-test.json")));
+                Assert.True(File.Exists(Path.Combine(backup.Folder, "AppData", "columns-test.json")));
+                Assert.Equal(new[] { "READ-ME.txt", "ProgramData/lan-test.json", "AppData/columns-test.json" }.OrderBy(f => f),
+                    Directory.GetFiles(backup.Folder, "*", SearchOption.AllDirectories).Select(f => f.Substring(backup.Folder.Length + 1)).Where(f => f.Contains("test") || f == "READ-ME.txt").OrderBy(f => f));
+                var readMe = File.ReadAllText(Path.Combine(backup.Folder, "READ-ME.txt"));
+                Assert.Contains("  (no ElraTro database on this PC", readMe);
+                Assert.Contains("  localhost\\OLDSQL: not running - skipped (ElraTro did not use it).", readMe);
+            }
+
+            // The databases: each company database with its _SyncCenter partner, backed up and verified.
+            var acme = _sql.NewDatabase("Acme");
+            _sql.Execute("CREATE TABLE dbo.Companies (Id INT NOT NULL PRIMARY KEY, Name NVARCHAR(200) NOT NULL)", acme);
+            _sql.Execute("CREATE DATABASE [" + acme + "_SyncCenter]");
+            var notOurs = _sql.NewDatabase("Plain");
+            var candidates = await Step<List<string>>("ErpDatabasesAsync", sa);
+            Assert.Contains(acme, candidates);
+            Assert.Contains(acme + "_SyncCenter", candidates);
+            Assert.DoesNotContain(notOurs, candidates);
+
+            var folder = Path.Combine(_temp, "Databases");
+            Directory.CreateDirectory(folder);
+            foreach (var database in new[] { acme, acme + "_SyncCenter" })
+            {
+                var line = await Step<string>("BackupDatabaseAsync", sa, database, folder, standIn);
+                var file = line.Substring(line.IndexOf(" -> ") + 4);
+                Assert.Equal(database + " (" + standIn.ServerName + ") -> " + Path.Combine(folder, database + "_"), line.Substring(0, line.Length - "yyyyMMdd_HHmmss.bak".Length));
+                Assert.True(File.Exists(file));
+            }
+
+            // A database the login may not back up stops it with SQL Server's message.
+            var owner = "reinstall_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            _sql.Execute("CREATE LOGIN [" + owner + "] WITH PASSWORD = N'Owner!Pass1', CHECK_POLICY = OFF");
+            _sql.Execute("CREATE USER [" + owner + "] FOR LOGIN [" + owner + "]", acme);
+            _sql.Execute("ALTER ROLE [db_owner] ADD MEMBER [" + owner + "]", acme);
+            var refused = await Assert.ThrowsAsync<SqlException>(() => Step<string>("BackupDatabaseAsync", new SqlLogin(_sql.InstanceServer, owner, "Owner!Pass1"), acme + "_SyncCenter", folder, standIn));
+            Assert.Contains("BACKUP DATABASE permission denied in database '" + acme + "_SyncCenter'", refused.Message);
         }
 
         /// <summary>Installs the feed's latest version with the installer stand-in, as ProgressPage does.</summary>
@@ -74,7 +164,6 @@ namespace ElraTro.Tests
             var existing = new SetupContext().Existing;
             var uninstaller = existing.Uninstaller;
             var lines = new List<string>();
-            var logsBefore = UninstallLogs();
 
             // A missing uninstaller stops it before anything is closed or removed.
             File.Move(uninstaller, uninstaller + ".away");
@@ -88,10 +177,6 @@ namespace ElraTro.Tests
             Assert.Contains("Uninstalling ElraTro " + installed.Version + " (program files only - your data stays)...", lines);
             Assert.False(File.Exists(installed.Exe));
             Assert.Null(new SetupContext().Existing);
-            foreach (var log in UninstallLogs()) if (!logsBefore.Contains(log)) File.Delete(log);
         }
-
-        private static HashSet<string> UninstallLogs() => new HashSet<string>(
-            Directory.Exists(MachineSetup.LogFolder) ? Directory.GetFiles(MachineSetup.LogFolder, "ElraTro-Uninstall-*.log") : new string[0]);
     }
 }

@@ -202,8 +202,8 @@ internal static class OldInstall
                 // For example, from "C:\D" the file "C:\D\Logs\a.txt" becomes "Logs\a.txt", which
                 // the skip entry "Logs" matches. Only top-level folders are matched, not files
                 // with those names.
-                var relative = file.Substring(from.Length).TrimStart('\\');
-                if (skip.Any(s => relative.StartsWith(s + "\\", StringComparison.OrdinalIgnoreCase))) continue;
+                var relative = file.Substring(from.Length).TrimStart(Path.DirectorySeparatorChar);
+                if (skip.Any(s => relative.StartsWith(s + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) continue;
                 var target = Path.Combine(to, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 try
