@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using ElraTro.Desktop.Setup;
 using ElraTro.Licensing;
 using ElraTro.Tests.Support;
 using ElraTro.WebSetup.Pages;
@@ -17,16 +18,19 @@ namespace ElraTro.Tests
     /// The install run (issue 7): ProgressPage's plan from the first step to FinishPage, through the
     /// feed and installer stand-ins (stubs/Installer), begun behind the licence page.
     /// </summary>
+    [Collection(SqlServerCollection.Name)]
     public class InstallRunTests : IDisposable
     {
+        private readonly SqlServerStandIn _sql;
         private readonly string _temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "elratro-run-" + Guid.NewGuid().ToString("N"))).FullName;
         private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
         private readonly string _folderBefore = Environment.CurrentDirectory;
         private readonly HashSet<string> _dataBefore = Files(MachineSetup.DataFolder);
         private readonly string _folder;
 
-        public InstallRunTests()
+        public InstallRunTests(SqlServerStandIn sql)
         {
+            _sql = sql;
             _folder = Path.Combine(_temp, "ElraTro Pro");
             Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", FeedTests.FeedFolder);
             // Both .NET 8 runtimes laid out as installed. Prerequisites looks in ProgramFiles\dotnet\shared,
@@ -196,6 +200,58 @@ namespace ElraTro.Tests
                 Assert.True(await finish.OnNextAsync());
                 finish.FindForm().Close();
             });
+        }
+
+        /// <summary>
+        /// A LAN client from the first step to the Finish page against the SQL Server stand-in as a LAN
+        /// server leaves it: the server's version installed, this PC registered, the connection and the
+        /// server's settings saved for ElraTro's first start.
+        /// </summary>
+        [Fact]
+        public void LanClientInstallRunsToTheFinishPage()
+        {
+            var db = _sql.NewDatabase("LanClient");
+            const string user = "elratro_lan_i7", key = "ABCD-EFGH-JKMN-PQRS", shared = "{\"columns\":1,\"printer\":2}";
+            if (_sql.Execute("SELECT SUSER_ID(N'" + user + "')") is DBNull)
+                _sql.Execute("CREATE LOGIN [" + user + "] WITH PASSWORD = N'" + key + "', CHECK_POLICY = OFF, CHECK_EXPIRATION = OFF");
+            _sql.Execute("CREATE USER [" + user + "] FOR LOGIN [" + user + "]", db);
+            _sql.Execute("ALTER ROLE [db_owner] ADD MEMBER [" + user + "]", db);
+            LanProfileStore.WriteAsync(_sql.ConnectionString(db), new Dictionary<string, string>
+            {
+                [LanProfileStore.ServerVersionKey] = "2.3.0", [LanProfileStore.ServerMachineKey] = "OFFICE-PC", [LanProfileStore.SharedSettingsKey] = shared,
+            }).Wait();
+
+            // What LanConnectPage and LocationPage leave in the context.
+            var ctx = new SetupContext { Mode = InstallMode.LanClient, InstallFolder = _folder };
+            var lan = new LanConnection { Server = _sql.ServerName, User = user, Password = key, Database = db, ClientName = "Counter-1" };
+            var test = LanClientConnect.TestAsync(lan, ctx.FeedTask.Result.Manifest).Result;
+            Assert.True(test.Ok, test.Title + " " + test.Detail);
+            ctx.Lan = lan;
+            ctx.TargetVersion = lan.InstallVersion;
+
+            UiThread.Run(async () =>
+            {
+                var page = await RunPlan(ctx);
+                Assert.Equal("Installation complete", page.Title);
+                var texts = UiThread.Texts(page);
+                Assert.Equal(4, texts.Count(t => t == "✔"));
+                Assert.Contains("Connect to " + _sql.ServerName + " as Counter-1", texts);
+                var finish = Show(new FinishPage(ctx));
+                Assert.Contains(UiThread.Texts(finish), t => t.StartsWith("This PC is registered as 'Counter-1' on " + _sql.ServerName + ". When ElraTro starts, the server connection is already filled in"));
+                page.FindForm().Close();
+                finish.FindForm().Close();
+            }, 90);
+
+            Assert.Equal("2.3.0", AppInstaller.InstalledVersion(ctx.InstalledExe));
+            Assert.Contains("Setup type: client", File.ReadAllText(Directory.GetFiles(MachineSetup.LogFolder, "ElraTro-Install-*.log").Last()));
+            var setup = LicenseJson.Deserialize<SetupInfo>(File.ReadAllText(LicenseEndpoints.SetupFilePath));
+            Assert.Equal(("LanClient", _sql.ServerName, db, user, "Counter-1", "OFFICE-PC", "2.3.0"),
+                (setup.RunMode, setup.SqlServer, setup.DatabaseName, setup.SqlUser, setup.ClientName, setup.LanServerMachine, setup.InstalledVersion));
+            Assert.False(string.IsNullOrEmpty(setup.SqlPasswordProtected));
+            Assert.DoesNotContain(key, File.ReadAllText(LicenseEndpoints.SetupFilePath));
+            Assert.False(File.Exists(LicenseEndpoints.LicenseFilePath));
+            Assert.Equal(shared, File.ReadAllText(Path.Combine(MachineSetup.DataFolder, "client-defaults.json")));
+            Assert.Contains("\"version\":\"2.3.0\"", LanProfileStore.ReadAsync(_sql.ConnectionString(db)).Result["Client:Counter-1"]);
         }
 
         /// <summary>A failed step stops the plan with its message; Retry repeats only the steps not done.</summary>
