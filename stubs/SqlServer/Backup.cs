@@ -47,7 +47,7 @@ static class BackupFile
     /// <summary>Writes a backup set; with init the file holds only it, otherwise it is appended as the next position.</summary>
     public static BackupSet Write(string path, BackupSet set, byte[] data, bool init)
     {
-        var existing = !init && File.Exists(path) ? Read(path, withData: true) : new List<BackupSet>();
+        var existing = !init && File.Exists(path) ? Read(path, withData: true, "BACKUP DATABASE") : new List<BackupSet>();
         set.Position = existing.Count + 1;
         set.Sha256 = Convert.ToHexString(SHA256.HashData(data));
         set.LastLsn = set.FirstLsn + data.Length / 8192 + 1;
@@ -72,15 +72,15 @@ static class BackupFile
     }
 
     /// <summary>The sets in a backup file; a file that is not one of these is reported as SQL Server reports a bad media family.</summary>
-    public static List<BackupSet> Read(string path, bool withData)
+    public static List<BackupSet> Read(string path, bool withData, string operation)
     {
         byte[] all;
         try { all = File.ReadAllBytes(path); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            throw CannotOpen(path, e);
+            throw CannotOpen(path, e, operation);
         }
-        if (all.Length < Magic.Length || !all.AsSpan(0, Magic.Length).SequenceEqual(Magic)) throw BadMedia(path);
+        if (all.Length < Magic.Length || !all.AsSpan(0, Magic.Length).SequenceEqual(Magic)) throw BadMedia(path, operation);
         var sets = new List<BackupSet>();
         int pos = Magic.Length;
         try
@@ -91,7 +91,7 @@ static class BackupFile
                 var set = JsonSerializer.Deserialize<BackupSet>(all.AsSpan(pos, headerLength)); pos += headerLength;
                 long dataLength = BitConverter.ToInt64(all, pos); pos += 8;
                 set.DataOffset = pos;
-                if (pos + dataLength > all.Length) throw BadMedia(path);
+                if (pos + dataLength > all.Length) throw BadMedia(path, operation);
                 if (withData) set.Data = all.AsSpan(pos, (int)dataLength).ToArray();
                 pos += (int)dataLength;
                 sets.Add(set);
@@ -99,16 +99,16 @@ static class BackupFile
         }
         catch (Exception e) when (e is JsonException or ArgumentException)
         {
-            throw BadMedia(path);
+            throw BadMedia(path, operation);
         }
         return sets;
     }
 
-    public static SqlError CannotOpen(string path, Exception e = null, string operation = "RESTORE") =>
+    public static SqlError CannotOpen(string path, Exception e, string operation) =>
         new(3201, 16, $"Cannot open backup device '{path}'. Operating system error {(e is UnauthorizedAccessException ? "5(Access is denied.)" : e is DirectoryNotFoundException ? "3(The system cannot find the path specified.)" : "2(The system cannot find the file specified.)")}.")
         { Next = Terminating(operation) };
 
-    public static SqlError BadMedia(string path, string operation = "RESTORE") =>
+    public static SqlError BadMedia(string path, string operation) =>
         new(3241, 16, $"The media family on device '{path}' is incorrectly formed. SQL Server cannot process this media family.")
         { Next = Terminating(operation) };
 

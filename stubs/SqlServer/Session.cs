@@ -314,6 +314,7 @@ sealed class Session : IDisposable
         }
         catch (SqlError e)
         {
+            if (e.Number == 916) e = new SqlError(4060, 11, $"Cannot open database \"{db.Name}\" requested by the login. The login failed.");
             return Fail(new SqlError(18456, 14, $"Login failed for user '{user}'."), e);
         }
         _loginDatabase = db.Name;

@@ -405,7 +405,7 @@ static partial class Engine
         int file = 1;
         foreach (var o in WithOptions(c))
             if (o[0].Is("FILE") && o.Count == 3) file = int.Parse(c.Value(o[2].Text));
-        var sets = BackupFile.Read(path, withData);
+        var sets = BackupFile.Read(path, withData, operation);
         foreach (var s in sets) s.BackupDescription ??= null;
         if (file < 1 || file > sets.Count)
             throw new SqlError(3206, 16, $"No entry in sysdevices for backup device '{path}'. Update sysdevices and rerun statement.") { Next = BackupFile.Terminating(operation) };
@@ -426,13 +426,13 @@ static partial class Engine
         {
             case "HEADERONLY":
             {
-                var sets = BackupFile.Read(path, withData: false);
+                var sets = BackupFile.Read(path, withData: false, operation);
                 c.Results(Header(sets, path));
                 break;
             }
             case "LABELONLY":
             {
-                var sets = BackupFile.Read(path, withData: false);
+                var sets = BackupFile.Read(path, withData: false, operation);
                 var rs = new ResultSet();
                 rs.Columns.AddRange(new[] { new Column("MediaName", SqlType.NVarChar), new Column("MediaSetId", SqlType.Guid), new Column("FamilyCount", SqlType.Int),
                     new Column("FamilySequenceNumber", SqlType.Int), new Column("MediaFamilyId", SqlType.Guid), new Column("MediaSequenceNumber", SqlType.Int),
