@@ -37,7 +37,7 @@ internal sealed class SetupContext
         }
         SetupVersion = typeof(SetupContext).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
         Existing = FindExisting();
-        InstallFolder = Existing?.Folder ?? Path.Combine(ProgramFiles(), "ElraTro Pro");
+        InstallFolder = Existing?.Folder ?? ProgramFiles().TrimEnd('\\') + @"\ElraTro Pro";
         SetupLog.Info($"ElraTro Setup {SetupVersion}, licence server {LicenseServer}"
             + (Existing != null ? $", installed: ElraTro {Existing.Version} in {Existing.Folder}" : ", no ElraTro installed"));
 

@@ -111,30 +111,16 @@ internal static class Ui
             Margin = new Padding(0, 0, 8, 0),
             Cursor = Cursors.Hand,
         };
-        if (primary)
+        // Disabled buttons are greyed, whatever their style: coloured text would look clickable.
+        void Paint()
         {
-            // Greyed when disabled: white on the brand colour would still look clickable.
-            void Paint()
-            {
-                button.BackColor = button.Enabled ? Brand : Color.FromArgb(214, 218, 224);
-                button.ForeColor = button.Enabled ? Color.White : Muted;
-                button.FlatAppearance.BorderColor = button.Enabled ? BrandDark : Color.FromArgb(200, 204, 210);
-            }
-            Paint();
-            button.EnabledChanged += (_, _) => Paint();
+            var on = button.Enabled;
+            button.BackColor = !on ? Color.FromArgb(226, 229, 234) : primary ? Brand : secondary ? Color.White : Panel;
+            button.ForeColor = !on ? Muted : primary ? Color.White : secondary ? Brand : Ink;
+            button.FlatAppearance.BorderColor = on && primary ? BrandDark : on && secondary ? Brand : Color.FromArgb(200, 204, 210);
         }
-        else if (secondary)
-        {
-            button.BackColor = Color.White;
-            button.ForeColor = Brand;
-            button.FlatAppearance.BorderColor = Brand;
-        }
-        else
-        {
-            button.BackColor = Panel;
-            button.ForeColor = Ink;
-            button.FlatAppearance.BorderColor = Color.FromArgb(200, 204, 210);
-        }
+        Paint();
+        button.EnabledChanged += (_, _) => Paint();
         return button;
     }
 

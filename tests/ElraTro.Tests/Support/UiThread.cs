@@ -92,6 +92,16 @@ namespace ElraTro.Tests.Support
         public static List<string> Texts(Control root) =>
             All(root).Where(c => c is Label && c.Visible).Select(c => c.Text).ToList();
 
+        /// <summary>A left mouse click in the middle of the control, as the window gets it.</summary>
+        public static void Click(Control control)
+        {
+            var at = (IntPtr)((control.Height / 2 << 16) | control.Width / 2);
+            var down = Message.Create(control.Handle, 0x201 /* WM_LBUTTONDOWN */, (IntPtr)1, at);
+            var up = Message.Create(control.Handle, 0x202 /* WM_LBUTTONUP */, IntPtr.Zero, at);
+            control.WindowTarget.OnMessage(ref down);
+            control.WindowTarget.OnMessage(ref up);
+        }
+
         /// <summary>
         /// Starts watching for the next modal window with this caption (a message box); when it
         /// opens, hands its texts to the caller and clicks the button with the given text.
