@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -35,8 +34,10 @@ namespace ElraTro.Tests.Support
     /// namespace), so give each test its own database (NewDatabase) and its own login names.
     /// The instance runs on a free loopback port with a temporary data folder (DataFolder, where its databases'
     /// files and default Backup folder live) and a random sa password; it is stopped and its folder deleted at
-    /// the end of the run. Inside ./test.sh (a network namespace of its own) its Browser also answers
-    /// broadcasts, so LanDiscovery finds it once an interface with a broadcast address exists.
+    /// the end of the run. Inside ./test.sh (a network namespace of its own, no default route) its Browser also
+    /// answers broadcasts, so LanDiscovery finds it once an interface with a broadcast address exists (the dummy
+    /// module is missing here; a veth pair works: ip link add v0 type veth peer name v1; ip addr add 10.255.0.1/24
+    /// brd + dev v0; ip link set v1 up; ip link set v0 up).
     /// </summary>
     public sealed class SqlServerStandIn : IDisposable
     {
@@ -66,8 +67,10 @@ namespace ElraTro.Tests.Support
                 ?? throw new InvalidOperationException("Build stubs/SqlServer first (dotnet build ElraTro.slnx).");
             DataFolder = Path.Combine(Path.GetTempPath(), "sqlstandin-" + Guid.NewGuid().ToString("N"));
             SaPassword = "Sa!" + Guid.NewGuid().ToString("N").Substring(0, 16) + "9Q";
-            // Alone in a network namespace (./test.sh) the Browser listens on every address, so broadcasts reach it.
-            bool isolated = NetworkInterface.GetAllNetworkInterfaces().All(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+            // With no default route (./test.sh's network namespace) nothing leaves this machine, so the Browser listens
+            // on every address and a test's broadcast on an interface it adds reaches it.
+            bool isolated = File.Exists("/proc/net/route") && !File.ReadAllLines("/proc/net/route").Skip(1)
+                .Any(l => l.Split('\t').ElementAtOrDefault(1) == "00000000");
             var start = new ProcessStartInfo("dotnet",
                 $"\"{dll}\" 0 {InstanceName} \"{DataFolder}\" \"{SaPassword}\" --exit-on-stdin-close" + (isolated ? " --browser-any" : ""))
             {
