@@ -28,13 +28,13 @@ internal static class MachineSetup
         Directory.CreateDirectory(DownloadFolder);
     }
 
-    /// <summary>The licence file on this PC, or null when there is none or it cannot be read.</summary>
+    /// <summary>The licence file on this PC (as LicenseMonitor reads it), or null when there is none or it cannot be read.</summary>
     public static SignedLicense? ReadLicense()
     {
         try
         {
             var file = LicenseEndpoints.LicenseFilePath;
-            return File.Exists(file) ? LicenseJson.Deserialize<SignedLicense>(File.ReadAllText(file)) : null;
+            return File.Exists(file) ? LicenseCodec.Deserialize(File.ReadAllText(file)) : null;
         }
         catch (Exception ex)
         {
@@ -45,7 +45,7 @@ internal static class MachineSetup
 
     public static void SaveLicense(SignedLicense license)
     {
-        Write(LicenseEndpoints.LicenseFilePath, LicenseJson.Serialize(license));
+        Write(LicenseEndpoints.LicenseFilePath, LicenseCodec.Serialize(license));
         SetupLog.Info($"Licence saved to {LicenseEndpoints.LicenseFilePath}");
     }
 
