@@ -237,7 +237,8 @@ static class SysViews
             switch (view)
             {
                 case "sys_databases":
-                    foreach (var d in st.Databases.Where(d => st.IsSysAdmin(s.Login) || st.InServerRole(s.Login, "dbcreator") || st.CanOpen(d, s.Login) || true))
+                    // VIEW ANY DATABASE belongs to public: every login sees every database.
+                    foreach (var d in st.Databases)
                         rows.Add(new object[] { d.Name, d.Id, null, Convert.FromHexString(d.OwnerSid ?? "01"), Functions.Now(d.Created), d.CompatibilityLevel, Server.Collation,
                             d.SingleUser ? 1 : 0, d.SingleUser ? "SINGLE_USER" : "MULTI_USER", d.ReadOnly ? 1 : 0, s.Server.IsOffline(d) ? 6 : 0, s.Server.IsOffline(d) ? "OFFLINE" : "ONLINE",
                             d.Recovery == "FULL" ? 1 : d.Recovery == "BULK_LOGGED" ? 2 : 3, d.Recovery });

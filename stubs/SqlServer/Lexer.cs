@@ -197,7 +197,7 @@ static class Parser
                 string w = tok.Text.ToUpperInvariant();
                 var prev = tokens[^1];
                 bool continues =
-                    w == "END" && caseDepth > 0 ||
+                    (w is "END" or "ELSE") && caseDepth > 0 ||
                     w == "SELECT" && (first == "INSERT" || prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT") || first == "WITH") ||
                     w == "SET" && (first == "UPDATE" || first == "ALTER") ||
                     w == "ROLLBACK" && first == "ALTER" ||
