@@ -156,6 +156,16 @@ namespace ElraTro.Tests
         }
 
         [Fact]
+        public async Task A_backup_without_ElraTro_data_is_refused_and_its_preview_dropped()
+        {
+            var bak = BackUp(_sql.NewDatabase("Other"));
+            var dataFolder = Path.Combine(_temp, "Data");
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => DatabaseRestore.PreviewAsync(_sa, bak, null, n => n, dataFolder, _ => { }));
+            Assert.Equal(Path.GetFileName(bak) + " is not an ElraTro database: it has no company table.", refused.Message);
+            Assert.Empty(Directory.GetFiles(dataFolder));
+        }
+
+        [Fact]
         public async Task A_confirmed_preview_becomes_the_named_database_and_a_discarded_one_is_dropped()
         {
             var bak = BackUp(await CompanyDataAsync());
