@@ -103,7 +103,7 @@ namespace ElraTro.Tests
             {
                 var ctx = NewContext();
                 var role = new RolePage(ctx);
-                using var window = Show(ctx, role, new LocationPage(ctx));
+                using var window = Show(ctx, role, new DatabasePage(ctx), new LocationPage(ctx));
                 var titles = new[] { InstallMode.Standalone, InstallMode.LanServer, InstallMode.LanClient, InstallMode.OnlineVps }.Select(SetupContext.ModeTitle).ToList();
                 Assert.Equal(titles, UiThread.All(role).OfType<ChoiceCard>().Select(c => c.Text).ToList());
                 Assert.All(UiThread.All(role).OfType<ChoiceCard>(), c => Assert.True(c.Enabled));
@@ -112,6 +112,9 @@ namespace ElraTro.Tests
                 UiThread.Click(Card(role, titles[2]));
                 Next(window).PerformClick();
                 Assert.Equal(InstallMode.LanClient, ctx.Mode);
+                // A client keeps no database here: the database page is skipped, and left out of the steps.
+                Assert.True(UiThread.Shows(window, "Ready-made settings - check and continue"));
+                Assert.False(UiThread.Texts(window).Any(t => t.EndsWith("Database")));
 
                 // Back on the page for a reinstall: the client cards are off and the choice moves to standalone.
                 ctx.Reinstall = true;
@@ -216,7 +219,7 @@ namespace ElraTro.Tests
                 var ctx = NewContext();
                 var page = new ReadyPage(ctx);
                 using var window = Show(ctx, page, new FinishPage(ctx));
-                await UiThread.Until(() => Rows(page).Count > 0, "the summary");
+                await UiThread.Until(() => Rows(page).Any(r => r.Name == "Shortcuts"), "the summary");
                 var rows = Rows(page);
                 Assert.Equal(new[] { "License", "Setup type", "Version", "Install folder", "Company database", "Data folder", "SQL Server", "Will download", "Total download", "Shortcuts" }, rows.Select(r => r.Name));
                 Assert.Equal("Fresh installation  ·  " + SetupContext.ModeTitle(InstallMode.Standalone), rows[1].Value);
@@ -270,6 +273,73 @@ namespace ElraTro.Tests
                 Next(window).PerformClick();
                 await UiThread.Until(() => !window.Visible, "the window to close");
                 Assert.True(ctx.Lifetime.IsCancellationRequested);
+            });
+        }
+
+        [Theory]
+        [InlineData("Standalone", true)]
+        [InlineData("LanServer", true)]
+        [InlineData("LanClient", false)]
+        [InlineData("OnlineVps", false)]
+        public void Only_a_server_needs_SQL_Server_here_which_is_the_chosen_instance_or_a_new_Express(string mode, bool server)
+        {
+            var ctx = NewContext();
+            ctx.Mode = (InstallMode)Enum.Parse(typeof(InstallMode), mode);
+            Assert.Equal(server, ctx.NeedsLocalSql);
+            Assert.Equal(server, ctx.InstallSqlExpress);
+            ctx.NewSqlInstanceName = "ELRATRO2";
+            Assert.Equal(@"localhost\ELRATRO2", ctx.LocalSqlServerName);
+            Assert.True(ctx.AdminSql.WindowsAuth);
+            Assert.Equal(@"localhost\ELRATRO2", ctx.AdminSql.Server);
+
+            ctx.SqlInstance = new SqlInstance { Name = "MSSQLSERVER" };
+            Assert.False(ctx.InstallSqlExpress);
+            Assert.Equal("localhost", ctx.LocalSqlServerName);
+            Assert.Equal("localhost", ctx.AdminSql.Server);
+            ctx.SqlAdmin = new SqlLogin("localhost", "sa", "secret");
+            Assert.Same(ctx.SqlAdmin, ctx.AdminSql);
+
+            // Restoring takes a reinstall, a previewed backup and a server.
+            ctx.Preview = new BackupPreview();
+            Assert.False(ctx.Restoring);
+            ctx.Reinstall = true;
+            Assert.Equal(server, ctx.Restoring);
+            ctx.Preview = null;
+            Assert.False(ctx.Restoring);
+        }
+
+        [Fact]
+        public void A_choice_group_selects_one_card_and_tells_each_change()
+        {
+            UiThread.Run(async () =>
+            {
+                var group = new ChoiceGroup();
+                var changes = 0;
+                group.Changed += () => changes++;
+                var server = group.Add(new ChoiceCard("\uE968", "S", "Server", "Keeps the data", InstallMode.LanServer));
+                var client = group.Add(new ChoiceCard("\uE7F4", "C", "Client", "Uses the server's data", InstallMode.LanClient));
+                using var form = new Form();
+                form.Controls.Add(server);
+                form.Controls.Add(client);
+                form.Show();
+                Assert.Null(group.Value);
+
+                group.SelectValue(InstallMode.LanClient);
+                group.SelectValue(InstallMode.LanClient);
+                Assert.Equal((InstallMode.LanClient, 1), ((InstallMode)group.Value, changes));
+                Assert.Same(client, group.SelectedCard);
+                Assert.Same(server, group.Card(InstallMode.LanServer));
+                Assert.True(client.Selected && !server.Selected);
+
+                UiThread.Click(server);
+                Assert.Equal((InstallMode.LanServer, 2), ((InstallMode)group.Value, changes));
+                Assert.True(server.Selected && !client.Selected);
+
+                // A value no card has clears the choice.
+                group.SelectValue(InstallMode.OnlineVps);
+                Assert.Equal((null, 3), (group.Value, changes));
+                Assert.False(server.Selected || client.Selected);
+                await Task.Yield();
             });
         }
     }

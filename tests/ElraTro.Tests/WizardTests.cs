@@ -68,6 +68,10 @@ namespace ElraTro.Tests
                 UiThread.All(page).OfType<TextBox>().First(b => b.MaxLength == 32).Text = "X";
                 Assert.True(Next(window).Enabled);
                 Assert.False(ctx.MachineTask.Result.Hashes.Count == 0);
+
+                UiThread.Find<Button>(window, "Cancel").PerformClick();
+                Assert.False(window.Visible);
+                Assert.True(ctx.Lifetime.IsCancellationRequested);
             });
         }
 
