@@ -119,7 +119,8 @@ namespace ElraTro.Tests
                 // The database's own files, as a copy taken off another PC: its .mdf and its _log.ldf.
                 var files = Path.Combine(_temp, "copied");
                 Directory.CreateDirectory(files);
-                _sql.Execute("ALTER DATABASE [" + source + "] SET OFFLINE WITH ROLLBACK IMMEDIATE");
+                SqlConnection.ClearAllPools();
+                _sql.Execute("ALTER DATABASE [" + source + "] SET OFFLINE");
                 foreach (var f in Directory.GetFiles(_sql.DataFolder, source + "*"))
                     File.Copy(f, Path.Combine(files, Path.GetFileName(f).EndsWith(".ldf") ? source + "_log.ldf" : Path.GetFileName(f)));
                 _sql.Execute("ALTER DATABASE [" + source + "] SET ONLINE");
