@@ -43,8 +43,8 @@ internal sealed class BackupPreview
     /// <summary>The name the backup is open under on the server (ElraTro_Preview_...).</summary>
     public string PreviewDatabase { get; set; } = string.Empty;
 
-    /// <summary>The preview's files on the server, logical name first; FinalizeAsync moves them to the confirmed name.</summary>
-    public List<(string Logical, string Physical, bool Log)> Files { get; } = new();
+    /// <summary>The preview's files as the server was told to place them; removed when opening it fails halfway.</summary>
+    public List<string> Files { get; } = new();
 }
 
 /// <summary>One company in a backup, a row of RestorePage's list.</summary>

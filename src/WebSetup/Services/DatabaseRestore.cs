@@ -100,7 +100,7 @@ internal static class DatabaseRestore
             {
                 if (opened) await DiscardAsync(login, preview);
                 // Files of a restore or attach that did not finish are not the server's.
-                foreach (var f in preview.Files) TryDelete(f.Physical);
+                foreach (var f in preview.Files) TryDelete(f);
             }
             catch (Exception ex) { SetupLog.Warn($"Preview {preview.PreviewDatabase} not dropped: {ex.Message}"); }
             throw;
@@ -268,7 +268,7 @@ internal static class DatabaseRestore
             moves.Add($"MOVE @l{i} TO @p{i}");
             cmd.Parameters.AddWithValue("@l" + i, files[i].Logical);
             cmd.Parameters.AddWithValue("@p" + i, target);
-            preview.Files.Add((files[i].Logical, target, isLog));
+            preview.Files.Add(target);
         }
         cmd.CommandText = $"RESTORE DATABASE {SqlAccess.Quote(preview.PreviewDatabase)} FROM DISK = @f WITH {string.Join(", ", moves)}, RECOVERY";
         await cmd.ExecuteNonQueryAsync();
@@ -281,13 +281,13 @@ internal static class DatabaseRestore
     static async Task AttachAsync(SqlConnection c, string mdf, string? log, string folder, BackupPreview preview)
     {
         var mdfCopy = Path.Combine(folder, preview.PreviewDatabase + ".mdf");
-        preview.Files.Add((string.Empty, mdfCopy, false));
+        preview.Files.Add(mdfCopy);
         File.Copy(mdf, mdfCopy);
         var on = $"(FILENAME = N'{SqlAccess.EscapeLiteral(mdfCopy)}')";
         if (log != null)
         {
             var logCopy = Path.Combine(folder, preview.PreviewDatabase + "_log.ldf");
-            preview.Files.Add((string.Empty, logCopy, true));
+            preview.Files.Add(logCopy);
             File.Copy(log, logCopy);
             on += $", (FILENAME = N'{SqlAccess.EscapeLiteral(logCopy)}')";
         }
