@@ -2,7 +2,7 @@
 # Starts ElraTro Setup under Mono against the stand-ins on this machine, inside a network
 # namespace of its own (loopback only, so nothing leaves this machine):
 #   - the licence server stand-in (stubs/LicenseServer) on 127.0.0.1:5080, passed with --license-server;
-#   - the SQL Server stand-in (stubs/SqlServer) on 127.0.0.1, when it is built; its sa password is printed;
+#   - the SQL Server stand-in (stubs/SqlServer) as localhost\SQLEXPRESS on 127.0.0.1 (its sa password is printed);
 #   - the download feed folder built by stubs/Installer (ELRATRO_DOWNLOAD_FEED);
 #   - Xvfb when there is no DISPLAY (then the window is only on that virtual screen).
 # Usage: ./start.sh            (builds first; extra arguments go to the setup program)
@@ -17,11 +17,13 @@ exec unshare -n bash -c '
   trap '\''for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done'\'' EXIT
   licence=$(ls stubs/LicenseServer/bin/Debug/*/LicenseServer.dll | head -1)
   dotnet "$licence" 5080 & pids+=($!)
-  sql=$(ls stubs/SqlServer/bin/Debug/*/SqlServer.dll 2>/dev/null | head -1 || true)
+  sql=$(ls stubs/SqlServer/bin/Debug/*/SqlServerStandIn.dll 2>/dev/null | head -1 || true)
   if [ -n "$sql" ]; then
-    sa=$(head -c 12 /dev/urandom | base64 | tr -d "/+=")Aa1!
-    echo "SQL Server stand-in: sa password $sa"
-    dotnet "$sql" --sa-password "$sa" & pids+=($!)
+    # Its databases are kept between runs in this folder; sa gets a new password each run.
+    data=${ELRATRO_SQL_DATA:-$HOME/.local/share/elratro-sql-standin}
+    sa=Sa1-$(head -c 9 /dev/urandom | base64 | tr -d "/+=")
+    echo "SQL Server stand-in: localhost\SQLEXPRESS (127.0.0.1), login sa, password $sa, data in $data"
+    dotnet "$sql" 0 SQLEXPRESS "$data" "$sa" & pids+=($!)
   fi
   if [ -z "${DISPLAY:-}" ]; then
     n=91; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
