@@ -201,6 +201,15 @@ internal sealed class WizardForm : Form
         base.OnFormClosed(e);
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        // Only the current page is in the window; the others are disposed with it here.
+        if (disposing)
+            foreach (var page in _pages)
+                if (!ReferenceEquals(page, Current)) page.Dispose();
+        base.Dispose(disposing);
+    }
+
     /// <summary>Title, subtitle, steps and buttons from the current page's state.</summary>
     private void RefreshChrome()
     {
