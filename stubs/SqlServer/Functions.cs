@@ -189,6 +189,11 @@ static class Functions
 
     public static List<Principal> Principals(Database db, ServerState st)
     {
+        lock (st.Sync) return PrincipalsLocked(db);
+    }
+
+    static List<Principal> PrincipalsLocked(Database db)
+    {
         var list = new List<Principal>
         {
             new("public", 0, "R", "DATABASE_ROLE", null, null, db.Created, 1),

@@ -128,10 +128,11 @@ sealed class ServerState
         }
     }
 
-    public Login FindLogin(string name) => Logins.FirstOrDefault(l => l.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-    public Login FindLoginBySid(string sid) => Logins.FirstOrDefault(l => l.Sid.Equals(sid, StringComparison.OrdinalIgnoreCase));
-    public Database FindDatabase(string name) => Databases.FirstOrDefault(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-    public Database FindDatabase(int id) => Databases.FirstOrDefault(d => d.Id == id);
+    // Sessions run on threads of their own: lookups take the same lock as changes.
+    public Login FindLogin(string name) { lock (Sync) return Logins.FirstOrDefault(l => l.Name.Equals(name, StringComparison.OrdinalIgnoreCase)); }
+    public Login FindLoginBySid(string sid) { lock (Sync) return Logins.FirstOrDefault(l => l.Sid.Equals(sid, StringComparison.OrdinalIgnoreCase)); }
+    public Database FindDatabase(string name) { lock (Sync) return Databases.FirstOrDefault(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase)); }
+    public Database FindDatabase(int id) { lock (Sync) return Databases.FirstOrDefault(d => d.Id == id); }
 
     public Login AddLogin(string name, string password, bool windows)
     {
@@ -153,6 +154,11 @@ sealed class ServerState
 
     /// <summary>The user a login is in a database: dbo for the owner and for sysadmins, else the user mapped to its SID.</summary>
     public DbUser UserFor(Database db, Login login)
+    {
+        lock (Sync) return UserForLocked(db, login);
+    }
+
+    DbUser UserForLocked(Database db, Login login)
     {
         if (IsSysAdmin(login) || string.Equals(db.OwnerSid, login.Sid, StringComparison.OrdinalIgnoreCase))
             return new DbUser { Name = "dbo", PrincipalId = 1, Sid = db.OwnerSid, Roles = { "db_owner" } };

@@ -206,10 +206,14 @@ sealed class Session : IDisposable
     /// <summary>A three-part name into another database: that file is attached to the session's connection.</summary>
     public string AttachFor(string dbName)
     {
-        if (_attached.TryGetValue(dbName, out var alias)) return alias;
         var db = Server.State.FindDatabase(dbName) ?? throw new SqlError(208, 16, $"Invalid object name '{dbName}'.");
+        string alias = "db_" + db.Id + "_" + Math.Abs(db.DataFile.GetHashCode() % 100000);
+        if (_attached.TryGetValue(dbName, out var cached) && cached == alias) return alias;
         Server.CheckCanOpen(this, db);
-        alias = "db_" + db.Id;
+        // A name that now means another database (dropped, restored elsewhere) is attached anew.
+        if (cached != null)
+            try { using var detach = Connection.CreateCommand(); detach.CommandText = $"DETACH DATABASE \"{cached}\""; detach.ExecuteNonQuery(); }
+            catch (SqliteException) { }
         using var cmd = Connection.CreateCommand();
         cmd.CommandText = $"ATTACH DATABASE $f AS \"{alias}\"";
         cmd.Parameters.AddWithValue("$f", db.DataFile);
