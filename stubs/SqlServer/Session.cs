@@ -17,6 +17,8 @@ sealed class Session : IDisposable
     public int LastError { get; set; }
     public bool InTransaction { get; private set; }
     public bool NoCount { get; set; }
+    /// <summary>SET XACT_ABORT ON: an error rolls the open transaction back.</summary>
+    public bool XactAbort { get; set; }
     public Dictionary<string, object> Parameters { get; private set; } = new(StringComparer.OrdinalIgnoreCase);
 
     readonly TcpClient _client;
@@ -176,7 +178,7 @@ sealed class Session : IDisposable
     void Reset(bool rollback, Reply reply)
     {
         if (rollback && InTransaction) EndTransaction(false, null);
-        RowCount = 0; LastError = 0; NoCount = false;
+        RowCount = 0; LastError = 0; NoCount = false; XactAbort = false;
         if (!Database.Name.Equals(_loginDatabase, StringComparison.OrdinalIgnoreCase))
         {
             var db = Server.State.FindDatabase(_loginDatabase);

@@ -6,8 +6,8 @@ static partial class Engine
 {
     static readonly string[] SessionOptions =
     {
-        "XACT_ABORT", "ANSI_NULLS", "ANSI_PADDING", "ANSI_WARNINGS", "ARITHABORT", "CONCAT_NULL_YIELDS_NULL", "QUOTED_IDENTIFIER",
-        "NUMERIC_ROUNDABORT", "ANSI_NULL_DFLT_ON", "ANSI_DEFAULTS", "CURSOR_CLOSE_ON_COMMIT", "IMPLICIT_TRANSACTIONS", "NOEXEC", "FMTONLY"
+        "ANSI_NULLS", "ANSI_PADDING", "ANSI_WARNINGS", "ARITHABORT", "CONCAT_NULL_YIELDS_NULL", "QUOTED_IDENTIFIER",
+        "NUMERIC_ROUNDABORT", "ANSI_NULL_DFLT_ON", "ANSI_DEFAULTS", "CURSOR_CLOSE_ON_COMMIT"
     };
 
     static void TableShapes()
@@ -20,11 +20,12 @@ static partial class Engine
             c.Done();
         });
 
+        Add("SET XACT_ABORT", @"SET XACT_ABORT (?<v>ON|OFF)", c => { c.S.XactAbort = c.M.Groups["v"].Value.Equals("ON", StringComparison.OrdinalIgnoreCase); c.Done(); });
         Add("SET NOCOUNT", @"SET NOCOUNT (?<v>ON|OFF)", c => { c.S.NoCount = c.M.Groups["v"].Value.Equals("ON", StringComparison.OrdinalIgnoreCase); c.Done(); });
         // Options this server always behaves as set by SqlClient's defaults; accepted as SQL Server accepts them.
         Add("SET session option", $@"SET (?:{string.Join("|", SessionOptions)})(?: , (?:{string.Join("|", SessionOptions)}))* (?:ON|OFF)", c => c.Done());
         Add("SET TRANSACTION ISOLATION LEVEL", @"SET TRANSACTION ISOLATION LEVEL (?:READ UNCOMMITTED|READ COMMITTED|REPEATABLE READ|SNAPSHOT|SERIALIZABLE)", c => c.Done());
-        Add("SET value option", @"SET (?:LOCK_TIMEOUT|TEXTSIZE|ROWCOUNT) -?\d+", c => c.Done());
+        Add("SET value option", @"SET (?:LOCK_TIMEOUT|TEXTSIZE) -?\d+", c => c.Done());
         Add("SET DATEFORMAT / LANGUAGE / DEADLOCK_PRIORITY", @"SET (?:DATEFORMAT (?:mdy|dmy|ymd|ydm|myd|dym)|LANGUAGE (?:us_english|\[us_english\]|N?'us_english')|DEADLOCK_PRIORITY (?:LOW|NORMAL|HIGH|-?\d+))", c => c.Done());
 
         Add("BEGIN TRANSACTION", $@"BEGIN (?:TRAN|TRANSACTION)(?: {N})?", c => { c.S.BeginTransaction(c.R); c.Done(); });
