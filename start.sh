@@ -9,22 +9,17 @@
 set -eu
 cd "$(dirname "$0")"
 dotnet build ElraTro.slnx -nologo -v q -clp:ErrorsOnly
-if [ -f stubs/SqlServer/SqlServer.csproj ]; then dotnet build stubs/SqlServer/SqlServer.csproj -nologo -v q -clp:ErrorsOnly || echo "The SQL Server stand-in did not build: setup runs without it"; fi
 exec unshare -n bash -c '
   set -u
   ip link set lo up
   pids=()
   trap '\''for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done'\'' EXIT
-  licence=$(ls stubs/LicenseServer/bin/Debug/*/LicenseServer.dll | head -1)
-  dotnet "$licence" 5080 & pids+=($!)
-  sql=$(ls stubs/SqlServer/bin/Debug/*/SqlServerStandIn.dll 2>/dev/null | head -1 || true)
-  if [ -n "$sql" ]; then
-    # Its databases are kept between runs in this folder; sa gets a new password each run.
-    data=${ELRATRO_SQL_DATA:-$HOME/.local/share/elratro-sql-standin}
-    sa=Sa1-$(head -c 9 /dev/urandom | base64 | tr -d "/+=")
-    echo "SQL Server stand-in: localhost\SQLEXPRESS (127.0.0.1), login sa, password $sa, data in $data"
-    dotnet "$sql" 0 SQLEXPRESS "$data" "$sa" & pids+=($!)
-  fi
+  dotnet stubs/LicenseServer/bin/Debug/net10.0/LicenseServer.dll 5080 & pids+=($!)
+  # Its databases are kept between runs in this folder; sa gets a new password each run.
+  data=${ELRATRO_SQL_DATA:-$HOME/.local/share/elratro-sql-standin}
+  sa=Sa1-$(head -c 9 /dev/urandom | base64 | tr -d "/+=")
+  echo "SQL Server stand-in: localhost\SQLEXPRESS (127.0.0.1), login sa, password $sa, data in $data"
+  dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll 0 SQLEXPRESS "$data" "$sa" & pids+=($!)
   if [ -z "${DISPLAY:-}" ]; then
     n=91; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
     Xvfb :$n -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
