@@ -126,10 +126,10 @@ namespace ElraTro.Licensing
                     LicenseResponse parsed = null;
                     try { parsed = LicenseJson.Deserialize<LicenseResponse>(text); } catch { }
 
-                    // A reply counts only when it carries a licence or an error. Any other body is
-                    // replaced by a message chosen from the status code: a success code gives
-                    // "unexpected reply", anything else gives "refused" with the number, e.g. 503.
-                    if (parsed != null && (parsed.License != null || parsed.Error != null))
+                    // A reply counts only when it carries a licence, an error or an OTP request. Any
+                    // other body is replaced by a message chosen from the status code: a success code
+                    // gives "unexpected reply", anything else gives "refused" with the number, e.g. 503.
+                    if (parsed != null && (parsed.License != null || parsed.Error != null || parsed.OtpRequired))
                         return parsed;
 
                     return new LicenseResponse

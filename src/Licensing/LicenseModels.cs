@@ -245,7 +245,7 @@ namespace ElraTro.Licensing
 
     /// <summary>
     /// There is no deserializing hook here, so absent members read as null, false or 0.
-    /// LicenseApiClient accepts a reply only when License or Error is set.
+    /// LicenseApiClient accepts a reply only when License or Error is set, or OtpRequired is true.
     /// </summary>
     [DataContract]
     public sealed class LicenseResponse

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -48,6 +49,28 @@ namespace ElraTro.Tests
                 Assert.False(support.Ok);
                 Assert.Contains("'list'", support.Error);
             }
+        }
+
+        [Fact]
+        public async Task A_request_for_a_one_time_password_is_the_servers_answer()
+        {
+            // The first answer to a key that needs an OTP: a challenge, with no licence and no error.
+            var folder = Path.Combine(Path.GetTempPath(), "elratro-otp-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "api"));
+            File.WriteAllText(Path.Combine(folder, "api", "activate"), "{\"otpRequired\":true,\"challengeId\":\"c-1\",\"maskedMobile\":\"98******10\"}");
+            try
+            {
+                using (var feed = new FeedHttpServer(folder))
+                using (var api = new LicenseApiClient(feed.Url))
+                {
+                    var answer = await api.ActivateAsync(new ActivationRequest { LicenseKey = LicenseKeyFormat.Generate(), Machine = ThisPc });
+                    Assert.Null(answer.Error);
+                    Assert.True(answer.OtpRequired);
+                    Assert.Equal("c-1", answer.ChallengeId);
+                    Assert.Equal("98******10", answer.MaskedMobile);
+                }
+            }
+            finally { Directory.Delete(folder, true); }
         }
 
         [Fact]
