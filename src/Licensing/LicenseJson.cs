@@ -33,7 +33,8 @@ namespace ElraTro.Licensing
             {
                 // The runtime type is used, so an object passed as object is written with its own
                 // contract. A null value throws.
-                For(value.GetType()).WriteObject(ms, value);
+                using (var writer = JsonReaderWriterFactory.CreateJsonWriter(ms, Encoding.UTF8, false, indented))
+                    For(value.GetType()).WriteObject(writer, value);
                 return Encoding.UTF8.GetString(ms.ToArray());
             }
         }

@@ -30,6 +30,8 @@ namespace ElraTro.Tests
         {
             var text = LicenseCodec.Serialize(TestSigning.Sign(Info(i => i.Modules = new List<string> { "GST" })));
             var read = LicenseCodec.Deserialize(text);
+            // The file is written indented, one member a line.
+            Assert.Contains("\n  \"payload\": \"", text.Replace("\r", ""));
             var info = LicenseCodec.Verify(read, TestSigning.PublicKey);
 
             Assert.Equal("L-1", info.LicenseId);
