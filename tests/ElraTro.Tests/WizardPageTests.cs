@@ -276,6 +276,45 @@ namespace ElraTro.Tests
             });
         }
 
+        [Fact]
+        public void The_database_page_offers_the_SQL_Server_found_or_a_new_Express_one_choice_at_a_time()
+        {
+            UiThread.Run(async () =>
+            {
+                // No SQL Server here: Express is the choice, with nothing to sign in to.
+                var ctx = NewContext();
+                var page = new DatabasePage(ctx);
+                using (var window = Show(ctx, page, new AuditPage(ctx)))
+                {
+                    await UiThread.Until(() => UiThread.Shows(page, "No SQL Server was found on this PC - setup will install SQL Server 2022 Express."), "the scan");
+                    Assert.True(UiThread.All(page).OfType<RadioButton>().Single(r => r.Checked && r.Parent == page).Text.StartsWith("Download and install"));
+                    Assert.False(UiThread.Find<Button>(page, "Connect").Visible);
+                    Assert.True(Next(window).Enabled);
+                }
+
+                // An instance in the registry, as SQL Server's setup leaves it.
+                const string sqlKey = @"SOFTWARE\Microsoft\Microsoft SQL Server";
+                using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                {
+                    Assert.Null(hklm.OpenSubKey(sqlKey));
+                    using (var names = hklm.CreateSubKey(sqlKey + @"\Instance Names\SQL")) names.SetValue("SQLEXPRESS", "MSSQL16.SQLEXPRESS");
+                    try { ctx = NewContext(); await ctx.SqlTask; }
+                    finally { hklm.DeleteSubKeyTree(sqlKey); }
+                }
+                page = new DatabasePage(ctx);
+                using (var window = Show(ctx, page, new AuditPage(ctx)))
+                {
+                    var instances = UiThread.All(page).OfType<ComboBox>().First();
+                    await UiThread.Until(() => instances.Items.Count == 1, "the scan");
+                    Assert.Equal(new[] { "Use SQL Server already installed on this PC" }, UiThread.All(page).OfType<RadioButton>().Where(r => r.Checked && r.Parent == page).Select(r => r.Text));
+                    Assert.True(instances.Enabled);
+                    // Under Mono its service cannot be started, so there is no sign-in to go on with.
+                    await UiThread.Until(() => UiThread.Texts(page).Any(t => t.StartsWith("✖ ")), "the sign-in");
+                    Assert.False(Next(window).Enabled);
+                }
+            });
+        }
+
         [Theory]
         [InlineData("Standalone", true)]
         [InlineData("LanServer", true)]

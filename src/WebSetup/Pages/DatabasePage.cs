@@ -19,7 +19,7 @@ internal sealed class DatabasePage : WizardPage
     private readonly Label _scanning = Ui.Text("Looking for SQL Server on this PC...", Ui.Body, Ui.Soft);
 
     // --- SQL Server: already installed on this PC --------------------------
-    private readonly RadioButton _existing = Ui.Radio("Use SQL Server already installed on this PC", true);
+    private readonly RadioButton _existing = Ui.Radio("Use SQL Server already installed on this PC");
     private readonly ComboBox _instances = new()
     {
         DropDownStyle = ComboBoxStyle.DropDownList, Font = Ui.Body, Width = 520,
