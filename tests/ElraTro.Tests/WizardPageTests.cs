@@ -288,6 +288,9 @@ namespace ElraTro.Tests
                 {
                     await UiThread.Until(() => UiThread.Shows(page, "No SQL Server was found on this PC - setup will install SQL Server 2022 Express."), "the scan");
                     Assert.True(UiThread.All(page).OfType<RadioButton>().Single(r => r.Checked && r.Parent == page).Text.StartsWith("Download and install"));
+                    // The company database's choices (a stack in a stack) line up with the server's.
+                    int Left(Control c) => c == page ? 0 : c.Left + Left(c.Parent);
+                    Assert.Equal(1, UiThread.All(page).OfType<RadioButton>().Where(r => r.Visible).Select(Left).Distinct().Count());
                     Assert.False(UiThread.Find<Button>(page, "Connect").Visible);
                     Assert.True(Next(window).Enabled);
                 }

@@ -21,6 +21,9 @@ internal class Stack : Panel
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
     }
 
+    /// <summary>A stack inside a stack lines up with its neighbours; pages give a margin where they want one.</summary>
+    protected override Padding DefaultMargin => Padding.Empty;
+
     /// <summary>Pixels between two visible children.</summary>
     public int Gap
     {
