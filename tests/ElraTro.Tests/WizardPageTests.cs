@@ -226,6 +226,7 @@ namespace ElraTro.Tests
                 Assert.Equal(@"Install SQL Server 2022 Express as localhost\SQLEXPRESS", rows[6].Value);
                 Assert.StartsWith("ElraTro 2.4.1 (0 MB)" + Environment.NewLine, rows[7].Value);
                 Assert.Equal("Install", Next(window).Text);
+                Assert.All(UiThread.All(page).Where(c => c is InfoRow || c is Banner).Where(c => c.Visible), c => Assert.Equal(page.Inset.Left, c.Left));
 
                 ctx.Mode = InstallMode.LanServer;
                 ctx.SqlInstance = new SqlInstance { Name = "SQLEXPRESS", ServiceStatus = "running" };

@@ -25,6 +25,9 @@ internal sealed class Banner : Control
         Visible = false;
     }
 
+    /// <summary>Lines up with the page's other blocks; pages give a margin where they want one.</summary>
+    protected override Padding DefaultMargin => Padding.Empty;
+
     public void Show(AuditLevel level, string title, string body)
     {
         _accent = Ui.LevelColor(level);

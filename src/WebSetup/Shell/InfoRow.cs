@@ -17,6 +17,9 @@ internal sealed class InfoRow : Control
         Controls.Add(_value);
     }
 
+    /// <summary>Lines up with the page's other blocks; pages give a margin where they want one.</summary>
+    protected override Padding DefaultMargin => Padding.Empty;
+
     public void Set(string name, string value)
     {
         _name.Text = name ?? string.Empty;
