@@ -30,16 +30,16 @@ namespace ElraTro.Tests
         [InlineData(true)]
         public async Task DownloadsTheLatestInstaller(bool overHttp)
         {
-            using (var server = new FeedHttpServer(FeedTests.FeedFolder))
+            using (var server = new FeedHttpServer(SetupSandbox.FeedFolder))
             {
-                var feed = await Feed.LoadAsync(overHttp ? server.Url : FeedTests.FeedFolder, CancellationToken.None);
+                var feed = await Feed.LoadAsync(overHttp ? server.Url : SetupSandbox.FeedFolder, CancellationToken.None);
                 var installer = Feed.AllVersions(feed.Manifest).First().Installer;
                 var target = Path.Combine(_temp, installer.FileName);
                 var progress = new Reports();
 
                 await Downloader.DownloadAsync(Feed.Resolve(feed.BaseLocation, installer.Url), target, installer.Sha256, progress, CancellationToken.None);
 
-                Assert.Equal(File.ReadAllBytes(Path.Combine(FeedTests.FeedFolder, "ElraTro-Setup-2.4.1.exe")), File.ReadAllBytes(target));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(SetupSandbox.FeedFolder, "ElraTro-Setup-2.4.1.exe")), File.ReadAllBytes(target));
                 Assert.Equal(100, progress.All.Last().Percent);
                 Assert.Contains("(100%)", progress.All.Last().ToString());
                 Assert.False(File.Exists(target + ".part"));
@@ -53,7 +53,7 @@ namespace ElraTro.Tests
         [Fact]
         public async Task ChecksumAndFallback()
         {
-            using (var server = new FeedHttpServer(FeedTests.FeedFolder))
+            using (var server = new FeedHttpServer(SetupSandbox.FeedFolder))
             {
                 var target = Path.Combine(_temp, "ElraTro-Setup.exe");
                 var wrong = await Assert.ThrowsAsync<InvalidOperationException>(() =>
@@ -66,7 +66,7 @@ namespace ElraTro.Tests
                 Assert.Equal(manifest.Installer.Size, new FileInfo(target).Length);
 
                 var both = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-                    Downloader.DownloadWithFallbackAsync(FeedTests.FeedFolder, "gone.exe", server.Url + "gone.exe", target, null, null, CancellationToken.None));
+                    Downloader.DownloadWithFallbackAsync(SetupSandbox.FeedFolder, "gone.exe", server.Url + "gone.exe", target, null, null, CancellationToken.None));
                 Assert.Contains("404", both.Message);
             }
         }

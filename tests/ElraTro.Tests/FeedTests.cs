@@ -12,19 +12,17 @@ namespace ElraTro.Tests
     /// <summary>The feed rules: reading installer.json and its fallbacks, the version list, install folders.</summary>
     public class FeedTests
     {
-        public static readonly string FeedFolder = Repo.File("stubs", "Installer", "bin", "feed");
-
         [Fact]
         public void LoadsTheFeedFolder()
         {
-            var feed = Feed.LoadAsync(FeedFolder, CancellationToken.None).Result;
+            var feed = Feed.LoadAsync(SetupSandbox.FeedFolder, CancellationToken.None).Result;
 
             Assert.Null(feed.Error);
             Assert.False(feed.FromLocalPackage);
-            Assert.Equal(FeedFolder, feed.BaseLocation);
+            Assert.Equal(SetupSandbox.FeedFolder, feed.BaseLocation);
             Assert.Equal(new[] { "2.4.1", "2.3.0" }, Feed.AllVersions(feed.Manifest).Select(v => v.Version));
             Assert.Equal(64, feed.Manifest.Installer.Sha256.Length);
-            Assert.Equal(new FileInfo(Path.Combine(FeedFolder, feed.Manifest.Installer.Url)).Length, feed.Manifest.Installer.Size);
+            Assert.Equal(new FileInfo(Path.Combine(SetupSandbox.FeedFolder, feed.Manifest.Installer.Url)).Length, feed.Manifest.Installer.Size);
             Assert.Equal(new[] { "Microsoft.NETCore.App", "Microsoft.AspNetCore.App" }, Feed.PrerequisitesOf(feed.Manifest).Select(p => p.Framework));
             Assert.Equal("sql/SQLEXPR_x64_ENU.exe", Feed.SqlExpressMediaOf(feed.Manifest).Url);
         }
@@ -61,7 +59,7 @@ namespace ElraTro.Tests
                 Assert.Equal("2.10.0", bare.Manifest.Version);
                 Assert.Equal(placed[2], Feed.Resolve(bare.BaseLocation, bare.Manifest.Installer.Url));
 
-                File.Copy(Path.Combine(FeedFolder, "installer.json"), placed[0]);
+                File.Copy(Path.Combine(SetupSandbox.FeedFolder, "installer.json"), placed[0]);
                 var package = Feed.LoadAsync(Path.Combine(broken, "missing"), CancellationToken.None).Result;
                 Assert.True(package.FromLocalPackage);
                 Assert.Equal("2.4.1", package.Manifest.Version);

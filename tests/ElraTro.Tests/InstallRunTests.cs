@@ -22,17 +22,16 @@ namespace ElraTro.Tests
     public class InstallRunTests : IDisposable
     {
         private readonly SqlServerStandIn _sql;
-        private readonly string _temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "elratro-run-" + Guid.NewGuid().ToString("N"))).FullName;
-        private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
+        private readonly SetupSandbox _sandbox = new SetupSandbox("run");
+        private readonly string _temp;
         private readonly string _folderBefore = Environment.CurrentDirectory;
-        private readonly HashSet<string> _dataBefore = Files(MachineSetup.DataFolder);
         private readonly string _folder;
 
         public InstallRunTests(SqlServerStandIn sql)
         {
             _sql = sql;
+            _temp = _sandbox.Temp;
             _folder = Path.Combine(_temp, "ElraTro Pro");
-            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", FeedTests.FeedFolder);
             // Both .NET 8 runtimes laid out as installed. Prerequisites looks in ProgramFiles\dotnet\shared,
             // which under Mono (no ProgramFiles) is dotnet/shared below the current folder.
             foreach (var framework in new[] { "Microsoft.NETCore.App", "Microsoft.AspNetCore.App" })
@@ -47,16 +46,9 @@ namespace ElraTro.Tests
         {
             var uninstaller = Path.Combine(_folder, "unins000.exe");
             if (File.Exists(uninstaller)) ProcessRunner.RunAsync(uninstaller, "/VERYSILENT").Wait();
-            foreach (var file in Files(MachineSetup.DataFolder).Where(f => !_dataBefore.Contains(f))) File.Delete(file);
-            foreach (var folder in new[] { MachineSetup.DownloadFolder, MachineSetup.LogFolder, MachineSetup.DataFolder })
-                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
             Environment.CurrentDirectory = _folderBefore;
-            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", _feedBefore);
-            Directory.Delete(_temp, true);
+            _sandbox.Dispose();
         }
-
-        private static HashSet<string> Files(string folder) =>
-            new HashSet<string>(Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories) : new string[0]);
 
         /// <summary>A context as the pages before ProgressPage leave it for an online (VPS) install.</summary>
         private SetupContext OnlineContext()
@@ -115,7 +107,7 @@ namespace ElraTro.Tests
         public void InstallerRunsSilentlyWithTheChosenOptions()
         {
             var logs = Path.Combine(_temp, "logs");
-            var installer = Path.Combine(FeedTests.FeedFolder, "ElraTro-Setup-2.3.0.exe");
+            var installer = Path.Combine(SetupSandbox.FeedFolder, "ElraTro-Setup-2.3.0.exe");
             var exe = AppInstaller.InstallAsync(installer, "server", _folder,
                 perUser: true, desktopIcon: true, autoStart: true, logs, Path.Combine(_folder, "Data")).Result;
 

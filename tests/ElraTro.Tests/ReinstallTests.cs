@@ -21,33 +21,16 @@ namespace ElraTro.Tests
     public class ReinstallTests : IDisposable
     {
         private readonly SqlServerStandIn _sql;
-        private static readonly string FeedFolder = Repo.File("stubs", "Installer", "bin", "feed");
-        private readonly string _temp = Path.Combine(Path.GetTempPath(), "elratro-reinstall-" + Guid.NewGuid().ToString("N"));
-        private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
-
-        /// <summary>What ProgramData\ElraTro Pro held before the test: everything else is removed after it.</summary>
-        private readonly HashSet<string> _programData = Entries(MachineSetup.DataFolder);
+        private readonly SetupSandbox _sandbox = new SetupSandbox("reinstall");
+        private readonly string _temp;
 
         public ReinstallTests(SqlServerStandIn sql)
         {
             _sql = sql;
-            Directory.CreateDirectory(_temp);
-            // SetupContext loads the feed at once: the stand-in's, never the real server.
-            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", FeedFolder);
+            _temp = _sandbox.Temp;
         }
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", _feedBefore);
-            try { Directory.Delete(_temp, true); } catch (IOException) { }
-            if (_programData == null) { if (Directory.Exists(MachineSetup.DataFolder)) Directory.Delete(MachineSetup.DataFolder, true); }
-            else
-                foreach (var entry in Entries(MachineSetup.DataFolder).Where(e => !_programData.Contains(e)).OrderByDescending(e => e.Length))
-                    if (File.Exists(entry)) File.Delete(entry); else if (!Directory.EnumerateFileSystemEntries(entry).Any()) Directory.Delete(entry);
-        }
-
-        private static HashSet<string> Entries(string folder) =>
-            Directory.Exists(folder) ? new HashSet<string>(Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories)) : null;
+        public void Dispose() => _sandbox.Dispose();
 
         private static void Write(string file)
         {
@@ -126,7 +109,7 @@ namespace ElraTro.Tests
         /// <summary>Installs the feed's latest version with the installer stand-in, as ProgressPage does.</summary>
         private async Task<(string Version, string Folder, string Exe)> InstallLatestAsync(bool perUser)
         {
-            var feed = await Feed.LoadAsync(FeedFolder, CancellationToken.None);
+            var feed = await Feed.LoadAsync(SetupSandbox.FeedFolder, CancellationToken.None);
             var folder = Path.Combine(_temp, "ElraTro Pro");
             var exe = await AppInstaller.InstallAsync(Feed.Resolve(feed.BaseLocation, feed.Manifest.Installer.Url), null, folder, perUser, false, false, Path.Combine(_temp, "logs"), null);
             return (feed.Manifest.Version, folder, exe);

@@ -23,23 +23,17 @@ namespace ElraTro.Tests
     {
         private readonly SqlServerStandIn _sql;
         private readonly SqlLogin _sa;
-        private readonly string _temp = Path.Combine(Path.GetTempPath(), "elratro-restore-" + Guid.NewGuid().ToString("N"));
-        private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
+        private readonly SetupSandbox _sandbox = new SetupSandbox("restore");
+        private readonly string _temp;
 
         public RestoreTests(SqlServerStandIn sql)
         {
-            // SetupContext loads the feed at once: the stand-in's, never the real server.
-            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", Repo.File("stubs", "Installer", "bin", "feed"));
             _sql = sql;
             _sa = new SqlLogin(sql.ServerName, "sa", sql.SaPassword);
-            Directory.CreateDirectory(_temp);
+            _temp = _sandbox.Temp;
         }
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", _feedBefore);
-            try { Directory.Delete(_temp, true); } catch (IOException) { }
-        }
+        public void Dispose() => _sandbox.Dispose();
 
         /// <summary>
         /// A company database in the plainest schema DatabaseRestore reads (the desktop program's
@@ -188,7 +182,7 @@ namespace ElraTro.Tests
             Assert.False(Exists(second));
         }
 
-        private static readonly InstallerManifest StandInFeed = Feed.LoadAsync(Repo.File("stubs", "Installer", "bin", "feed"), CancellationToken.None).Result.Manifest;
+        private static readonly InstallerManifest StandInFeed = Feed.LoadAsync(SetupSandbox.FeedFolder, CancellationToken.None).Result.Manifest;
 
         /// <summary>The stand-in feed offers 2.4.1 (last migration 20261101093000_...) and 2.3.0 (20260515110000_...).</summary>
         [Theory]

@@ -20,14 +20,9 @@ namespace ElraTro.Tests
     public class WizardPageTests : IDisposable
     {
         private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{E6805D97-4B52-474F-A162-8E303B718131}_is1";
-        private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
+        private readonly SetupSandbox _sandbox = new SetupSandbox("pages");
 
-        public WizardPageTests()
-        {
-            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", Repo.File("stubs", "Installer", "bin", "feed"));
-        }
-
-        public void Dispose() => Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", _feedBefore);
+        public void Dispose() => _sandbox.Dispose();
 
         /// <summary>No page here calls the licence server; a closed loopback port stands for it.</summary>
         private static SetupContext NewContext() => new SetupContext("http://127.0.0.1:9/");

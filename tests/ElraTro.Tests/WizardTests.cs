@@ -17,18 +17,15 @@ namespace ElraTro.Tests
     /// </summary>
     public class WizardTests : IClassFixture<LicenseServerStandIn>, IDisposable
     {
-        private static readonly string FeedFolder = Repo.File("stubs", "Installer", "bin", "feed");
-        private readonly string _feedBefore = Environment.GetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED");
+        private readonly SetupSandbox _sandbox = new SetupSandbox("wizard");
         private readonly LicenseServerStandIn _server;
 
         public WizardTests(LicenseServerStandIn server)
         {
             _server = server;
-            // SetupContext loads the feed at once: the stand-in's folder, never the real server.
-            Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", FeedFolder);
         }
 
-        public void Dispose() => Environment.SetEnvironmentVariable("ELRATRO_DOWNLOAD_FEED", _feedBefore);
+        public void Dispose() => _sandbox.Dispose();
 
         /// <summary>The setup window as Program.Main builds it, shown on the window thread.</summary>
         private WizardForm OpenWindow(out SetupContext ctx)
@@ -136,53 +133,46 @@ namespace ElraTro.Tests
         [Fact]
         public void Offline_activation_shows_the_machine_code_and_refuses_files_that_are_no_usable_licence()
         {
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "elratro-offline-" + Guid.NewGuid().ToString("N"))).FullName;
-            try
+            var folder = _sandbox.Temp;
+            var notLicence = Path.Combine(folder, "notes.lic");
+            File.WriteAllText(notLicence, "Dear support, here is my licence.");
+            // Signed with the tests' own key: it does not verify against the product's key.
+            var foreign = Path.Combine(folder, "foreign.lic");
+            File.WriteAllText(foreign, LicenseCodec.Serialize(TestSigning.Sign(new LicenseInfo { Customer = "Asha Traders", LicenseKey = LicenseKeyFormat.Generate() })));
+
+            UiThread.Run(async () =>
             {
-                var notLicence = Path.Combine(folder, "notes.lic");
-                File.WriteAllText(notLicence, "Dear support, here is my licence.");
-                // Signed with the tests' own key: it does not verify against the product's key.
-                var foreign = Path.Combine(folder, "foreign.lic");
-                File.WriteAllText(foreign, LicenseCodec.Serialize(TestSigning.Sign(new LicenseInfo { Customer = "Asha Traders", LicenseKey = LicenseKeyFormat.Generate() })));
+                using var window = OpenWindow(out _);
+                var page = LicensePageOf(window);
+                await IdentityRead(page);
+                var key = LicenseKeyFormat.Generate();
+                KeyBox(page).Text = key;
+                UiThread.Find<RadioButton>(page, "This PC has no internet - offline activation").Checked = true;
+                Assert.Equal("Next", Next(window).Text);
+                var code = UiThread.All(page).OfType<TextBox>().Single(b => b.Multiline && b.ReadOnly);
+                var before = code.Text;
+                Assert.Equal(key, OfflineActivation.ReadMachineCode(before).LicenseKey);
 
-                UiThread.Run(async () =>
-                {
-                    using var window = OpenWindow(out _);
-                    var page = LicensePageOf(window);
-                    await IdentityRead(page);
-                    var key = LicenseKeyFormat.Generate();
-                    KeyBox(page).Text = key;
-                    UiThread.Find<RadioButton>(page, "This PC has no internet - offline activation").Checked = true;
-                    Assert.Equal("Next", Next(window).Text);
-                    var code = UiThread.All(page).OfType<TextBox>().Single(b => b.Multiline && b.ReadOnly);
-                    var before = code.Text;
-                    Assert.Equal(key, OfflineActivation.ReadMachineCode(before).LicenseKey);
+                var contact = UiThread.All(page).OfType<TextBox>().Where(b => b.Parent is TableLayoutPanel).ToArray();
+                contact[0].Text = "Asha Traders";
+                contact[1].Text = "9876543210";
+                Assert.NotEqual(before, code.Text);
+                var request = OfflineActivation.ReadMachineCode(code.Text);
+                Assert.Equal(("Asha Traders", "9876543210", key), (request.ContactName, request.ContactPhone, request.LicenseKey));
+                Assert.NotEmpty(request.Machine.Hashes);
 
-                    var contact = UiThread.All(page).OfType<TextBox>().Where(b => b.Parent is TableLayoutPanel).ToArray();
-                    contact[0].Text = "Asha Traders";
-                    contact[1].Text = "9876543210";
-                    Assert.NotEqual(before, code.Text);
-                    var request = OfflineActivation.ReadMachineCode(code.Text);
-                    Assert.Equal(("Asha Traders", "9876543210", key), (request.ContactName, request.ContactPhone, request.LicenseKey));
-                    Assert.NotEmpty(request.Machine.Hashes);
+                var load = UiThread.Find<Button>(page, "Load license file...");
+                var chosen = UiThread.ChooseFile("Load the ElraTro license file", notLicence);
+                load.PerformClick();
+                await chosen;
+                Assert.True(UiThread.Shows(page, "That is not an ElraTro license file"));
 
-                    var load = UiThread.Find<Button>(page, "Load license file...");
-                    var chosen = UiThread.ChooseFile("Load the ElraTro license file", notLicence);
-                    load.PerformClick();
-                    await chosen;
-                    Assert.True(UiThread.Shows(page, "That is not an ElraTro license file"));
-
-                    chosen = UiThread.ChooseFile("Load the ElraTro license file", foreign);
-                    load.PerformClick();
-                    await chosen;
-                    Assert.True(UiThread.Shows(page, "This license cannot be used on this PC"));
-                    Assert.False(Next(window).Enabled);
-                });
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
+                chosen = UiThread.ChooseFile("Load the ElraTro license file", foreign);
+                load.PerformClick();
+                await chosen;
+                Assert.True(UiThread.Shows(page, "This license cannot be used on this PC"));
+                Assert.False(Next(window).Enabled);
+            });
         }
     }
 }
