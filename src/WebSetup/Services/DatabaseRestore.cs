@@ -100,14 +100,14 @@ internal static class DatabaseRestore
             {
                 if (opened) await DiscardAsync(login, preview);
                 // Files of a restore or attach that did not finish are not the server's.
-                foreach (var f in preview.Files) TryDelete(f);
+                foreach (var f in preview.Files) Downloader.TryDelete(f);
             }
             catch (Exception ex) { SetupLog.Warn($"Preview {preview.PreviewDatabase} not dropped: {ex.Message}"); }
             throw;
         }
         finally
         {
-            foreach (var f in unpacked) TryDelete(f);
+            foreach (var f in unpacked) Downloader.TryDelete(f);
         }
     }
 
@@ -389,12 +389,6 @@ internal static class DatabaseRestore
     {
         using var cmd = new SqlCommand(sql, c) { CommandTimeout = 0 };
         await cmd.ExecuteNonQueryAsync();
-    }
-
-    static void TryDelete(string file)
-    {
-        try { if (File.Exists(file)) File.Delete(file); }
-        catch (Exception ex) { SetupLog.Warn($"Could not delete {file}: {ex.Message}"); }
     }
 
     static string? Text(object value) => value is null or DBNull ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
