@@ -68,15 +68,11 @@ namespace ElraTro.WebSetup.Services
         {
             using (SqlConnection connection = await admin.OpenAsync("master", 30))
             {
-                using (SqlCommand check = new SqlCommand("SELECT DB_ID(@db)", connection) { CommandTimeout = 60 })
+                object id = await ScalarAsync(connection, "SELECT DB_ID(@u)", database);
+                if (id != null && !(id is DBNull))
                 {
-                    check.Parameters.AddWithValue("@db", database);
-                    object id = await check.ExecuteScalarAsync();
-                    if (id != null && !(id is DBNull))
-                    {
-                        SetupLog.Info("Database " + database + " already exists on " + admin.Server);
-                        return false;
-                    }
+                    SetupLog.Info("Database " + database + " already exists on " + admin.Server);
+                    return false;
                 }
 
                 // DDL takes no parameters: the name is bracket-quoted, the logical names and file
