@@ -1,6 +1,5 @@
 namespace ElraTro.WebSetup.Services;
 
-using System.Data.SqlClient;
 using System.Linq;
 using System.Security.Cryptography;
 using System.ServiceProcess;
@@ -101,7 +100,9 @@ internal static class LanServerSetup
         await OpenFirewallAsync(instance);
 
         status("Creating the ElraTro LAN login...");
-        await GrantLanLoginAsync(admin, database, key);
+        // The key is its password; its user owns the database, with the database as its default.
+        await SqlAccess.GrantOwnerAsync(admin, database, LanLogin, windowsLogin: false, password: key, dbCreator: false);
+        SetupLog.Info($"{LanLogin} owns {database} on {admin.Server}");
 
         status("Publishing the server's details for client PCs...");
         var profile = new Dictionary<string, string>
@@ -285,60 +286,5 @@ internal static class LanServerSetup
                 SetupLog.Warn($"Firewall rule '{name}' not added: {ex.Message}");
             }
         }
-    }
-
-    /// <summary>
-    /// The elratro_lan login with the key as its password (policy and expiry off, enabled), its
-    /// user in the database as db_owner and the database as its default.
-    /// </summary>
-    private static async Task GrantLanLoginAsync(SqlLogin admin, string database, string key)
-    {
-        using (var master = await admin.OpenAsync("master", 30))
-        {
-            var id = await ScalarAsync(master, "SELECT SUSER_ID(@u)");
-            var exists = id is not null and not DBNull;
-            // DDL takes no parameters: the name is bracket-quoted, the key goes through EscapeLiteral.
-            var password = "PASSWORD = N'" + SqlAccess.EscapeLiteral(key) + "', CHECK_POLICY = OFF, CHECK_EXPIRATION = OFF";
-            await ExecAsync(master, (exists ? "ALTER LOGIN " : "CREATE LOGIN ") + SqlAccess.Quote(LanLogin) + " WITH " + password);
-            await ExecAsync(master, "ALTER LOGIN " + SqlAccess.Quote(LanLogin) + " ENABLE");
-        }
-
-        using (var db = await admin.OpenAsync(database, 30))
-        {
-            var user = await ScalarAsync(db, "SELECT name FROM sys.database_principals WHERE sid = SUSER_SID(@u)") as string;
-            if (user is null)
-            {
-                // A user left from an earlier setup keeps its name and gets the login back.
-                var orphan = await ScalarAsync(db, "SELECT name FROM sys.database_principals WHERE name = @u AND type IN ('S', 'U')") as string;
-                await ExecAsync(db, orphan is not null
-                    ? "ALTER USER " + SqlAccess.Quote(orphan) + " WITH LOGIN = " + SqlAccess.Quote(LanLogin)
-                    : "CREATE USER " + SqlAccess.Quote(LanLogin) + " FOR LOGIN " + SqlAccess.Quote(LanLogin));
-                user = orphan ?? LanLogin;
-            }
-            if (!user.Equals("dbo", StringComparison.OrdinalIgnoreCase))
-                await ExecAsync(db, "ALTER ROLE [db_owner] ADD MEMBER " + SqlAccess.Quote(user));
-            try
-            {
-                await ExecAsync(db, "ALTER LOGIN " + SqlAccess.Quote(LanLogin) + " WITH DEFAULT_DATABASE = " + SqlAccess.Quote(database));
-            }
-            catch (SqlException ex)
-            {
-                SetupLog.Warn("Default database of " + LanLogin + " not set: " + ex.Message);
-            }
-        }
-        SetupLog.Info($"{LanLogin} owns {database} on {admin.Server}");
-    }
-
-    private static async Task<object?> ScalarAsync(SqlConnection connection, string sql)
-    {
-        using var command = new SqlCommand(sql, connection) { CommandTimeout = 60 };
-        command.Parameters.AddWithValue("@u", LanLogin);
-        return await command.ExecuteScalarAsync();
-    }
-
-    private static async Task ExecAsync(SqlConnection connection, string sql)
-    {
-        using var command = new SqlCommand(sql, connection) { CommandTimeout = 60 };
-        await command.ExecuteNonQueryAsync();
     }
 }

@@ -93,10 +93,11 @@ namespace ElraTro.WebSetup.Services
         }
 
         /// <summary>
-        /// Owns the database and may create objects in it.
+        /// Owns the database and may create objects in it. dbCreator false leaves the login out of
+        /// [dbcreator] (the LAN login, LanServerSetup).
         /// </summary>
-        private static async Task GrantOwnerAsync(SqlLogin admin, string database, string login, bool windowsLogin,
-            string password)
+        internal static async Task GrantOwnerAsync(SqlLogin admin, string database, string login, bool windowsLogin,
+            string password, bool dbCreator = true)
         {
             using (SqlConnection connection = await admin.OpenAsync("master", 30))
             {
@@ -124,7 +125,8 @@ namespace ElraTro.WebSetup.Services
                     await ExecAsync(connection, "ALTER LOGIN " + Quote(login) + " ENABLE", 60);
                 }
 
-                await ExecAsync(connection, "ALTER SERVER ROLE [dbcreator] ADD MEMBER " + Quote(login), 60);
+                if (dbCreator)
+                    await ExecAsync(connection, "ALTER SERVER ROLE [dbcreator] ADD MEMBER " + Quote(login), 60);
             }
 
             using (SqlConnection connection = await admin.OpenAsync(database, 30))
