@@ -123,8 +123,8 @@ internal static class DatabaseRestore
         using var c = await login.OpenAsync("master", 30);
         if (!await ExistsAsync(c, name)) return;
         // Sessions still using it are ended, so the drop is not blocked.
-        await ExecAsync(c, $"ALTER DATABASE {SqlAccess.Quote(name)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE");
-        await ExecAsync(c, $"DROP DATABASE {SqlAccess.Quote(name)}");
+        await SqlAccess.ExecAsync(c, $"ALTER DATABASE {SqlAccess.Quote(name)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE", 0);
+        await SqlAccess.ExecAsync(c, $"DROP DATABASE {SqlAccess.Quote(name)}", 0);
         SetupLog.Info($"Preview {name} dropped");
     }
 
@@ -142,7 +142,7 @@ internal static class DatabaseRestore
                 throw new InvalidOperationException($"The backup is no longer open on {admin.Server} (preview '{preview.PreviewDatabase}' is gone). Go back to 'Your data' and choose it again.");
             if (await ExistsAsync(c, name))
                 throw new InvalidOperationException($"A database named '{name}' already exists on {admin.Server}. Go back to 'Your data' and choose another name.");
-            await ExecAsync(c, $"ALTER DATABASE {SqlAccess.Quote(preview.PreviewDatabase)} MODIFY NAME = {SqlAccess.Quote(name)}");
+            await SqlAccess.ExecAsync(c, $"ALTER DATABASE {SqlAccess.Quote(preview.PreviewDatabase)} MODIFY NAME = {SqlAccess.Quote(name)}", 0);
         }
 
         var data = await CompanyDatabases.DescribeAsync(admin, name)
@@ -292,7 +292,7 @@ internal static class DatabaseRestore
             on += $", (FILENAME = N'{SqlAccess.EscapeLiteral(logCopy)}')";
         }
 
-        await ExecAsync(c, $"CREATE DATABASE {SqlAccess.Quote(preview.PreviewDatabase)} ON {on} FOR {(log != null ? "ATTACH" : "ATTACH_REBUILD_LOG")}");
+        await SqlAccess.ExecAsync(c, $"CREATE DATABASE {SqlAccess.Quote(preview.PreviewDatabase)} ON {on} FOR {(log != null ? "ATTACH" : "ATTACH_REBUILD_LOG")}", 0);
     }
 
     /// <summary>
@@ -383,12 +383,6 @@ internal static class DatabaseRestore
         cmd.Parameters.AddWithValue("@n", database);
         var id = await cmd.ExecuteScalarAsync();
         return id != null && id is not DBNull;
-    }
-
-    static async Task ExecAsync(SqlConnection c, string sql)
-    {
-        using var cmd = new SqlCommand(sql, c) { CommandTimeout = 0 };
-        await cmd.ExecuteNonQueryAsync();
     }
 
     static string? Text(object value) => value is null or DBNull ? null : Convert.ToString(value, CultureInfo.InvariantCulture);

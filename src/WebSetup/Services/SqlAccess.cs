@@ -182,7 +182,7 @@ namespace ElraTro.WebSetup.Services
             return "Ec!" + Convert.ToBase64String(bytes).Replace('+', 'x').Replace('/', 'y').TrimEnd('=') + "7q";
         }
 
-        private static async Task ExecAsync(SqlConnection connection, string sql, int timeout, bool ignoreErrors = false)
+        internal static async Task ExecAsync(SqlConnection connection, string sql, int timeout, bool ignoreErrors = false)
         {
             try
             {
