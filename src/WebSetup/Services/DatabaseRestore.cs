@@ -325,9 +325,9 @@ internal static class DatabaseRestore
                 }
             }
 
-            if (await HasTableAsync(c, "dbo.Companies"))
+            // DescribeAsync found the company table, or the preview was refused above.
+            using (var r = await ReaderAsync(c, "SELECT Id, Name, Gstin, State, FinancialYearFrom FROM dbo.Companies ORDER BY Name"))
             {
-                using var r = await ReaderAsync(c, "SELECT Id, Name, Gstin, State, FinancialYearFrom FROM dbo.Companies ORDER BY Name");
                 while (await r.ReadAsync())
                 {
                     var id = Convert.ToInt64(r.GetValue(0), CultureInfo.InvariantCulture);
