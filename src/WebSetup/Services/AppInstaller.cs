@@ -13,12 +13,10 @@ internal static class AppInstaller
 {
     public const string AppExe = "ElraTro.Desktop.App.exe";
 
-    /// <summary>The same processes OldInstall closes before it uninstalls.</summary>
-    static readonly string[] AppProcesses = new[] { "ElraTro.Desktop.App", "ElraTro.Desktop.SyncCenter", "ElraTro.Desktop.Host" };
-
+    /// <summary>Whether one of the processes OldInstall closes before it uninstalls is running.</summary>
     public static bool IsAppRunning()
     {
-        foreach (var name in AppProcesses)
+        foreach (var name in OldInstall.AppProcesses)
         {
             var found = Process.GetProcessesByName(name);
             foreach (var p in found) p.Dispose();

@@ -18,7 +18,7 @@ internal static class OldInstall
     /// These processes are closed before the uninstaller runs, because a running one would keep its
     /// program files in use.
     /// </summary>
-    static readonly string[] AppProcesses = new[] { "ElraTro.Desktop.App", "ElraTro.Desktop.SyncCenter", "ElraTro.Desktop.Host" };
+    internal static readonly string[] AppProcesses = new[] { "ElraTro.Desktop.App", "ElraTro.Desktop.SyncCenter", "ElraTro.Desktop.Host" };
 
     /// <summary>
     /// The timestamp goes down to the second, so each run gets its own folder unless two runs start
