@@ -21,7 +21,7 @@ namespace ElraTro.Tests
     public class ReinstallTests : IDisposable
     {
         private readonly SqlServerStandIn _sql;
-        private readonly SetupSandbox _sandbox = new SetupSandbox("reinstall");
+        private readonly SetupSandbox _sandbox = new SetupSandbox("reinstall", programData: true);
         private readonly string _temp;
 
         public ReinstallTests(SqlServerStandIn sql)
