@@ -22,7 +22,7 @@ namespace ElraTro.Tests
     public class InstallRunTests : IDisposable
     {
         private readonly SqlServerStandIn _sql;
-        private readonly SetupSandbox _sandbox = new SetupSandbox("run");
+        private readonly SetupSandbox _sandbox = new SetupSandbox("run", programData: true);
         private readonly string _temp;
         private readonly string _folderBefore = Environment.CurrentDirectory;
         private readonly string _folder;
