@@ -169,32 +169,6 @@ namespace ElraTro.Tests
         }
 
         /// <summary>
-        /// A LAN server's Finish page shows the key and copies it with "Copy details"; without an
-        /// installed program nothing is started.
-        /// </summary>
-        [Fact]
-        public void FinishPageOfALanServerCopiesItsDetails()
-        {
-            var ctx = new SetupContext { Mode = InstallMode.LanServer, InstallFolder = _folder, LanServerName = @"OFFICE-PC\SQLEXPRESS", LanKey = "K7QD-MW2P-XZ4T-9B3F" };
-            UiThread.Run(async () =>
-            {
-                var finish = Show(new FinishPage(ctx));
-                var texts = UiThread.Texts(finish);
-                Assert.Contains("Installation complete", texts);
-                Assert.Contains("Connection key:  K7QD-MW2P-XZ4T-9B3F", texts);
-                Assert.Contains(texts, t => t.StartsWith(@"When ElraTro starts it opens the company database 'ElraTro' on localhost\SQLEXPRESS - confirm, create the owner account"));
-
-                var copy = UiThread.Find<Button>(finish, "Copy details");
-                copy.PerformClick();
-                Assert.Equal("Copied", copy.Text);
-                Assert.Equal("ElraTro LAN server: OFFICE-PC\\SQLEXPRESS" + Environment.NewLine + "Connection key: K7QD-MW2P-XZ4T-9B3F", Clipboard.GetText());
-                Assert.False(UiThread.Find<CheckBox>(finish, "Start ElraTro now").Enabled);
-                Assert.True(await finish.OnNextAsync());
-                finish.FindForm().Close();
-            });
-        }
-
-        /// <summary>
         /// A LAN client from the first step to the Finish page against the SQL Server stand-in as a LAN
         /// server leaves it: the server's version installed, this PC registered, the connection and the
         /// server's settings saved for ElraTro's first start.

@@ -261,7 +261,11 @@ namespace ElraTro.Tests
                 Assert.True(UiThread.Shows(page, @"Installed in C:\Program Files\ElraTro Pro"));
                 Assert.True(UiThread.Shows(page, @"Server:  OFFICE-PC\SQLEXPRESS"));
                 Assert.True(UiThread.Shows(page, "Connection key:  K7Q2-MX4P-9D3R"));
-                Assert.StartsWith(@"When ElraTro starts it opens the company database 'ElraTro' on localhost\SQLEXPRESS", UiThread.Texts(page).Single(t => t.StartsWith("When ElraTro starts")));
+                Assert.StartsWith(@"When ElraTro starts it opens the company database 'ElraTro' on localhost\SQLEXPRESS - confirm, create the owner account", UiThread.Texts(page).Single(t => t.StartsWith("When ElraTro starts")));
+                var copy = UiThread.Find<Button>(page, "Copy details");
+                copy.PerformClick();
+                Assert.Equal("Copied", copy.Text);
+                Assert.Equal("ElraTro LAN server: OFFICE-PC\\SQLEXPRESS" + Environment.NewLine + "Connection key: K7Q2-MX4P-9D3R", Clipboard.GetText());
                 // Nothing was installed, so there is nothing to start.
                 Assert.False(UiThread.Find<CheckBox>(page, "Start ElraTro now").Enabled);
                 Assert.False(UiThread.Find<Button>(window, "< Back").Enabled);
