@@ -25,11 +25,14 @@ internal static class DatabaseRestore
         var folder = Path.GetDirectoryName(Path.GetFullPath(mdf));
         if (folder is null || !Directory.Exists(folder)) return null;
         var logs = Directory.GetFiles(folder).Where(f => f.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase)).ToList();
-        var stem = Path.GetFileNameWithoutExtension(mdf);
-        return logs.FirstOrDefault(f => Path.GetFileName(f).Equals(stem + "_log.ldf", StringComparison.OrdinalIgnoreCase))
-            ?? logs.FirstOrDefault(f => Path.GetFileName(f).Equals(stem + ".ldf", StringComparison.OrdinalIgnoreCase))
-            ?? (logs.Count == 1 ? logs[0] : null);
+        return LogFor(logs, Path.GetFileNameWithoutExtension(mdf), f => Path.GetFileName(f));
     }
+
+    /// <summary>FindLogFile's rule over any list of log files, each named by name.</summary>
+    static T? LogFor<T>(List<T> logs, string stem, Func<T, string> name) where T : class
+        => logs.FirstOrDefault(l => name(l).Equals(stem + "_log.ldf", StringComparison.OrdinalIgnoreCase))
+           ?? logs.FirstOrDefault(l => name(l).Equals(stem + ".ldf", StringComparison.OrdinalIgnoreCase))
+           ?? (logs.Count == 1 ? logs[0] : null);
 
     /// <summary>
     /// Opens the backup under a new preview name and measures it. The preview's files go into
@@ -219,9 +222,7 @@ internal static class DatabaseRestore
             ?? throw new InvalidOperationException($"{Path.GetFileName(zip)} holds no .bak or .mdf file.");
         var logs = entries.Where(e => e.Name.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase)).ToList();
         var mdfStem = Path.GetFileNameWithoutExtension(mdf.Name);
-        var log = logs.FirstOrDefault(e => e.Name.Equals(mdfStem + "_log.ldf", StringComparison.OrdinalIgnoreCase))
-            ?? logs.FirstOrDefault(e => e.Name.Equals(mdfStem + ".ldf", StringComparison.OrdinalIgnoreCase))
-            ?? (logs.Count == 1 ? logs[0] : null);
+        var log = LogFor(logs, mdfStem, e => e.Name);
         return (null, Extract(mdf, Path.Combine(folder, mdfStem + "_" + stem + ".mdf")),
             log == null ? null : Extract(log, Path.Combine(folder, mdfStem + "_" + stem + "_log.ldf")));
     }
