@@ -258,8 +258,7 @@ internal sealed class WizardForm : Form
     {
         var width = Math.Max(1, _header.ClientSize.Width - Ui.Scale(56));
         _title.SetBounds(Ui.Scale(28), Ui.Scale(14), width, Ui.Scale(32));
-        var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
-        var subtitleHeight = TextRenderer.MeasureText(_subtitle.Text.Length == 0 ? " " : _subtitle.Text, _subtitle.Font, new Size(width, int.MaxValue), flags).Height + 2;
+        var subtitleHeight = Ui.TextHeight(_subtitle.Text, _subtitle.Font, width) + 2;
         _subtitle.SetBounds(Ui.Scale(28), Ui.Scale(48), width, subtitleHeight);
         var height = Ui.Scale(48) + subtitleHeight + Ui.Scale(12);
         if (_header.Height != height) _header.Height = height;

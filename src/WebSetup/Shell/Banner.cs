@@ -55,9 +55,8 @@ internal sealed class Banner : Control
     {
         var left = Ui.Scale(Strip) + Padding.Left;
         var inner = Math.Max(1, width - left - Padding.Right);
-        var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
-        var titleHeight = TextRenderer.MeasureText(_title.Text.Length == 0 ? " " : _title.Text, _title.Font, new Size(inner, int.MaxValue), flags).Height + 2;
-        var bodyHeight = _body.Text.Length == 0 ? 0 : TextRenderer.MeasureText(_body.Text, _body.Font, new Size(inner, int.MaxValue), flags).Height + 2;
+        var titleHeight = Ui.TextHeight(_title.Text, _title.Font, inner) + 2;
+        var bodyHeight = _body.Text.Length == 0 ? 0 : Ui.TextHeight(_body.Text, _body.Font, inner) + 2;
         var gap = bodyHeight > 0 ? Ui.Scale(2) : 0;
         if (place)
         {

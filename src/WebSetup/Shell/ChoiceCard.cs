@@ -88,9 +88,8 @@ internal sealed class ChoiceCard : Control
         var glyphWidth = Ui.Scale(40);
         var left = Padding.Left + glyphWidth + Ui.Scale(8);
         var inner = Math.Max(1, width - left - Padding.Right);
-        var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
-        var titleHeight = TextRenderer.MeasureText(_title.Text.Length == 0 ? " " : _title.Text, _title.Font, new Size(inner, int.MaxValue), flags).Height + 2;
-        var textHeight = _text.Text.Length == 0 ? 0 : TextRenderer.MeasureText(_text.Text, _text.Font, new Size(inner, int.MaxValue), flags).Height + 2;
+        var titleHeight = Ui.TextHeight(_title.Text, _title.Font, inner) + 2;
+        var textHeight = _text.Text.Length == 0 ? 0 : Ui.TextHeight(_text.Text, _text.Font, inner) + 2;
         var height = Padding.Top + Math.Max(glyphWidth, titleHeight + Ui.Scale(2) + textHeight) + Padding.Bottom;
         if (place)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace ElraTro.WebSetup.Pages;
@@ -40,9 +39,8 @@ internal sealed class InfoRow : Control
     {
         var nameWidth = Ui.Scale(NameWidth);
         var valueWidth = Math.Max(1, width - nameWidth);
-        var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
-        var nameHeight = TextRenderer.MeasureText(_name.Text.Length == 0 ? " " : _name.Text, _name.Font, new Size(nameWidth, int.MaxValue), flags).Height;
-        var valueHeight = TextRenderer.MeasureText(_value.Text.Length == 0 ? " " : _value.Text, _value.Font, new Size(valueWidth, int.MaxValue), flags).Height;
+        var nameHeight = Ui.TextHeight(_name.Text, _name.Font, nameWidth);
+        var valueHeight = Ui.TextHeight(_value.Text, _value.Font, valueWidth);
         var height = Math.Max(nameHeight, valueHeight) + 2;
         if (place)
         {

@@ -129,10 +129,7 @@ internal class Stack : Panel
                 {
                     // Wrapped to the width; a label keeps its own size only inside rows.
                     label.AutoSize = false;
-                    var text = label.Text.Length == 0 ? " " : label.Text;
-                    var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
-                    var measured = TextRenderer.MeasureText(text, label.Font, new Size(avail, int.MaxValue), flags);
-                    return new Size(avail, measured.Height + label.Padding.Vertical + 2);
+                    return new Size(avail, Ui.TextHeight(label.Text, label.Font, avail) + label.Padding.Vertical + 2);
                 }
             case CheckBox or RadioButton:
                 {

@@ -61,6 +61,11 @@ internal static class Ui
 
     public static Label Caption(string text) => Text(text, Small, Soft);
 
+    /// <summary>The height of text wrapped to width as a label draws it; an empty text counts as one line.</summary>
+    public static int TextHeight(string text, Font font, int width)
+        => TextRenderer.MeasureText(text.Length == 0 ? " " : text, font, new Size(width, int.MaxValue),
+            TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl).Height;
+
     public static CheckBox Check(string text)
     {
         return new CheckBox
