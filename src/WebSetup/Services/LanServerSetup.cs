@@ -115,7 +115,6 @@ internal static class LanServerSetup
         if (!string.IsNullOrWhiteSpace(version)) profile[LanProfileStore.ServerVersionKey] = version;
         await LanProfileStore.WriteAsync(admin.ConnectionString(database), profile);
 
-        MachineSetup.EnsureDataFolder();
         var info = new LanServerInfo
         {
             SqlServer = serverName,
@@ -125,15 +124,14 @@ internal static class LanServerSetup
             DatabaseName = database,
             CreatedAtUtc = string.IsNullOrEmpty(previous?.CreatedAtUtc) ? DateTime.UtcNow.ToString("o") : previous!.CreatedAtUtc,
         };
-        File.WriteAllText(InfoFile, LicenseJson.Serialize(info, indented: true), new UTF8Encoding(false));
-        File.WriteAllText(ConnectionFile,
+        MachineSetup.Write(InfoFile, LicenseJson.Serialize(info, indented: true));
+        MachineSetup.Write(ConnectionFile,
             "ElraTro LAN server" + Environment.NewLine +
             "Server:          " + serverName + Environment.NewLine +
             "Database:        " + database + Environment.NewLine +
             "Connection key:  " + key + Environment.NewLine + Environment.NewLine +
             "On each client PC run ElraTro Setup, choose 'LAN Client' and enter the server and this key." + Environment.NewLine +
-            "Written by ElraTro Setup on " + DateTime.Now.ToString("dd-MMM-yyyy HH:mm") + "." + Environment.NewLine,
-            new UTF8Encoding(false));
+            "Written by ElraTro Setup on " + DateTime.Now.ToString("dd-MMM-yyyy HH:mm") + "." + Environment.NewLine);
         SetupLog.Info($"LAN server {serverName}: {LanLogin} owns {database}; details in {InfoFile}");
         return key;
     }

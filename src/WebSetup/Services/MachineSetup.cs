@@ -113,7 +113,7 @@ internal static class MachineSetup
     }
 
     /// <summary>UTF-8 without a byte-order mark, through a temporary file so a reader never sees half a file.</summary>
-    static void Write(string file, string text)
+    internal static void Write(string file, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         var temp = file + ".tmp";
