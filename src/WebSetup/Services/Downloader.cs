@@ -138,10 +138,10 @@ internal static class Downloader
                     return e.Message.TrimEnd('.');
             }
 
-            // HttpRequestException wraps the transport error; its own text is used only when there
-            // is nothing inside (a status code from EnsureSuccessStatusCode).
-            if (e is HttpRequestException && e.InnerException is null) return e.Message.TrimEnd('.');
-            if (e is not HttpRequestException && e is not AggregateException && e.InnerException is null) return e.Message.TrimEnd('.');
+            // The innermost exception's own text: HttpRequestException wraps the transport error,
+            // so its text is used only when there is nothing inside (a status code from
+            // EnsureSuccessStatusCode); an AggregateException's text says nothing.
+            if (e.InnerException is null && e is not AggregateException) return e.Message.TrimEnd('.');
         }
         return ex.Message.TrimEnd('.');
     }
