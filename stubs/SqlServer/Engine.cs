@@ -65,11 +65,7 @@ static partial class Engine
         {
             foreach (var st in statements) Run(s, st, reply);
         }
-        catch (SqlError e)
-        {
-            reply.Error(e);
-            if (s.XactAbort && s.InTransaction) s.EndTransaction(false, reply);
-        }
+        catch (SqlError e) { reply.Error(e); }
     }
 
     /// <summary>SQL Server compiles the whole batch first: a statement of no known shape fails it before anything runs.</summary>
@@ -123,10 +119,10 @@ static partial class Engine
                 }
                 catch (SqliteException e) when (Map(e, s) is { } mapped)
                 {
-                    if (mapped.AbortsBatch || s.XactAbort) throw mapped;
+                    if (mapped.AbortsBatch) throw mapped;
                     reply.Error(mapped);
                 }
-                catch (SqlError e) when (!e.AbortsBatch && !s.XactAbort) { reply.Error(e); }
+                catch (SqlError e) when (!e.AbortsBatch) { reply.Error(e); }
                 break;
             }
         }

@@ -16,9 +16,6 @@ sealed class Session : IDisposable
     public long RowCount { get; set; }
     public int LastError { get; set; }
     public bool InTransaction { get; private set; }
-    public bool NoCount { get; set; }
-    /// <summary>SET XACT_ABORT ON: an error rolls the open transaction back.</summary>
-    public bool XactAbort { get; set; }
     public Dictionary<string, object> Parameters { get; private set; } = new(StringComparer.OrdinalIgnoreCase);
 
     readonly TcpClient _client;
@@ -178,7 +175,7 @@ sealed class Session : IDisposable
     void Reset(bool rollback, Reply reply)
     {
         if (rollback && InTransaction) EndTransaction(false, null);
-        RowCount = 0; LastError = 0; NoCount = false; XactAbort = false;
+        RowCount = 0; LastError = 0;
         if (!Database.Name.Equals(_loginDatabase, StringComparison.OrdinalIgnoreCase))
         {
             var db = Server.State.FindDatabase(_loginDatabase);
@@ -368,7 +365,7 @@ sealed class Reply
     public void Statement(ResultSet[] results, long? count, ushort cmd)
     {
         if (results != null) foreach (var rs in results) _current.Results(rs);
-        ushort status = count.HasValue && !_s.NoCount ? TokenWriter.DoneCount : (ushort)0;
+        ushort status = count.HasValue ? TokenWriter.DoneCount : (ushort)0;
         _done.Add((_current.ToArray(), status, cmd, count ?? 0));
         _current = new TokenWriter();
     }
