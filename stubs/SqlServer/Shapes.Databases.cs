@@ -1,5 +1,5 @@
 // A stand-in for SQL Server: shapes of database statements - CREATE / DROP / ALTER DATABASE, BACKUP DATABASE,
-// RESTORE HEADERONLY / FILELISTONLY / VERIFYONLY / LABELONLY / DATABASE - on the databases' SQLite files.
+// RESTORE HEADERONLY / FILELISTONLY / VERIFYONLY / DATABASE - on the databases' SQLite files.
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
@@ -13,34 +13,7 @@ static partial class Engine
     {
         Add("CREATE DATABASE", $@"CREATE DATABASE (?<db>{{N}})(?: ON(?: PRIMARY)? (?<data>{FileSpec})(?: , (?<more>{FileSpec}))*)?(?: LOG ON (?<log>{FileSpec})(?: , {FileSpec})*)?(?: COLLATE (?<collate>\w+))?(?<attach> FOR (?:ATTACH|ATTACH_REBUILD_LOG))?", CreateDatabase);
         Add("DROP DATABASE", @"DROP DATABASE(?<ifexists> IF EXISTS)? (?<dbs>{N}(?: , {N})*)", DropDatabase);
-        Add("ALTER DATABASE SET access / state", @"ALTER DATABASE (?<db>{N}) SET (?<opt>SINGLE_USER|RESTRICTED_USER|MULTI_USER|OFFLINE|ONLINE|READ_ONLY|READ_WRITE)(?: WITH (?<term>ROLLBACK IMMEDIATE|ROLLBACK AFTER \d+(?: SECONDS)?|NO_WAIT))?", AlterDatabaseState);
-        Add("ALTER DATABASE SET RECOVERY", @"ALTER DATABASE (?<db>{N}) SET RECOVERY (?<v>SIMPLE|FULL|BULK_LOGGED)", c =>
-        {
-            var db = AlterableDatabase(c);
-            lock (c.State.Sync) { db.Recovery = c.M.Groups["v"].Value.ToUpperInvariant(); c.State.Save(); }
-            c.Done();
-        });
-        Add("ALTER DATABASE SET COMPATIBILITY_LEVEL", @"ALTER DATABASE (?<db>{N}) SET COMPATIBILITY_LEVEL = (?<v>\d+)", c =>
-        {
-            var db = AlterableDatabase(c);
-            int level = int.Parse(c.M.Groups["v"].Value);
-            if (level is not (100 or 110 or 120 or 130 or 140 or 150 or 160))
-                throw new SqlError(15048, 16, "Valid values of the database compatibility level are 100, 110, 120, 130, 140, 150, or 160.");
-            lock (c.State.Sync) { db.CompatibilityLevel = level; c.State.Save(); }
-            c.Done();
-        });
-        Add("ALTER DATABASE SET option ON / OFF", @"ALTER DATABASE (?<db>{N}) SET (?<k>AUTO_CLOSE|AUTO_SHRINK|AUTO_CREATE_STATISTICS|AUTO_UPDATE_STATISTICS|AUTO_UPDATE_STATISTICS_ASYNC|ANSI_NULLS|ANSI_PADDING|ANSI_WARNINGS|ARITHABORT|QUOTED_IDENTIFIER|RECURSIVE_TRIGGERS|TRUSTWORTHY|ALLOW_SNAPSHOT_ISOLATION|READ_COMMITTED_SNAPSHOT|DB_CHAINING) (?<v>ON|OFF)(?: WITH (?:ROLLBACK IMMEDIATE|NO_WAIT))?", c =>
-        {
-            var db = AlterableDatabase(c);
-            lock (c.State.Sync) { db.Options[c.M.Groups["k"].Value.ToUpperInvariant()] = c.M.Groups["v"].Value.ToUpperInvariant(); c.State.Save(); }
-            c.Done();
-        });
-        Add("ALTER DATABASE SET PAGE_VERIFY", @"ALTER DATABASE (?<db>{N}) SET PAGE_VERIFY (?<v>CHECKSUM|TORN_PAGE_DETECTION|NONE)", c =>
-        {
-            var db = AlterableDatabase(c);
-            lock (c.State.Sync) { db.Options["PAGE_VERIFY"] = c.M.Groups["v"].Value.ToUpperInvariant(); c.State.Save(); }
-            c.Done();
-        });
+        Add("ALTER DATABASE SET SINGLE_USER / OFFLINE / ONLINE", @"ALTER DATABASE (?<db>{N}) SET (?<opt>SINGLE_USER|OFFLINE|ONLINE)(?: WITH (?<term>ROLLBACK IMMEDIATE))?", AlterDatabaseState);
         Add("ALTER DATABASE MODIFY NAME", @"ALTER DATABASE (?<db>{N}) MODIFY NAME = (?<new>{N})", c =>
         {
             var db = AlterableDatabase(c);
@@ -54,22 +27,6 @@ static partial class Engine
             c.Info($"The database name '{name}' has been set.");
             c.Done();
         });
-        Add("ALTER DATABASE MODIFY FILE NEWNAME", @"ALTER DATABASE (?<db>{N}) MODIFY FILE \( NAME = (?<old>{V}|{N}) , NEWNAME = (?<new>{V}|{N}) \)", c =>
-        {
-            var db = AlterableDatabase(c);
-            string old = Logical(c, "old"), name = Logical(c, "new");
-            lock (c.State.Sync)
-            {
-                if (old.Equals(db.LogicalData, StringComparison.OrdinalIgnoreCase)) db.LogicalData = name;
-                else if (old.Equals(db.LogicalLog, StringComparison.OrdinalIgnoreCase)) db.LogicalLog = name;
-                else throw new SqlError(5041, 16, $"MODIFY FILE failed. File '{old}' does not exist.");
-                c.State.Save();
-            }
-            c.Info($"The file name '{name}' has been set.");
-            c.Done();
-        });
-
-        Add("EXEC sp_detach_db", @"EXEC(?:UTE)? (?:(?:master \. )?(?:dbo|sys) \. )?sp_detach_db(?: @dbname =)? (?<db>{V})(?: , (?:@skipchecks = )?{V})?(?: , (?:@keepfulltextindexfile = )?{V})?", Detach);
         Add("EXEC xp_fileexist", @"EXEC(?:UTE)? (?:master \. )?(?:dbo \. |sys \. )?xp_fileexist (?<path>{V})", c =>
         {
             // The path as this server's machine sees it: file exists, is a directory, parent directory exists.
@@ -81,14 +38,8 @@ static partial class Engine
             c.Results(rs);
         });
         Add("BACKUP DATABASE", @"BACKUP DATABASE (?<db>{N}) TO DISK = (?<file>{V})(?: WITH (?<opts>.+))?", BackupDatabase);
-        Add("RESTORE HEADERONLY / FILELISTONLY / VERIFYONLY / LABELONLY", @"RESTORE (?<kind>HEADERONLY|FILELISTONLY|VERIFYONLY|LABELONLY) FROM DISK = (?<file>{V})(?: WITH (?<opts>.+))?", RestoreInfo);
+        Add("RESTORE HEADERONLY / FILELISTONLY / VERIFYONLY", @"RESTORE (?<kind>HEADERONLY|FILELISTONLY|VERIFYONLY) FROM DISK = (?<file>{V})(?: WITH (?<opts>.+))?", RestoreInfo);
         Add("RESTORE DATABASE", @"RESTORE DATABASE (?<db>{N}) FROM DISK = (?<file>{V})(?: WITH (?<opts>.+))?", RestoreDatabase);
-    }
-
-    static string Logical(Ctx c, string group)
-    {
-        string v = c.M.Groups[group].Value;
-        return v.StartsWith("[") || v.StartsWith("\"") ? Unquote(v) : c.Value(v);
     }
 
     /// <summary>Items of a WITH list, split at the commas outside parentheses; each as its tokens' text.</summary>
@@ -187,7 +138,7 @@ static partial class Engine
                 using (var f = File.OpenRead(dataFile)) f.ReadExactly(header, 0, Math.Min(16, (int)f.Length));
                 if (System.Text.Encoding.ASCII.GetString(header) != "SQLite format 3\0")
                     throw new SqlError(5172, 16, $"The header for file '{dataFile}' is not a valid database file header. The FILE SIZE property is incorrect.") { Next = failed };
-                try { ReadCatalog(db); }
+                try { CheckReadable(dataFile); }
                 catch (SqliteException)
                 {
                     throw new SqlError(5172, 16, $"The header for file '{dataFile}' is not a valid database file header. The FILE SIZE property is incorrect.") { Next = failed };
@@ -212,54 +163,14 @@ static partial class Engine
         c.Done();
     }
 
-    /// <summary>sp_detach_db: the database leaves the server, its files stay; what the server knew of it (logical names,
-    /// users) is written into the data file, as SQL Server keeps it in the .mdf, and read back by FOR ATTACH.</summary>
-    static void Detach(Ctx c)
+    /// <summary>Reads the file's schema: a damaged SQLite file fails here, before it is attached.</summary>
+    static void CheckReadable(string dataFile)
     {
-        string name = c.Value(c.M.Groups["db"]) ?? "";
-        lock (c.State.Sync)
-        {
-            var db = c.State.FindDatabase(name);
-            if (db == null || !(c.State.IsSysAdmin(c.S.Login) || c.State.InDatabaseRole(db, c.S.Login, "db_owner")))
-                throw new SqlError(15010, 16, $"The database '{name}' does not exist. Supply a valid database name. To see available databases, use sys.databases.");
-            if (db.IsSystem) throw new SqlError(7940, 16, "System databases master, model, msdb, and tempdb cannot be detached.");
-            if (c.S.Database == db || !c.S.Server.FreeOf(db, c.S))
-                throw new SqlError(3703, 16, $"Cannot detach the database '{db.Name}' because it is currently in use.");
-            using (var conn = c.S.Server.OpenFile(db))
-            using (var cmd = conn.CreateCommand())
-            {
-                cmd.CommandText = $"CREATE TABLE IF NOT EXISTS {Catalog} (key TEXT PRIMARY KEY, value TEXT); INSERT OR REPLACE INTO {Catalog} VALUES ('database', $v);";
-                cmd.Parameters.AddWithValue("$v", System.Text.Json.JsonSerializer.Serialize(new Database
-                {
-                    Name = db.Name, LogicalData = db.LogicalData, LogicalLog = db.LogicalLog, Users = db.Users, Created = db.Created,
-                    Recovery = db.Recovery, CompatibilityLevel = db.CompatibilityLevel, NextPrincipalId = db.NextPrincipalId, OwnerSid = db.OwnerSid
-                }));
-                cmd.ExecuteNonQuery();
-            }
-            SqliteConnection.ClearAllPools();
-            c.State.Databases.Remove(db);
-            c.State.Save();
-        }
-        c.Done();
-    }
-
-    /// <summary>The table inside a detached data file that carries the database's catalog; hidden from queries.</summary>
-    public const string Catalog = "__standin_catalog";
-
-    static void ReadCatalog(Database db)
-    {
-        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = db.DataFile, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
+        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dataFile, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
         conn.Open();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"SELECT value FROM {Catalog} WHERE key = 'database'";
-        object json;
-        try { json = cmd.ExecuteScalar(); }
-        catch (SqliteException) { return; } // never detached by this server: only dbo
-        if (json is not string text) return;
-        var saved = System.Text.Json.JsonSerializer.Deserialize<Database>(text);
-        db.LogicalData = saved.LogicalData ?? db.LogicalData; db.LogicalLog = saved.LogicalLog ?? db.LogicalLog;
-        db.Users = saved.Users ?? new List<DbUser>(); db.Created = saved.Created; db.Recovery = saved.Recovery ?? "SIMPLE";
-        db.CompatibilityLevel = saved.CompatibilityLevel; db.NextPrincipalId = saved.NextPrincipalId;
+        cmd.CommandText = "SELECT COUNT(*) FROM sqlite_master";
+        cmd.ExecuteScalar();
     }
 
     static void WriteLog(string path, string database) =>
@@ -297,10 +208,10 @@ static partial class Engine
         string opt = c.M.Groups["opt"].Value.ToUpperInvariant();
         string term = c.M.Groups["term"].Value.ToUpperInvariant();
         if (db.IsSystem) throw new SqlError(5058, 16, $"Option '{opt}' cannot be set in database '{db.Name}'.") { Next = new SqlError(5069, 16, "ALTER DATABASE statement failed.") };
-        // Every option but MULTI_USER / ONLINE needs the other sessions out of the database.
-        if (opt is not ("MULTI_USER" or "ONLINE")) c.S.Server.FreeOf(db, c.S);
+        // Every option but ONLINE needs the other sessions out of the database.
+        if (opt != "ONLINE") c.S.Server.FreeOf(db, c.S);
         var others = c.S.Server.SessionsIn(db, c.S);
-        if (opt is not ("MULTI_USER" or "ONLINE") && others.Count > 0)
+        if (opt != "ONLINE" && others.Count > 0)
         {
             if (!term.StartsWith("ROLLBACK"))
                 throw new SqlError(5061, 16, $"ALTER DATABASE failed because a lock could not be placed on database '{db.Name}'. Try again later.") { Next = new SqlError(5069, 16, "ALTER DATABASE statement failed.") };
@@ -312,17 +223,13 @@ static partial class Engine
             switch (opt)
             {
                 case "SINGLE_USER": db.SingleUser = true; break;
-                case "RESTRICTED_USER": case "MULTI_USER": db.SingleUser = false; break;
                 case "OFFLINE":
                     if (c.S.Database == db) throw new SqlError(5064, 16, $"Changes to the state or options of database '{db.Name}' cannot be made at this time. The database is in single-user mode, and a user is currently connected to it.");
                     db.Offline = true; break;
                 case "ONLINE": db.Offline = false; break;
-                case "READ_ONLY": db.ReadOnly = true; break;
-                case "READ_WRITE": db.ReadOnly = false; break;
             }
             c.State.Save();
         }
-        if (c.S.Database == db && opt is "READ_ONLY" or "READ_WRITE") c.S.Use(db, null);
         c.Done();
     }
 
@@ -416,7 +323,7 @@ static partial class Engine
     {
         string kind = c.M.Groups["kind"].Value.ToUpperInvariant();
         string path = c.Value(c.M.Groups["file"]) ?? "";
-        string operation = kind switch { "VERIFYONLY" => "VERIFY DATABASE", "FILELISTONLY" => "RESTORE FILELIST", "LABELONLY" => "RESTORE LABELONLY", _ => "RESTORE HEADERONLY" };
+        string operation = kind switch { "VERIFYONLY" => "VERIFY DATABASE", "FILELISTONLY" => "RESTORE FILELIST", _ => "RESTORE HEADERONLY" };
         if (!CanCreateDatabases(c) && !c.State.InServerRole(c.S.Login, "sysadmin"))
             throw new SqlError(262, 14, "CREATE DATABASE permission denied in database 'master'.") { Next = BackupFile.Terminating(operation) };
         foreach (var o in WithOptions(c))
@@ -428,18 +335,6 @@ static partial class Engine
             {
                 var sets = BackupFile.Read(path, withData: false, operation);
                 c.Results(Header(sets, path));
-                break;
-            }
-            case "LABELONLY":
-            {
-                var sets = BackupFile.Read(path, withData: false, operation);
-                var rs = new ResultSet();
-                rs.Columns.AddRange(new[] { new Column("MediaName", SqlType.NVarChar), new Column("MediaSetId", SqlType.Guid), new Column("FamilyCount", SqlType.Int),
-                    new Column("FamilySequenceNumber", SqlType.Int), new Column("MediaFamilyId", SqlType.Guid), new Column("MediaSequenceNumber", SqlType.Int),
-                    new Column("MediaLabelPresent", SqlType.TinyInt), new Column("MediaDescription", SqlType.NVarChar), new Column("SoftwareName", SqlType.NVarChar),
-                    new Column("SoftwareVendorId", SqlType.Int), new Column("MediaDate", SqlType.DateTime) });
-                rs.Rows.Add(new object[] { null, sets[0].FamilyGuid, 1, 1, sets[0].FamilyGuid, 1, 0, null, "Microsoft SQL Server", 4608, sets[0].BackupStart });
-                c.Results(rs);
                 break;
             }
             case "FILELISTONLY":
