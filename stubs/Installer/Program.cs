@@ -36,9 +36,9 @@ namespace ElraTro.Stubs.Installer
             {
                 if (name.Equals(AppExe, StringComparison.OrdinalIgnoreCase)) return Started(self, args);
 
-                if (!options.ContainsKey("VERYSILENT") && !options.ContainsKey("SILENT"))
+                if (!options.ContainsKey("VERYSILENT"))
                 {
-                    Console.Error.WriteLine("This stand-in for the ElraTro installer has no wizard: run it with /VERYSILENT (or /SILENT).");
+                    Console.Error.WriteLine("This stand-in for the ElraTro installer has no wizard: run it with /VERYSILENT.");
                     return 2;
                 }
                 if (options.TryGetValue("LOG", out var log) && !string.IsNullOrEmpty(log))
@@ -87,9 +87,8 @@ namespace ElraTro.Stubs.Installer
         {
             var version = Version(self);
             var perUser = options.ContainsKey("CURRENTUSER");
-            var folder = options.TryGetValue("DIR", out var dir) && dir.Length > 0
-                ? dir.TrimEnd('\\', '/')
-                : Path.Combine(Environment.GetFolderPath(perUser ? Environment.SpecialFolder.LocalApplicationData : Environment.SpecialFolder.ProgramFiles), "ElraTro Pro");
+            // AppInstaller always names the folder.
+            var folder = options["DIR"].TrimEnd('\\', '/');
             options.TryGetValue("TYPE", out var type);
             options.TryGetValue("TASKS", out var tasks);
             options.TryGetValue("DATAFOLDER", out var dataFolder);
@@ -111,16 +110,11 @@ namespace ElraTro.Stubs.Installer
             using (var root = perUser ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default) : RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             using (var key = root.CreateSubKey(UninstallKey))
             {
-                key.SetValue("Inno Setup: Setup Version", "stand-in");
+                // What SetupContext reads back (and this stand-in's uninstaller: App Path).
                 key.SetValue("Inno Setup: App Path", folder);
                 key.SetValue("InstallLocation", folder + "\\");
-                key.SetValue("Inno Setup: Setup Type", type ?? string.Empty);
-                key.SetValue("Inno Setup: Selected Tasks", tasks ?? string.Empty);
-                key.SetValue("DisplayName", "ElraTro Pro " + version);
                 key.SetValue("DisplayVersion", version);
-                key.SetValue("DisplayIcon", Path.Combine(folder, AppExe));
                 key.SetValue("UninstallString", "\"" + Path.Combine(folder, UninstallerExe) + "\"");
-                key.SetValue("QuietUninstallString", "\"" + Path.Combine(folder, UninstallerExe) + "\" /SILENT");
                 Log("Uninstall entry: " + key.Name);
             }
             if (!string.IsNullOrEmpty(tasks) && tasks.Split(',').Contains("desktopicon", StringComparer.OrdinalIgnoreCase))
