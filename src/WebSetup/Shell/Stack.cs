@@ -77,12 +77,6 @@ internal class Stack : Panel
     /// <summary>The height the children need at the given width.</summary>
     public int HeightFor(int width) => Arrange(width, false);
 
-    public override Size GetPreferredSize(Size proposedSize)
-    {
-        var width = proposedSize.Width > 0 && proposedSize.Width < int.MaxValue ? proposedSize.Width : Width;
-        return new Size(width, HeightFor(width));
-    }
-
     /// <summary>
     /// Places the children (place = true) or only measures them, and returns the height used.
     /// </summary>
