@@ -1,5 +1,5 @@
-// A stand-in for SQL Server: shapes of security statements - CREATE / ALTER / DROP LOGIN, ALTER SERVER ROLE,
-// CREATE / ALTER / DROP USER, ALTER ROLE - applied to the server state.
+// A stand-in for SQL Server: shapes of security statements - CREATE / ALTER LOGIN, ALTER SERVER ROLE,
+// CREATE / ALTER USER, ALTER ROLE - applied to the server state.
 using System.Text.RegularExpressions;
 
 namespace ElraTro.Stubs.SqlServer;
@@ -86,21 +86,6 @@ static partial class Engine
             c.Done();
         });
 
-        Add("DROP LOGIN", @"DROP LOGIN (?<login>{N})", c =>
-        {
-            RequireServerRole(c, "securityadmin");
-            var login = c.State.FindLogin(c.Name("login"));
-            if (login == null || login.Name == "sa")
-                throw new SqlError(15151, 16, $"Cannot drop the login '{c.Name("login")}', because it does not exist or you do not have permission.");
-            if (login == c.S.Login) throw new SqlError(15434, 16, $"Could not drop login '{login.Name}' as the user is currently logged in.");
-            lock (c.State.Sync)
-            {
-                c.State.Logins.Remove(login);
-                c.State.Save();
-            }
-            c.Done();
-        });
-
         Add("ALTER SERVER ROLE ... ADD / DROP MEMBER", @"ALTER SERVER ROLE (?<role>{N}) (?<op>ADD|DROP) MEMBER (?<login>{N})", c =>
         {
             string role = c.Name("role");
@@ -121,7 +106,7 @@ static partial class Engine
             c.Done();
         });
 
-        Add("CREATE USER", @"CREATE USER (?<user>{N})(?:(?: (?:FOR|FROM) LOGIN (?<login>{N}))|(?<without> WITHOUT LOGIN))?(?: WITH DEFAULT_SCHEMA = (?<schema>{N}))?", c =>
+        Add("CREATE USER", @"CREATE USER (?<user>{N})(?: (?:FOR|FROM) LOGIN (?<login>{N}))?", c =>
         {
             RequireDatabaseRole(c, "db_accessadmin");
             var db = c.S.Database;
@@ -130,67 +115,34 @@ static partial class Engine
             {
                 if (Functions.Principals(db, c.State).Any(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
                     throw new SqlError(15023, 16, $"User, group, or role '{name}' already exists in the current database.");
-                var user = new DbUser { Name = name, PrincipalId = db.NextPrincipalId++ };
-                if (!c.Has("without"))
-                {
-                    string loginName = c.Has("login") ? c.Name("login") : name;
-                    var login = c.State.FindLogin(loginName)
-                        ?? throw new SqlError(15007, 16, $"'{loginName}' is not a valid login or you do not have permission.");
-                    if (MappedUser(c, db, login) != null)
-                        throw new SqlError(15063, 16, "The login already has an account under a different user name.");
-                    user.Sid = login.Sid;
-                    user.Type = login.Windows ? "U" : "S";
-                }
-                db.Users.Add(user);
+                string loginName = c.Has("login") ? c.Name("login") : name;
+                var login = c.State.FindLogin(loginName)
+                    ?? throw new SqlError(15007, 16, $"'{loginName}' is not a valid login or you do not have permission.");
+                if (MappedUser(c, db, login) != null)
+                    throw new SqlError(15063, 16, "The login already has an account under a different user name.");
+                db.Users.Add(new DbUser { Name = name, PrincipalId = db.NextPrincipalId++, Sid = login.Sid, Type = login.Windows ? "U" : "S" });
                 c.State.Save();
             }
             c.Done();
         });
 
-        Add("ALTER USER ... WITH", @"ALTER USER (?<user>{N}) WITH (?<opts>.+)", c =>
+        Add("ALTER USER ... WITH", @"ALTER USER (?<user>{N}) WITH LOGIN = (?<login>{N})", c =>
         {
             RequireDatabaseRole(c, "db_accessadmin");
             var db = c.S.Database;
             string name = c.Name("user");
             var user = db.Users.FirstOrDefault(u => u.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                 ?? throw new SqlError(15151, 16, $"Cannot alter the user '{name}', because it does not exist or you do not have permission.");
-            var options = Options(c, c.M.Groups["opts"].Value, "LOGIN", "NAME", "DEFAULT_SCHEMA");
+            string loginName = c.Name("login");
+            var login = c.State.FindLogin(loginName)
+                ?? throw new SqlError(15007, 16, $"'{loginName}' is not a valid login or you do not have permission.");
             lock (c.State.Sync)
             {
-                if (options.TryGetValue("LOGIN", out var loginName))
-                {
-                    var login = c.State.FindLogin(loginName)
-                        ?? throw new SqlError(15007, 16, $"'{loginName}' is not a valid login or you do not have permission.");
-                    var other = MappedUser(c, db, login);
-                    if (other != null && other != user)
-                        throw new SqlError(15063, 16, "The login already has an account under a different user name.");
-                    user.Sid = login.Sid;
-                    user.Type = login.Windows ? "U" : "S";
-                }
-                if (options.TryGetValue("NAME", out var newName))
-                {
-                    if (Functions.Principals(db, c.State).Any(p => p.Name.Equals(newName, StringComparison.OrdinalIgnoreCase)))
-                        throw new SqlError(15023, 16, $"User, group, or role '{newName}' already exists in the current database.");
-                    user.Name = newName;
-                }
-                c.State.Save();
-            }
-            c.Done();
-        });
-
-        Add("DROP USER", @"DROP USER(?<ifexists> IF EXISTS)? (?<user>{N})", c =>
-        {
-            RequireDatabaseRole(c, "db_accessadmin");
-            var db = c.S.Database;
-            var user = db.Users.FirstOrDefault(u => u.Name.Equals(c.Name("user"), StringComparison.OrdinalIgnoreCase));
-            if (user == null)
-            {
-                if (c.Has("ifexists")) { c.Done(); return; }
-                throw new SqlError(15151, 16, $"Cannot drop the user '{c.Name("user")}', because it does not exist or you do not have permission.");
-            }
-            lock (c.State.Sync)
-            {
-                db.Users.Remove(user);
+                var other = MappedUser(c, db, login);
+                if (other != null && other != user)
+                    throw new SqlError(15063, 16, "The login already has an account under a different user name.");
+                user.Sid = login.Sid;
+                user.Type = login.Windows ? "U" : "S";
                 c.State.Save();
             }
             c.Done();
