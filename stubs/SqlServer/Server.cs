@@ -104,7 +104,7 @@ sealed class Server
         var c = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = db.DataFile,
-            Mode = db.ReadOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite,
+            Mode = SqliteOpenMode.ReadWrite,
             Pooling = false,
             DefaultTimeout = 30
         }.ToString());

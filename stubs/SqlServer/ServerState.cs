@@ -53,11 +53,8 @@ sealed class Database
     public string LogicalLog { get; set; }
     public string OwnerSid { get; set; }
     public DateTime Created { get; set; } = DateTime.UtcNow;
-    public bool ReadOnly { get; set; }
     public bool SingleUser { get; set; }
     public bool Offline { get; set; }
-    /// <summary>Other ALTER DATABASE ... SET options (AUTO_CLOSE, PAGE_VERIFY ...), kept as set.</summary>
-    public Dictionary<string, string> Options { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public string Recovery { get; set; } = "SIMPLE";
     public int CompatibilityLevel { get; set; } = 160;
     public List<DbUser> Users { get; set; } = new();

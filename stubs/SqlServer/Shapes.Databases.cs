@@ -483,7 +483,7 @@ static partial class Engine
             db.CompatibilityLevel = set.CompatibilityLevel == 0 ? 160 : set.CompatibilityLevel;
             db.Users = set.Users ?? new List<DbUser>();
             db.NextPrincipalId = Math.Max(5, db.Users.Select(u => u.PrincipalId + 1).DefaultIfEmpty(5).Max());
-            db.ReadOnly = false; db.SingleUser = false; db.Offline = false;
+            db.SingleUser = false; db.Offline = false;
             if (existing == null) c.State.Databases.Add(db);
             c.State.Save();
         }

@@ -20,9 +20,8 @@ sealed class Translator
 
     static readonly Dictionary<string, string> Renamed = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["ISNULL"] = "ifnull", ["LEN"] = "t_len", ["GETDATE"] = "t_getdate", ["GETUTCDATE"] = "t_getutcdate",
-        ["SYSUTCDATETIME"] = "t_getutcdate", ["SYSDATETIME"] = "t_getdate", ["COUNT_BIG"] = "count",
-        ["SCOPE_IDENTITY"] = "last_insert_rowid", ["NEWID"] = "t_newid", ["CHARINDEX"] = "t_charindex",
+        ["ISNULL"] = "ifnull", ["GETUTCDATE"] = "t_getutcdate", ["SYSUTCDATETIME"] = "t_getutcdate", ["COUNT_BIG"] = "count",
+        ["SCOPE_IDENTITY"] = "last_insert_rowid",
         ["UPPER"] = "upper", ["LOWER"] = "lower", ["LTRIM"] = "ltrim", ["RTRIM"] = "rtrim", ["SUBSTRING"] = "substr",
     };
 
@@ -105,8 +104,7 @@ sealed class Translator
                         i = ColumnType(t, i, sb, table, t[i - 1].Value);
                         break;
                     }
-                    if (tok.Value.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase) || tok.Value.StartsWith("__standin", StringComparison.OrdinalIgnoreCase)) throw new SqlError(208, 16, $"Invalid object name '{tok.Value}'.");
-                    if (tok.Is("CURRENT_TIMESTAMP")) { Append(sb, "t_getdate()"); break; }
+                    if (tok.Value.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase)) throw new SqlError(208, 16, $"Invalid object name '{tok.Value}'.");
                     if (tok.Kind == Tok.Quoted || !IsKeyword(tok.Text)) Append(sb, Quote(tok.Value));
                     else Append(sb, tok.Text);
                     break;
