@@ -11,11 +11,8 @@ sealed class BackupSet
 {
     public int Position { get; set; }
     public string BackupName { get; set; }
-    public string BackupDescription { get; set; }
     public string DatabaseName { get; set; }
     public string ServerName { get; set; }
-    public string MachineName { get; set; }
-    public string UserName { get; set; }
     public DateTime BackupStart { get; set; }
     public DateTime BackupFinish { get; set; }
     public DateTime DatabaseCreated { get; set; }
@@ -25,19 +22,13 @@ sealed class BackupSet
     public string LogicalLog { get; set; }
     public string DataFile { get; set; }
     public string LogFile { get; set; }
-    public long LogSize { get; set; }
     public bool CopyOnly { get; set; }
     public bool HasChecksum { get; set; }
     public string Sha256 { get; set; }
     public string OwnerSid { get; set; }
     public List<DbUser> Users { get; set; } = new();
-    public Guid BackupSetGuid { get; set; }
-    public Guid FamilyGuid { get; set; }
-    public long FirstLsn { get; set; }
-    public long LastLsn { get; set; }
 
     [System.Text.Json.Serialization.JsonIgnore] public byte[] Data { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore] public long DataOffset { get; set; }
 }
 
 static class BackupFile
@@ -50,7 +41,6 @@ static class BackupFile
         var existing = !init && File.Exists(path) ? Read(path, withData: true, "BACKUP DATABASE") : new List<BackupSet>();
         set.Position = existing.Count + 1;
         set.Sha256 = Convert.ToHexString(SHA256.HashData(data));
-        set.LastLsn = set.FirstLsn + data.Length / 8192 + 1;
         string tmp = path + ".tmp";
         using (var f = new FileStream(tmp, FileMode.Create, FileAccess.Write))
         {
@@ -90,7 +80,6 @@ static class BackupFile
                 int headerLength = BitConverter.ToInt32(all, pos); pos += 4;
                 var set = JsonSerializer.Deserialize<BackupSet>(all.AsSpan(pos, headerLength)); pos += headerLength;
                 long dataLength = BitConverter.ToInt64(all, pos); pos += 8;
-                set.DataOffset = pos;
                 if (pos + dataLength > all.Length) throw BadMedia(path, operation);
                 if (withData) set.Data = all.AsSpan(pos, (int)dataLength).ToArray();
                 pos += (int)dataLength;

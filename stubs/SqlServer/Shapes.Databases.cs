@@ -245,20 +245,16 @@ static partial class Engine
             throw new SqlError(262, 14, $"BACKUP DATABASE permission denied in database '{db.Name}'.") { Next = terminating };
         if (c.S.Server.IsOffline(db)) throw new SqlError(942, 14, $"Database '{db.Name}' cannot be opened because it is offline.") { Next = terminating };
         bool init = false, copyOnly = false, checksum = false;
-        string backupName = null, description = null;
+        string backupName = null;
         foreach (var o in WithOptions(c))
         {
             string key = o[0].Text.ToUpperInvariant();
             switch (key)
             {
-                case "INIT": case "FORMAT": init = true; break;
-                case "NOINIT": case "NOFORMAT": case "SKIP": case "NOSKIP": case "NOREWIND": case "REWIND": case "NOUNLOAD": case "UNLOAD":
-                case "COMPRESSION": case "NO_COMPRESSION": case "STOP_ON_ERROR": case "CONTINUE_AFTER_ERROR": case "NO_CHECKSUM": break;
-                case "STATS": case "BUFFERCOUNT": case "MAXTRANSFERSIZE": case "BLOCKSIZE": case "MEDIANAME": case "MEDIADESCRIPTION": case "RETAINDAYS": break;
+                case "INIT": init = true; break;
                 case "COPY_ONLY": copyOnly = true; break;
                 case "CHECKSUM": checksum = true; break;
                 case "NAME": backupName = c.Value(o[^1].Text); break;
-                case "DESCRIPTION": description = c.Value(o[^1].Text); break;
                 default: throw SqlError.Syntax(o[0].Text);
             }
         }
@@ -270,13 +266,10 @@ static partial class Engine
         var start = DateTime.Now;
         var set = new BackupSet
         {
-            BackupName = backupName, BackupDescription = description, DatabaseName = db.Name,
-            ServerName = c.S.Server.ServerName, MachineName = Environment.MachineName, UserName = c.S.Login.Name,
+            BackupName = backupName, DatabaseName = db.Name, ServerName = c.S.Server.ServerName,
             BackupStart = start, BackupFinish = DateTime.Now, DatabaseCreated = db.Created, Recovery = db.Recovery,
             CompatibilityLevel = db.CompatibilityLevel, LogicalData = db.LogicalData, LogicalLog = db.LogicalLog,
-            DataFile = db.DataFile, LogFile = db.LogFile, LogSize = File.Exists(db.LogFile) ? new FileInfo(db.LogFile).Length : 0,
-            CopyOnly = copyOnly, HasChecksum = checksum, OwnerSid = db.OwnerSid, Users = db.Users,
-            BackupSetGuid = Guid.NewGuid(), FamilyGuid = Guid.NewGuid(), FirstLsn = DateTime.UtcNow.Ticks / 10000
+            DataFile = db.DataFile, LogFile = db.LogFile, CopyOnly = copyOnly, HasChecksum = checksum, OwnerSid = db.OwnerSid, Users = db.Users
         };
         try { set = BackupFile.Write(path, set, data, init); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -307,17 +300,8 @@ static partial class Engine
         finally { try { File.Delete(tmp); } catch (IOException) { } }
     }
 
-    static (List<BackupSet> Sets, BackupSet Set) ReadSet(Ctx c, string path, string operation, bool withData)
-    {
-        int file = 1;
-        foreach (var o in WithOptions(c))
-            if (o[0].Is("FILE") && o.Count == 3) file = int.Parse(c.Value(o[2].Text));
-        var sets = BackupFile.Read(path, withData, operation);
-        foreach (var s in sets) s.BackupDescription ??= null;
-        if (file < 1 || file > sets.Count)
-            throw new SqlError(3206, 16, $"No entry in sysdevices for backup device '{path}'. Update sysdevices and rerun statement.") { Next = BackupFile.Terminating(operation) };
-        return (sets, sets[file - 1]);
-    }
+    /// <summary>The first backup set in the file, as RESTORE reads it when no FILE = n is given.</summary>
+    static BackupSet ReadSet(string path, string operation, bool withData) => BackupFile.Read(path, withData, operation)[0];
 
     static void RestoreInfo(Ctx c)
     {
@@ -327,25 +311,25 @@ static partial class Engine
         if (!CanCreateDatabases(c) && !c.State.InServerRole(c.S.Login, "sysadmin"))
             throw new SqlError(262, 14, "CREATE DATABASE permission denied in database 'master'.") { Next = BackupFile.Terminating(operation) };
         foreach (var o in WithOptions(c))
-            if (!(o[0].Is("FILE") || o[0].Is("CHECKSUM") || o[0].Is("NO_CHECKSUM") || o[0].Is("LOADHISTORY") || o[0].Is("NOUNLOAD") || o[0].Is("NOREWIND") || o[0].Is("STATS") || o[0].Is("CONTINUE_AFTER_ERROR") || o[0].Is("STOP_ON_ERROR")))
+            if (!o[0].Is("CHECKSUM"))
                 throw SqlError.Syntax(o[0].Text);
         switch (kind)
         {
             case "HEADERONLY":
             {
                 var sets = BackupFile.Read(path, withData: false, operation);
-                c.Results(Header(sets, path));
+                c.Results(Header(sets));
                 break;
             }
             case "FILELISTONLY":
             {
-                var (_, set) = ReadSet(c, path, operation, withData: false);
-                c.Results(FileList(set, path));
+                var set = ReadSet(path, operation, withData: false);
+                c.Results(FileList(set));
                 break;
             }
             case "VERIFYONLY":
             {
-                var (_, set) = ReadSet(c, path, operation, withData: true);
+                var set = ReadSet(path, operation, withData: true);
                 var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(set.Data));
                 if (!hash.Equals(set.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new SqlError(3189, 16, $"Damage to the backup set was detected.") { Next = BackupFile.Terminating(operation) };
@@ -356,61 +340,28 @@ static partial class Engine
         }
     }
 
-    static ResultSet Header(List<BackupSet> sets, string path)
+    /// <summary>RESTORE HEADERONLY: the columns that carry what BACKUP DATABASE recorded (DatabaseRestore reads the names and dates).</summary>
+    static ResultSet Header(List<BackupSet> sets)
     {
         var rs = new ResultSet();
-        void Col(string name, SqlType type, int precision = 0) =>
-            rs.Columns.Add(new Column(name, type) { Precision = precision == 0 ? 38 : precision, Scale = 0 });
-        Col("BackupName", SqlType.NVarChar); Col("BackupDescription", SqlType.NVarChar); Col("BackupType", SqlType.SmallInt);
-        Col("ExpirationDate", SqlType.DateTime); Col("Compressed", SqlType.TinyInt); Col("Position", SqlType.SmallInt);
-        Col("DeviceType", SqlType.TinyInt); Col("UserName", SqlType.NVarChar); Col("ServerName", SqlType.NVarChar);
-        Col("DatabaseName", SqlType.NVarChar); Col("DatabaseVersion", SqlType.Int); Col("DatabaseCreationDate", SqlType.DateTime);
-        Col("BackupSize", SqlType.Decimal, 20); Col("FirstLSN", SqlType.Decimal, 25); Col("LastLSN", SqlType.Decimal, 25);
-        Col("CheckpointLSN", SqlType.Decimal, 25); Col("DatabaseBackupLSN", SqlType.Decimal, 25); Col("BackupStartDate", SqlType.DateTime);
-        Col("BackupFinishDate", SqlType.DateTime); Col("SortOrder", SqlType.SmallInt); Col("CodePage", SqlType.SmallInt);
-        Col("UnicodeLocaleId", SqlType.Int); Col("UnicodeComparisonStyle", SqlType.Int); Col("CompatibilityLevel", SqlType.TinyInt);
-        Col("SoftwareVendorId", SqlType.Int); Col("SoftwareVersionMajor", SqlType.Int); Col("SoftwareVersionMinor", SqlType.Int);
-        Col("SoftwareVersionBuild", SqlType.Int); Col("MachineName", SqlType.NVarChar); Col("Flags", SqlType.Int);
-        Col("BindingID", SqlType.Guid); Col("RecoveryForkID", SqlType.Guid); Col("Collation", SqlType.NVarChar);
-        Col("FamilyGUID", SqlType.Guid); Col("HasBulkLoggedData", SqlType.Bit); Col("IsSnapshot", SqlType.Bit);
-        Col("IsReadOnly", SqlType.Bit); Col("IsSingleUser", SqlType.Bit); Col("HasBackupChecksums", SqlType.Bit);
-        Col("IsDamaged", SqlType.Bit); Col("BeginsLogChain", SqlType.Bit); Col("HasIncompleteMetaData", SqlType.Bit);
-        Col("IsForceOffline", SqlType.Bit); Col("IsCopyOnly", SqlType.Bit); Col("FirstRecoveryForkID", SqlType.Guid);
-        Col("ForkPointLSN", SqlType.Decimal, 25); Col("RecoveryModel", SqlType.NVarChar); Col("DifferentialBaseLSN", SqlType.Decimal, 25);
-        Col("DifferentialBaseGUID", SqlType.Guid); Col("BackupTypeDescription", SqlType.NVarChar); Col("BackupSetGUID", SqlType.Guid);
-        Col("CompressedBackupSize", SqlType.BigInt); Col("Containment", SqlType.TinyInt);
-        var v = Server.ProductVersion.Split('.').Select(int.Parse).ToArray();
-        long fileSize = File.Exists(path) ? new FileInfo(path).Length : 0;
-        foreach (var s in sets)
+        rs.Columns.AddRange(new[]
         {
-            long size = s.LastLsn - s.FirstLsn;
-            rs.Rows.Add(new object[]
-            {
-                s.BackupName, s.BackupDescription, 1, null, 0, s.Position, 2, s.UserName, s.ServerName, s.DatabaseName, 957, s.DatabaseCreated,
-                size * 8192m, s.FirstLsn * 100000m, s.LastLsn * 100000m, s.FirstLsn * 100000m, 0m, s.BackupStart,
-                s.BackupFinish, 52, 0, 1033, 196609, s.CompatibilityLevel, 4608, v[0], v[1], v[2], s.MachineName, s.HasChecksum ? 528 : 512,
-                s.FamilyGuid, s.FamilyGuid, Server.Collation, s.FamilyGuid, false, false, false, false, s.HasChecksum, false, false, false,
-                false, s.CopyOnly, s.FamilyGuid, null, s.Recovery, null, null, "Database", s.BackupSetGuid, fileSize, 0
-            });
-        }
+            new Column("BackupName", SqlType.NVarChar), new Column("Position", SqlType.SmallInt), new Column("ServerName", SqlType.NVarChar),
+            new Column("DatabaseName", SqlType.NVarChar), new Column("BackupStartDate", SqlType.DateTime), new Column("BackupFinishDate", SqlType.DateTime),
+            new Column("HasBackupChecksums", SqlType.Bit), new Column("IsCopyOnly", SqlType.Bit), new Column("RecoveryModel", SqlType.NVarChar),
+        });
+        foreach (var s in sets)
+            rs.Rows.Add(new object[] { s.BackupName, s.Position, s.ServerName, s.DatabaseName, s.BackupStart, s.BackupFinish, s.HasChecksum, s.CopyOnly, s.Recovery });
         return rs;
     }
 
-    static ResultSet FileList(BackupSet s, string path)
+    /// <summary>RESTORE FILELISTONLY: each file's logical and physical name and type (D data, L log), as RESTORE ... WITH MOVE names them.</summary>
+    static ResultSet FileList(BackupSet s)
     {
         var rs = new ResultSet();
-        void Col(string name, SqlType type, int precision = 0) =>
-            rs.Columns.Add(new Column(name, type) { Precision = precision == 0 ? 38 : precision, Scale = 0 });
-        Col("LogicalName", SqlType.NVarChar); Col("PhysicalName", SqlType.NVarChar); Col("Type", SqlType.NVarChar);
-        Col("FileGroupName", SqlType.NVarChar); Col("Size", SqlType.Decimal, 20); Col("MaxSize", SqlType.Decimal, 20);
-        Col("FileId", SqlType.BigInt); Col("CreateLSN", SqlType.Decimal, 25); Col("DropLSN", SqlType.Decimal, 25);
-        Col("UniqueId", SqlType.Guid); Col("ReadOnlyLSN", SqlType.Decimal, 25); Col("ReadWriteLSN", SqlType.Decimal, 25);
-        Col("BackupSizeInBytes", SqlType.BigInt); Col("SourceBlockSize", SqlType.Int); Col("FileGroupId", SqlType.Int);
-        Col("LogGroupGUID", SqlType.Guid); Col("DifferentialBaseLSN", SqlType.Decimal, 25); Col("DifferentialBaseGUID", SqlType.Guid);
-        Col("IsReadOnly", SqlType.Bit); Col("IsPresent", SqlType.Bit); Col("TDEThumbprint", SqlType.VarBinary); Col("SnapshotUrl", SqlType.NVarChar);
-        long dataSize = (s.LastLsn - s.FirstLsn) * 8192;
-        rs.Rows.Add(new object[] { s.LogicalData, s.DataFile, "D", "PRIMARY", (decimal)dataSize, 35184372080640m, 1L, 0m, 0m, s.FamilyGuid, 0m, 0m, dataSize, 512, 1, null, 0m, null, false, true, null, null });
-        rs.Rows.Add(new object[] { s.LogicalLog, s.LogFile, "L", null, (decimal)s.LogSize, 2199023255552m, 2L, 0m, 0m, s.BackupSetGuid, 0m, 0m, 0L, 512, 0, null, 0m, null, false, true, null, null });
+        rs.Columns.AddRange(new[] { new Column("LogicalName", SqlType.NVarChar), new Column("PhysicalName", SqlType.NVarChar), new Column("Type", SqlType.NVarChar), new Column("FileId", SqlType.BigInt) });
+        rs.Rows.Add(new object[] { s.LogicalData, s.DataFile, "D", 1L });
+        rs.Rows.Add(new object[] { s.LogicalLog, s.LogFile, "L", 2L });
         return rs;
     }
 
@@ -432,13 +383,11 @@ static partial class Engine
                     if (o.Count != 4 || !o[2].Is("TO")) throw SqlError.Syntax(o[0].Text);
                     moves[c.Value(o[1].Text) ?? ""] = c.Value(o[3].Text);
                     break;
-                case "FILE": case "RECOVERY": case "STATS": case "CHECKSUM": case "NO_CHECKSUM": case "NOUNLOAD": case "NOREWIND": case "UNLOAD":
-                case "KEEP_REPLICATION": case "KEEP_CDC": case "BUFFERCOUNT": case "MAXTRANSFERSIZE": case "BLOCKSIZE": case "CONTINUE_AFTER_ERROR": case "STOP_ON_ERROR":
-                case "ENABLE_BROKER": case "NEW_BROKER": case "ERROR_BROKER_CONVERSATIONS": break;
+                case "RECOVERY": break;
                 default: throw SqlError.Syntax(o[0].Text);
             }
         }
-        var (_, set) = ReadSet(c, path, operation, withData: true);
+        var set = ReadSet(path, operation, withData: true);
         lock (c.State.Sync)
         {
             var existing = c.State.FindDatabase(name);
