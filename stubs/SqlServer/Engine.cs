@@ -115,7 +115,6 @@ static partial class Engine
                 try
                 {
                     shape.Run(ctx);
-                    s.LastError = 0;
                 }
                 catch (SqliteException e) when (Map(e, s) is { } mapped)
                 {

@@ -9,8 +9,6 @@ sealed class Server
 {
     public const string ProductVersion = "16.0.1000.6";
     public const string Collation = "SQL_Latin1_General_CP1_CI_AS";
-    public static string VersionText =>
-        $"Microsoft SQL Server 2022 (RTM) - {ProductVersion} (X64) \n\tOct  8 2022 05:58:25 \n\tCopyright (C) 2022 Microsoft Corporation\n\tExpress Edition (64-bit) on Linux (stand-in over SQLite)\n";
 
     public ServerState State { get; }
     public string InstanceName { get; }

@@ -14,7 +14,6 @@ sealed class Session : IDisposable
     public SqliteConnection Connection { get; private set; }
     public int Spid { get; }
     public long RowCount { get; set; }
-    public int LastError { get; set; }
     public bool InTransaction { get; private set; }
     public Dictionary<string, object> Parameters { get; private set; } = new(StringComparer.OrdinalIgnoreCase);
 
@@ -175,7 +174,7 @@ sealed class Session : IDisposable
     void Reset(bool rollback, Reply reply)
     {
         if (rollback && InTransaction) EndTransaction(false, null);
-        RowCount = 0; LastError = 0;
+        RowCount = 0;
         if (!Database.Name.Equals(_loginDatabase, StringComparison.OrdinalIgnoreCase))
         {
             var db = Server.State.FindDatabase(_loginDatabase);
@@ -375,7 +374,6 @@ sealed class Reply
     public void Error(SqlError e)
     {
         _error = true;
-        _s.LastError = e.Number;
         for (var x = e; x != null; x = x.Next)
             _current.Message(true, x.Number, x.State, x.Severity, x.Message, _s.Server.ServerName);
         _done.Add((_current.ToArray(), TokenWriter.DoneError, 0, 0));

@@ -6,7 +6,7 @@ static partial class Engine
 {
     static void TableShapes()
     {
-        Add("SELECT", @"(?:SELECT|WITH) .+", c =>
+        Add("SELECT", @"SELECT .+", c =>
         {
             CheckTables(c, "SELECT", "db_datareader");
             var rs = Query(c.S, c.Tokens);

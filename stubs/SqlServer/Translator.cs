@@ -12,7 +12,7 @@ sealed class Translation
     public List<(string Name, string Type)> SelectList;
 }
 
-/// <summary>Rewrites tokens: [names] and dbo. prefixes, N'' strings, T-SQL functions, TOP, CREATE TABLE column types.</summary>
+/// <summary>Rewrites tokens: [names] and dbo. prefixes, N'' strings, T-SQL functions, CREATE TABLE column types.</summary>
 sealed class Translator
 {
     readonly Session _s;
@@ -20,16 +20,13 @@ sealed class Translator
 
     static readonly Dictionary<string, string> Renamed = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["ISNULL"] = "ifnull", ["GETUTCDATE"] = "t_getutcdate", ["SYSUTCDATETIME"] = "t_getutcdate", ["COUNT_BIG"] = "count",
-        ["SCOPE_IDENTITY"] = "last_insert_rowid",
-        ["UPPER"] = "upper", ["LOWER"] = "lower", ["LTRIM"] = "ltrim", ["RTRIM"] = "rtrim", ["SUBSTRING"] = "substr",
+        ["SYSUTCDATETIME"] = "t_getutcdate",
     };
 
     public Translation Translate(List<Token> t, bool createTable = false)
     {
         var tr = new Translation();
         var sb = new StringBuilder();
-        string limit = null;
         int start = 0;
         if (t.Count > 0 && t[0].Is("INSERT") && !(t.Count > 1 && t[1].Is("INTO")))
         {
@@ -45,33 +42,15 @@ sealed class Translator
             var tok = t[i];
             if (tok.IsSym("(")) depth++;
             if (tok.IsSym(")")) depth--;
-            // TOP n / TOP (n) on the outer SELECT becomes LIMIT n.
-            if (tok.Is("TOP") && i > 0 && (t[i - 1].Is("SELECT") || t[i - 1].Is("DISTINCT")) && depth == 0)
-            {
-                if (t[i + 1].IsSym("(")) { limit = t[i + 2].Kind == Tok.Variable ? Param(tr, t[i + 2].Text) : t[i + 2].Text; i += 3; }
-                else { limit = t[i + 1].Kind == Tok.Variable ? Param(tr, t[i + 1].Text) : t[i + 1].Text; i += 1; }
-                continue;
-            }
-            // Table hints WITH (NOLOCK) and the like are dropped.
-            if (tok.Is("WITH") && i + 2 < t.Count && t[i + 1].IsSym("(") && (t[i + 2].Is("NOLOCK") || t[i + 2].Is("UPDLOCK") || t[i + 2].Is("HOLDLOCK") || t[i + 2].Is("ROWLOCK") || t[i + 2].Is("READPAST") || t[i + 2].Is("TABLOCK")))
-            {
-                while (!t[i].IsSym(")")) i++;
-                continue;
-            }
             switch (tok.Kind)
             {
                 case Tok.String: Append(sb, "'" + tok.Value.Replace("'", "''") + "'"); break;
-                case Tok.Number:
-                    Append(sb, tok.Text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? "X'" + tok.Text[2..] + "'" : tok.Text);
-                    break;
+                case Tok.Number: Append(sb, tok.Text); break;
                 case Tok.Variable:
                     if (tok.Text.StartsWith("@@")) Append(sb, Global(tok.Text));
                     else Append(sb, Param(tr, tok.Text));
                     break;
-                case Tok.Symbol:
-                    if (tok.Text == "+" && IsStringish(t, i)) Append(sb, "||");
-                    else Append(sb, tok.Text);
-                    break;
+                case Tok.Symbol: Append(sb, tok.Text); break;
                 default:
                 {
                     // Multi-part names: [db].[schema].[object], schema.object, sys.view.
@@ -86,7 +65,6 @@ sealed class Translator
                     }
                     bool call = i + 1 < t.Count && t[i + 1].IsSym("(") && tok.Kind == Tok.Word;
                     if (call && tok.Is("CAST")) { i = Cast(t, i, sb, tr); break; }
-                    if (call && tok.Is("CONVERT")) { i = Convert(t, i, sb, tr); break; }
                     if (call && Renamed.TryGetValue(tok.Text, out var renamed)) { Append(sb, renamed); break; }
                     if (tok.Is("IDENTITY") && createTable && call) { i += 1; while (!t[i].IsSym(")")) i++; Append(sb, "PRIMARY KEY AUTOINCREMENT"); break; }
                     if (createTable && (tok.Is("CLUSTERED") || tok.Is("NONCLUSTERED"))) break;
@@ -111,7 +89,6 @@ sealed class Translator
                 }
             }
         }
-        if (limit != null) Append(sb, "LIMIT " + limit);
         tr.Sql = sb.ToString();
         return tr;
     }
@@ -122,7 +99,6 @@ sealed class Translator
         var items = new List<(string, string)>();
         int i = 1;
         if (i < t.Count && t[i].Is("DISTINCT")) i++;
-        if (i < t.Count && t[i].Is("TOP")) i += t[i + 1].IsSym("(") ? 4 : 2;
         var current = new List<Token>();
         int depth = 0;
         for (; i <= t.Count; i++)
@@ -173,19 +149,10 @@ sealed class Translator
         return name;
     }
 
-    string Global(string name) => name.ToUpperInvariant() switch
-    {
-        "@@ROWCOUNT" => _s.RowCount.ToString(),
-        "@@VERSION" => "'" + Server.VersionText.Replace("'", "''") + "'",
-        "@@SERVERNAME" => "'" + _s.Server.ServerName.Replace("'", "''") + "'",
-        "@@SPID" => _s.Spid.ToString(),
-        "@@TRANCOUNT" => (_s.InTransaction ? 1 : 0).ToString(),
-        "@@ERROR" => _s.LastError.ToString(),
-        "@@IDENTITY" => "last_insert_rowid()",
-        "@@LANGUAGE" => "'us_english'",
-        "@@MICROSOFTVERSION" => "268436456",
-        _ => throw new SqlError(137, 15, $"Must declare the scalar variable \"{name}\".")
-    };
+    /// <summary>@@ROWCOUNT, which LanProfileStore's upsert reads; other globals are not declared here.</summary>
+    string Global(string name) => name.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase)
+        ? _s.RowCount.ToString()
+        : throw new SqlError(137, 15, $"Must declare the scalar variable \"{name}\".");
 
     string Name(Translation tr, List<Token> parts)
     {
@@ -229,30 +196,6 @@ sealed class Translator
         foreach (var p in inner.Parameters) tr.Parameters.Add(p);
         foreach (var v in inner.SysViews) tr.SysViews.Add(v);
         Append(sb, "CAST(" + inner.Sql + " AS " + Affinity(t[asAt + 1].Text) + ")");
-        return close;
-    }
-
-    int Convert(List<Token> t, int i, StringBuilder sb, Translation tr)
-    {
-        int close = Close(t, i + 1);
-        int comma = i + 3, depth = 0;
-        for (; comma < close; comma++)
-        {
-            if (t[comma].IsSym("(")) depth++;
-            if (t[comma].IsSym(")")) depth--;
-            if (depth == 0 && t[comma].IsSym(",")) break;
-        }
-        int end = comma + 1, d2 = 0;
-        for (; end < close; end++)
-        {
-            if (t[end].IsSym("(")) d2++;
-            if (t[end].IsSym(")")) d2--;
-            if (d2 == 0 && t[end].IsSym(",")) break;
-        }
-        var inner = Translate(t.GetRange(comma + 1, end - comma - 1));
-        foreach (var p in inner.Parameters) tr.Parameters.Add(p);
-        foreach (var v in inner.SysViews) tr.SysViews.Add(v);
-        Append(sb, "CAST(" + inner.Sql + " AS " + Affinity(t[i + 2].Text) + ")");
         return close;
     }
 
@@ -325,10 +268,6 @@ sealed class Translator
         }
         return false;
     }
-
-    /// <summary>'a' + x: T-SQL concatenates when either side is a string.</summary>
-    static bool IsStringish(List<Token> t, int i) =>
-        i > 0 && t[i - 1].Kind == Tok.String || i + 1 < t.Count && t[i + 1].Kind == Tok.String;
 
     static readonly HashSet<string> Keywords = new(StringComparer.OrdinalIgnoreCase)
     {
