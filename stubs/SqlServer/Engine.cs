@@ -152,10 +152,7 @@ static partial class Engine
     static object ToSqlite(object v) => v switch
     {
         null => DBNull.Value,
-        bool b => b ? 1L : 0L,
-        decimal d => (double)d,
         DateTime t => Functions.Now(t),
-        Guid g => g.ToString().ToUpperInvariant(),
         _ => v
     };
 
@@ -263,16 +260,6 @@ static partial class Engine
         if (t.StartsWith("DATETIME2") || t.StartsWith("DATETIMEOFFSET")) return new Column(name, SqlType.DateTime2);
         if (t.StartsWith("DATETIME") || t.StartsWith("SMALLDATETIME")) return new Column(name, SqlType.DateTime);
         if (t.StartsWith("DATE")) return new Column(name, SqlType.Date);
-        if (t.StartsWith("UNIQUEIDENTIFIER")) return new Column(name, SqlType.Guid);
-        if (t.StartsWith("DECIMAL") || t.StartsWith("NUMERIC") || t.Contains("MONEY"))
-        {
-            var m = Regex.Match(declared, @"\((\d+)\s*,\s*(\d+)\)");
-            return new Column(name, SqlType.Decimal)
-            {
-                Precision = m.Success ? int.Parse(m.Groups[1].Value) : t.Contains("MONEY") ? 19 : 18,
-                Scale = m.Success ? int.Parse(m.Groups[2].Value) : t.Contains("MONEY") ? 4 : 0
-            };
-        }
         if (t.StartsWith("FLOAT") || t.StartsWith("REAL") || t.StartsWith("DOUBLE")) return new Column(name, SqlType.Float);
         return Text(name, present);
     }
@@ -290,7 +277,6 @@ static partial class Engine
             return c.Type switch
             {
                 SqlType.DateTime or SqlType.DateTime2 or SqlType.Date => v is string s ? DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces) : v,
-                SqlType.Guid => v is byte[] b && b.Length == 16 ? new Guid(b) : Guid.Parse(Convert.ToString(v)),
                 SqlType.VarBinary => v is byte[] ? v : System.Text.Encoding.UTF8.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture)),
                 SqlType.Int or SqlType.BigInt or SqlType.SmallInt or SqlType.TinyInt or SqlType.Bit => v is double d ? (long)d : Convert.ToInt64(v, CultureInfo.InvariantCulture),
                 _ => v

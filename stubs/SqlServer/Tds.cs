@@ -170,8 +170,6 @@ sealed class TokenWriter
             case SqlType.BigInt: Byte(0x26); Byte(8); break;
             case SqlType.Bit: Byte(0x68); Byte(1); break;
             case SqlType.Float: Byte(0x6D); Byte(8); break;
-            case SqlType.Decimal: Byte(0x6A); Byte(17); Byte((byte)c.Precision); Byte((byte)c.Scale); break;
-            case SqlType.Guid: Byte(0x24); Byte(16); break;
             case SqlType.DateTime: Byte(0x6F); Byte(8); break;
             case SqlType.Date: Byte(0x28); break;
             case SqlType.DateTime2: Byte(0x2A); Byte(7); break;
@@ -197,17 +195,6 @@ sealed class TokenWriter
             }
             case SqlType.Bit: if (isNull) Byte(0); else { Byte(1); Byte((byte)(Convert.ToInt64(v) != 0 ? 1 : 0)); } return;
             case SqlType.Float: if (isNull) Byte(0); else { Byte(8); Long(BitConverter.DoubleToInt64Bits(Convert.ToDouble(v))); } return;
-            case SqlType.Decimal:
-            {
-                if (isNull) { Byte(0); return; }
-                decimal d = Math.Round(Convert.ToDecimal(v), c.Scale);
-                var scaled = new System.Numerics.BigInteger(Math.Abs(d) * Pow10(c.Scale));
-                Byte(17); Byte((byte)(d < 0 ? 0 : 1));
-                var bytes = new byte[16]; scaled.TryWriteBytes(bytes, out _, isUnsigned: true);
-                Bytes(bytes);
-                return;
-            }
-            case SqlType.Guid: if (isNull) Byte(0); else { Byte(16); Bytes((v is Guid g ? g : Guid.Parse(Convert.ToString(v))).ToByteArray()); } return;
             case SqlType.DateTime:
             {
                 if (isNull) { Byte(0); return; }
@@ -253,18 +240,15 @@ sealed class TokenWriter
         if (data.Length > 0) { Int(data.Length); Bytes(data); }
         Int(0);
     }
-
-    static decimal Pow10(int n) { decimal r = 1; for (int i = 0; i < n; i++) r *= 10; return r; }
 }
 
-enum SqlType { TinyInt, SmallInt, Int, BigInt, Bit, Float, Decimal, Guid, DateTime, Date, DateTime2, NVarChar, VarBinary }
+enum SqlType { TinyInt, SmallInt, Int, BigInt, Bit, Float, DateTime, Date, DateTime2, NVarChar, VarBinary }
 
 sealed class Column
 {
     public string Name;
     public SqlType Type;
     public bool Max;
-    public int Precision = 38, Scale;
     public Column(string name, SqlType type, bool max = false) { Name = name; Type = type; Max = max; }
 }
 
