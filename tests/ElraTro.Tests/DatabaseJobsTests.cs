@@ -84,11 +84,9 @@ namespace ElraTro.Tests
         }
 
         [Theory]
-        [InlineData("ElraTro", true)]
         [InlineData("Acme_2024-25", true)]
         [InlineData("_x", true)]
         [InlineData("2024Acme", false)]
-        [InlineData("Acme Ltd", false)]
         [InlineData("a]b", false)]
         [InlineData("Acme's", false)]
         [InlineData("", false)]

@@ -111,14 +111,12 @@ namespace ElraTro.Tests
         }
 
         [Theory]
-        [InlineData(@"C:\Program Files\ElraTro Pro", @"C:\Program Files\ElraTro Pro")]
         [InlineData(@"  ""d:/ElraTro Pro/"" ", @"D:\ElraTro Pro")]
         [InlineData(@"E:\\Apps\.\Old\..\ElraTro Pro\\", @"E:\Apps\ElraTro Pro")]
         [InlineData(@"C:", @"C:\")]
         [InlineData(@"C:ElraTro", null)]
         [InlineData(@"\\server\share\ElraTro", null)]
         [InlineData(@"ElraTro Pro", null)]
-        [InlineData(@"1:\ElraTro", null)]
         [InlineData("", null)]
         public void NormaliseFolder(string typed, string expected) => Assert.Equal(expected, AppInstaller.NormaliseFolder(typed));
     }

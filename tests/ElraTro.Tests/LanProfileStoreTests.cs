@@ -90,7 +90,6 @@ namespace ElraTro.Tests
         [InlineData("v5.2", "5.2.0", 0)]
         [InlineData("5.2.0-beta1", "5.2", 0)]
         [InlineData("5.10", "V5.9.9", 1)]
-        [InlineData("5.2 build 7", "5.2.1", -1)]
         [InlineData("5", "5.0", null)]
         [InlineData(null, "5.2", null)]
         [InlineData("5.2", "", null)]

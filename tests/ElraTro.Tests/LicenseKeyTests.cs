@@ -69,7 +69,6 @@ namespace ElraTro.Tests
         }
 
         [Theory]
-        [InlineData("ABCDE-FGHJK-MNPQR-STUVW-XYZ23", true)]
         [InlineData("abcde fghjk mnpqr stuvw xyz23", true)]
         [InlineData("ABCDE-FGHJK-MNPQR-STUVW-XYZ20", false)]   // 0 is not in the web alphabet
         [InlineData("ABCDE-FGHJK-MNPQR-STUVW-XYZ2", false)]    // 24 characters

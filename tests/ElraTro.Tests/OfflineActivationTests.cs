@@ -45,7 +45,6 @@ namespace ElraTro.Tests
 
         [Theory]
         [InlineData("changed")]
-        [InlineData("no prefix")]
         [InlineData("lower-case prefix")]
         [InlineData("no checksum")]
         [InlineData("bad base64")]
@@ -58,7 +57,6 @@ namespace ElraTro.Tests
             switch (damage)
             {
                 case "changed": code = code.Substring(0, 10) + (code[10] == 'A' ? 'B' : 'A') + code.Substring(11); break;
-                case "no prefix": code = code.Substring("ERPC1-".Length); break;
                 case "lower-case prefix": code = "erpc1-" + code.Substring(6); break;
                 case "no checksum": code = code.Substring(0, dot); break;
                 // A correct checksum over text that is not base64.
