@@ -16,14 +16,12 @@ namespace ElraTro.Tests.Support
     /// </summary>
     public sealed class LicenseServerStandIn : IDisposable
     {
-        public static readonly string Program = Repo.File("stubs", "LicenseServer", "bin", "Debug", "net10.0", "LicenseServer.dll");
+        private static readonly string Program = Repo.File("stubs", "LicenseServer", "bin", "Debug", "net10.0", "LicenseServer.dll");
 
         private readonly Process _process;
 
         /// <summary>The server's base address, "http://127.0.0.1:PORT/".</summary>
         public string Url { get; }
-
-        public int Port { get; }
 
         public LicenseServerStandIn()
         {
@@ -33,11 +31,11 @@ namespace ElraTro.Tests.Support
             // A port just freed can be taken by someone else before the stand-in binds it, so try a few.
             for (var attempt = 0; ; attempt++)
             {
-                Port = FreePort();
+                var port = FreePort();
                 var ready = new ManualResetEventSlim();
                 var process = new Process
                 {
-                    StartInfo = new ProcessStartInfo("dotnet", "\"" + Program + "\" " + Port)
+                    StartInfo = new ProcessStartInfo("dotnet", "\"" + Program + "\" " + port)
                     {
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
@@ -56,7 +54,7 @@ namespace ElraTro.Tests.Support
                 if (ready.IsSet)
                 {
                     _process = process;
-                    Url = "http://127.0.0.1:" + Port + "/";
+                    Url = "http://127.0.0.1:" + port + "/";
                     return;
                 }
 

@@ -93,14 +93,14 @@ namespace ElraTro.Tests.Support
             BrowserAvailable = m.Groups[2].Value == "browser";
         }
 
-        /// <summary>A connection string for a SQL login (sa by default) to a database.</summary>
-        public string ConnectionString(string database = "master", string user = "sa", string password = null, bool viaInstance = false) =>
+        /// <summary>A connection string for sa to a database.</summary>
+        public string ConnectionString(string database = "master", bool viaInstance = false) =>
             new SqlConnectionStringBuilder
             {
                 DataSource = viaInstance ? InstanceServer : ServerName,
                 InitialCatalog = database,
-                UserID = user,
-                Password = password ?? SaPassword,
+                UserID = "sa",
+                Password = SaPassword,
                 ConnectTimeout = 15
             }.ConnectionString;
 
