@@ -106,46 +106,42 @@ namespace ElraTro.Tests.Support
         /// Starts watching for the next modal window with this caption (a message box); when it
         /// opens, hands its texts to the caller and clicks the button with the given text.
         /// </summary>
-        public static Task<string> Answer(string caption, string button)
+        public static Task<string> Answer(string caption, string button) => WhenOpen(caption, box =>
         {
-            var seen = new TaskCompletionSource<string>();
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (_, _) =>
-            {
-                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption && f.Visible);
-                if (box == null) return;
-                timer.Stop();
-                timer.Dispose();
-                seen.SetResult(MessageText(box));
-                Find<Button>(box, button).PerformClick();
-            };
-            timer.Start();
-            return seen.Task;
-        }
-
+            var text = MessageText(box);
+            Find<Button>(box, button).PerformClick();
+            return text;
+        });
 
         /// <summary>
         /// Starts watching for the next open-file dialog with this title; when it opens, types the
         /// file into its name box and clicks Open. (Mono's dialog keeps both in fields of its own.)
         /// </summary>
-        public static Task ChooseFile(string title, string file)
+        public static Task ChooseFile(string title, string file) => WhenOpen(title, dialog =>
         {
-            var done = new TaskCompletionSource<bool>();
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var fileDialog = typeof(CommonDialog).Assembly.GetType("System.Windows.Forms.CommonDialog+DialogForm")
+                .GetField("owner", flags).GetValue(dialog);
+            var name = (ComboBox)typeof(FileDialog).GetField("fileNameComboBox", flags).GetValue(fileDialog);
+            var open = (Button)typeof(FileDialog).GetField("openSaveButton", flags).GetValue(fileDialog);
+            name.Text = file;
+            open.PerformClick();
+            return true;
+        });
+
+        /// <summary>Watches (on the window thread, as the modal loop runs) for the next visible window with this caption and acts on it once.</summary>
+        private static Task<T> WhenOpen<T>(string caption, Func<Form, T> act)
+        {
+            var done = new TaskCompletionSource<T>();
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (_, _) =>
             {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible);
-                if (dialog == null) return;
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption && f.Visible);
+                if (form == null) return;
                 timer.Stop();
                 timer.Dispose();
-                var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-                var fileDialog = typeof(CommonDialog).Assembly.GetType("System.Windows.Forms.CommonDialog+DialogForm")
-                    .GetField("owner", flags).GetValue(dialog);
-                var name = (ComboBox)typeof(FileDialog).GetField("fileNameComboBox", flags).GetValue(fileDialog);
-                var open = (Button)typeof(FileDialog).GetField("openSaveButton", flags).GetValue(fileDialog);
-                name.Text = file;
-                open.PerformClick();
-                done.SetResult(true);
+                try { done.SetResult(act(form)); }
+                catch (Exception ex) { done.SetException(ex); }
             };
             timer.Start();
             return done.Task;
