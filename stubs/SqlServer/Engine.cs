@@ -50,8 +50,6 @@ static partial class Engine
         TableShapes();
     }
 
-    public static IEnumerable<string> ShapeNames => Shapes.Select(s => s.Name);
-
     public static void RunBatch(Session s, string sql, Reply reply)
     {
         List<Stmt> statements;

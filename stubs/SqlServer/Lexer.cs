@@ -10,7 +10,6 @@ sealed class Token
     public Tok Kind;
     public string Text;   // as written
     public string Value;  // identifier without brackets, string without quotes
-    public bool Unicode;  // N'...'
     public override string ToString() => Text;
     public bool Is(string word) => Kind == Tok.Word && Text.Equals(word, StringComparison.OrdinalIgnoreCase);
     public bool IsSym(string s) => Kind == Tok.Symbol && Text == s;
@@ -38,7 +37,7 @@ static class Lexer
             if ((c == 'N' || c == 'n') && At(sql, i + 1) == '\'')
             {
                 var s = ReadQuoted(sql, i + 1, '\'', '\'', out i);
-                list.Add(new Token { Kind = Tok.String, Text = sql[start..i], Value = s, Unicode = true });
+                list.Add(new Token { Kind = Tok.String, Text = sql[start..i], Value = s });
             }
             else if (c == '\'')
             {

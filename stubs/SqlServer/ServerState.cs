@@ -127,7 +127,6 @@ sealed class ServerState
 
     // Sessions run on threads of their own: lookups take the same lock as changes.
     public Login FindLogin(string name) { lock (Sync) return Logins.FirstOrDefault(l => l.Name.Equals(name, StringComparison.OrdinalIgnoreCase)); }
-    public Login FindLoginBySid(string sid) { lock (Sync) return Logins.FirstOrDefault(l => l.Sid.Equals(sid, StringComparison.OrdinalIgnoreCase)); }
     public Database FindDatabase(string name) { lock (Sync) return Databases.FirstOrDefault(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase)); }
     public Database FindDatabase(int id) { lock (Sync) return Databases.FirstOrDefault(d => d.Id == id); }
 

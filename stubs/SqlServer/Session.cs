@@ -220,12 +220,6 @@ sealed class Session : IDisposable
         return alias;
     }
 
-    /// <summary>Closes the SQLite file of a database that is being dropped, restored over or taken offline.</summary>
-    public void Release(Database db)
-    {
-        if (Database == db) { Connection?.Dispose(); Connection = null; }
-    }
-
     async Task<bool> HandshakeAsync(CancellationToken ct)
     {
         var pre = await _tds.ReadMessageAsync(ct);
@@ -357,9 +351,6 @@ sealed class Reply
     bool _error;
 
     public Reply(Session s) { _s = s; }
-
-    /// <summary>Tokens that belong to the statement being run (results, messages).</summary>
-    public TokenWriter Current => _current;
 
     public void Statement(ResultSet[] results, long? count, ushort cmd)
     {
