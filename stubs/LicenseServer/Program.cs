@@ -50,28 +50,14 @@ namespace ElraTro.Stubs.LicenseServer
                 {
                     (status, body, contentType) = (404, "Not found: " + path, "text/plain");
                 }
-                else if (context.Request.HttpMethod != "POST")
-                {
-                    (status, body, contentType) = (405, "Only POST is answered here.", "text/plain");
-                }
                 else
                 {
-                    string text;
+                    // The clients post their request object as JSON.
+                    JsonObject request;
                     using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                        text = reader.ReadToEnd();
-                    JsonObject? request = null;
-                    string? unreadable = null;
-                    try { request = JsonNode.Parse(text) as JsonObject; } catch (JsonException ex) { unreadable = ex.Message; }
-                    if (request == null)
-                    {
-                        status = 400;
-                        body = Refuse(path, "The request could not be read as a JSON object" + (unreadable == null ? "." : ": " + unreadable)).ToJsonString();
-                    }
-                    else
-                    {
-                        status = 403;
-                        body = Refuse(path, Reason(path, request)).ToJsonString();
-                    }
+                        request = (JsonObject)JsonNode.Parse(reader.ReadToEnd())!;
+                    status = 403;
+                    body = Refuse(path, Reason(path, request)).ToJsonString();
                 }
             }
             catch (Exception ex)
