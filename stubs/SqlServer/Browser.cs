@@ -47,10 +47,9 @@ sealed class Browser
         if (request.Length == 0) return null;
         switch (request[0])
         {
-            case 0x02: // CLNT_BCAST_EX: every instance on the network
-            case 0x03: // CLNT_UCAST_EX: every instance on this machine
+            case 0x02: // CLNT_BCAST_EX: every instance on the network (LanDiscovery)
                 return Response(Record());
-            case 0x04: // CLNT_UCAST_INST: one instance by name (ASCII, up to a NUL)
+            case 0x04: // CLNT_UCAST_INST: one instance by name (ASCII, up to a NUL), as SqlClient asks
             {
                 string name = Encoding.ASCII.GetString(request, 1, request.Length - 1).Split('\0')[0];
                 return name.Equals(_server.InstanceName, StringComparison.OrdinalIgnoreCase) ? Response(Record()) : null;
