@@ -23,14 +23,12 @@ static partial class Engine
             c.Done();
         });
 
-        Add("CREATE LOGIN ... WITH PASSWORD", @"CREATE LOGIN (?<login>{N}) WITH PASSWORD = (?<pw>{V})(?: MUST_CHANGE)?(?<opts>(?: , .+)?)", c =>
+        Add("CREATE LOGIN ... WITH PASSWORD", @"CREATE LOGIN (?<login>{N}) WITH PASSWORD = (?<pw>{V})(?<opts>(?: , .+)?)", c =>
         {
             RequireServerRole(c, "securityadmin");
             string name = c.Name("login");
             var options = LoginOptions(c, c.M.Groups["opts"].Value);
             string password = c.Value(c.M.Groups["pw"]) ?? "";
-            if (!options.TryGetValue("CHECK_POLICY", out var policy) || policy.Equals("ON", StringComparison.OrdinalIgnoreCase))
-                CheckPolicy(password, name);
             lock (c.State.Sync)
             {
                 if (c.State.FindLogin(name) != null) throw new SqlError(15025, 16, $"The server principal '{name}' already exists.");
@@ -43,31 +41,17 @@ static partial class Engine
 
         Add("ALTER LOGIN ... WITH", @"ALTER LOGIN (?<login>{N}) WITH (?<opts>.+)", c =>
         {
+            RequireServerRole(c, "securityadmin");
             string name = c.Name("login");
-            var login = c.State.FindLogin(name);
-            bool self = login != null && login == c.S.Login;
-            var m = Regex.Match(c.M.Groups["opts"].Value, $@"^PASSWORD = (?<pw>{V})(?: OLD_PASSWORD = (?<old>{V}))?(?: (?:UNLOCK|MUST_CHANGE))*(?<rest>(?: , .+)?)$", RegexOptions.IgnoreCase);
-            if (!(self && m.Success && m.Groups["old"].Success)) RequireServerRole(c, "securityadmin");
-            if (login == null) throw new SqlError(15151, 16, $"Cannot alter the login '{name}', because it does not exist or you do not have permission.");
+            var login = c.State.FindLogin(name)
+                ?? throw new SqlError(15151, 16, $"Cannot alter the login '{name}', because it does not exist or you do not have permission.");
+            // SqlAccess sets a SQL login's password (with its CHECK_ options) or its default database.
+            var m = Regex.Match(c.M.Groups["opts"].Value, $@"^PASSWORD = (?<pw>{V})(?<rest>(?: , .+)?)$", RegexOptions.IgnoreCase);
             var options = LoginOptions(c, m.Success ? m.Groups["rest"].Value : " , " + c.M.Groups["opts"].Value);
             lock (c.State.Sync)
             {
-                if (m.Success)
-                {
-                    string password = c.Value(m.Groups["pw"]) ?? "";
-                    if (login.Windows) throw new SqlError(15080, 16, $"Cannot use parameter PASSWORD for a Windows login.");
-                    if (m.Groups["old"].Success && !login.CheckPassword(c.Value(m.Groups["old"]) ?? ""))
-                        throw new SqlError(15151, 16, $"Cannot alter the login '{name}', because it does not exist or you do not have permission.");
-                    if (!options.TryGetValue("CHECK_POLICY", out var policy) || policy.Equals("ON", StringComparison.OrdinalIgnoreCase))
-                        CheckPolicy(password, name);
-                    login.SetPassword(password);
-                }
+                if (m.Success) login.SetPassword(c.Value(m.Groups["pw"]) ?? "");
                 if (options.TryGetValue("DEFAULT_DATABASE", out var db)) login.DefaultDatabase = DefaultDatabase(c, db);
-                if (options.TryGetValue("NAME", out var newName))
-                {
-                    if (c.State.FindLogin(newName) != null) throw new SqlError(15025, 16, $"The server principal '{newName}' already exists.");
-                    login.Name = newName;
-                }
                 c.State.Save();
             }
             c.Done();
@@ -178,7 +162,7 @@ static partial class Engine
         c.State.FindDatabase(name)?.Name ?? throw new SqlError(15010, 16, $"The database '{name}' does not exist. Supply a valid database name. To see available databases, use sys.databases.");
 
     static Dictionary<string, string> LoginOptions(Ctx c, string text) =>
-        Options(c, text, "CHECK_POLICY", "CHECK_EXPIRATION", "DEFAULT_DATABASE", "DEFAULT_LANGUAGE", "NAME", "SID");
+        Options(c, text, "CHECK_POLICY", "CHECK_EXPIRATION", "DEFAULT_DATABASE");
 
     /// <summary>", NAME = value, NAME = value ..." into a dictionary; an option of another name is a syntax error.</summary>
     static Dictionary<string, string> Options(Ctx c, string text, params string[] allowed)
@@ -198,14 +182,6 @@ static partial class Engine
         }
         if (text[end..].Trim().Length > 0) throw SqlError.Syntax(text[end..].Trim().Split(' ')[0]);
         return result;
-    }
-
-    /// <summary>CHECK_POLICY = ON: at least 8 characters from three of upper case, lower case, digits and symbols, not containing the login name.</summary>
-    static void CheckPolicy(string password, string login)
-    {
-        int classes = (password.Any(char.IsUpper) ? 1 : 0) + (password.Any(char.IsLower) ? 1 : 0) + (password.Any(char.IsDigit) ? 1 : 0) + (password.Any(ch => !char.IsLetterOrDigit(ch)) ? 1 : 0);
-        if (password.Length < 8 || classes < 3 || password.Contains(login, StringComparison.OrdinalIgnoreCase))
-            throw new SqlError(15118, 16, "Password validation failed. The password does not meet the operating system policy requirements because it is not complex enough.");
     }
 
     static void RequireServerRole(Ctx c, string role)
