@@ -11,8 +11,8 @@ static partial class Engine
 
     static void DatabaseShapes()
     {
-        Add("CREATE DATABASE", $@"CREATE DATABASE (?<db>{{N}})(?: ON(?: PRIMARY)? (?<data>{FileSpec})(?: , (?<more>{FileSpec}))*)?(?: LOG ON (?<log>{FileSpec})(?: , {FileSpec})*)?(?: COLLATE (?<collate>\w+))?(?<attach> FOR (?:ATTACH|ATTACH_REBUILD_LOG))?", CreateDatabase);
-        Add("DROP DATABASE", @"DROP DATABASE(?<ifexists> IF EXISTS)? (?<dbs>{N}(?: , {N})*)", DropDatabase);
+        Add("CREATE DATABASE", $@"CREATE DATABASE (?<db>{{N}})(?: ON(?: PRIMARY)? (?<data>{FileSpec})(?: , (?<more>{FileSpec}))*)?(?: LOG ON (?<log>{FileSpec}))?(?<attach> FOR (?:ATTACH|ATTACH_REBUILD_LOG))?", CreateDatabase);
+        Add("DROP DATABASE", @"DROP DATABASE (?<db>{N})", DropDatabase);
         Add("ALTER DATABASE SET SINGLE_USER / OFFLINE / ONLINE", @"ALTER DATABASE (?<db>{N}) SET (?<opt>SINGLE_USER|OFFLINE|ONLINE)(?: WITH (?<term>ROLLBACK IMMEDIATE))?", AlterDatabaseState);
         Add("ALTER DATABASE MODIFY NAME", @"ALTER DATABASE (?<db>{N}) MODIFY NAME = (?<new>{N})", c =>
         {
@@ -84,7 +84,7 @@ static partial class Engine
     static Dictionary<string, string> Spec(Ctx c, string spec)
     {
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (Match m in Regex.Matches(spec, $@"(?<k>\w+) = (?<v>{V}|{N}(?: ?(?:KB|MB|GB|TB|%))?)", RegexOptions.IgnoreCase))
+        foreach (Match m in Regex.Matches(spec, $@"(?<k>\w+) = (?<v>{V}|{N})", RegexOptions.IgnoreCase))
         {
             string v = m.Groups["v"].Value;
             result[m.Groups["k"].Value] = v.StartsWith("'") || v.StartsWith("N'", StringComparison.OrdinalIgnoreCase) || v.StartsWith("@") ? c.Value(v) : Unquote(v);
@@ -107,9 +107,6 @@ static partial class Engine
             if (spec.TryGetValue("FILENAME", out var f) && f.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase) && !log.ContainsKey("FILENAME")) log = spec;
             else throw new SqlError(5009, 16, "This server keeps a database in one data file and one log file; list one data file and one log file.") { Next = failed };
         }
-        if (c.Has("collate") && !c.M.Groups["collate"].Value.Equals(Server.Collation, StringComparison.OrdinalIgnoreCase) &&
-            !Regex.IsMatch(c.M.Groups["collate"].Value, @"^\w+_C[IS]_A[IS]\w*$", RegexOptions.IgnoreCase))
-            throw new SqlError(448, 16, $"Invalid collation '{c.M.Groups["collate"].Value}'.");
         string dataFile = data.GetValueOrDefault("FILENAME") ?? Path.Combine(c.State.Folder, name + ".mdf");
         string logFile = log.GetValueOrDefault("FILENAME") ?? (attach && data.ContainsKey("FILENAME")
             ? Path.Combine(Path.GetDirectoryName(dataFile) ?? "", Path.GetFileNameWithoutExtension(dataFile) + "_log.ldf")
@@ -178,26 +175,20 @@ static partial class Engine
 
     static void DropDatabase(Ctx c)
     {
-        var names = Regex.Matches(c.M.Groups["dbs"].Value, N).Select(m => Unquote(m.Value)).ToList();
-        foreach (var name in names)
+        string name = c.Name("db");
+        lock (c.State.Sync)
         {
-            lock (c.State.Sync)
-            {
-                var db = c.State.FindDatabase(name);
-                if (db == null || !OwnsOrCreates(c, db))
-                {
-                    if (db == null && c.Has("ifexists")) continue;
-                    throw new SqlError(3701, 11, $"Cannot drop the database '{name}', because it does not exist or you do not have permission.");
-                }
-                if (db.IsSystem) throw new SqlError(3708, 16, $"Cannot drop the database '{db.Name}' because it is a system database.");
-                if (c.S.Database == db || !c.S.Server.FreeOf(db, c.S))
-                    throw new SqlError(3702, 16, $"Cannot drop database \"{db.Name}\" because it is currently in use.");
-                c.State.Databases.Remove(db);
-                c.State.Save();
-                SqliteConnection.ClearAllPools();
-                foreach (var f in new[] { db.DataFile, db.LogFile })
-                    try { File.Delete(f); } catch (IOException) { }
-            }
+            var db = c.State.FindDatabase(name);
+            if (db == null || !OwnsOrCreates(c, db))
+                throw new SqlError(3701, 11, $"Cannot drop the database '{name}', because it does not exist or you do not have permission.");
+            if (db.IsSystem) throw new SqlError(3708, 16, $"Cannot drop the database '{db.Name}' because it is a system database.");
+            if (c.S.Database == db || !c.S.Server.FreeOf(db, c.S))
+                throw new SqlError(3702, 16, $"Cannot drop database \"{db.Name}\" because it is currently in use.");
+            c.State.Databases.Remove(db);
+            c.State.Save();
+            SqliteConnection.ClearAllPools();
+            foreach (var f in new[] { db.DataFile, db.LogFile })
+                try { File.Delete(f); } catch (IOException) { }
         }
         c.Done();
     }
