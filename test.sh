@@ -3,6 +3,8 @@
 # (loopback only, Xvfb for the windows) and ends with a line "N passed, N failed".
 set -u
 cd "$(dirname "$0")"
+# The tests share this machine's ProgramData folder and Mono's registry: one run at a time.
+exec 9>/tmp/elratro-tests.lock && flock 9
 dotnet build ElraTro.slnx -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=tests/ElraTro.Tests/bin/Debug/net48
