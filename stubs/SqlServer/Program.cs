@@ -1,5 +1,5 @@
 // A stand-in for SQL Server: the program. Arguments: PORT INSTANCE DATA_FOLDER SA_PASSWORD [--browser-any]
-// [--exit-on-stdin-close] [--verbose]. It prints one line when it is ready to take connections.
+// [--exit-on-stdin-close] [--verbose]. When ready it records its instance and services (Registration.cs), then prints one line.
 using ElraTro.Stubs.SqlServer;
 
 if (args.Length < 4 || !int.TryParse(args[0], out int port))
@@ -32,7 +32,10 @@ catch (System.Net.Sockets.SocketException e)
 }
 
 server.Ready += () =>
+{
+    Registration.Record(instance, server.Port, browserNote.StartsWith("browser"), args);
     Console.WriteLine($"SQL Server stand-in {instance} ready on 127.0.0.1,{server.Port} ({browserNote}; data in {folder})");
+};
 
 if (flags.Contains("--exit-on-stdin-close"))
     _ = Task.Run(() =>
