@@ -246,6 +246,8 @@ internal static class LanServerSetup
                 SetupLog.Info("Restarting " + instance.ServiceName);
                 controller.Stop();
                 controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
+                // The pooled connections ended with it; the next steps open new ones.
+                System.Data.SqlClient.SqlConnection.ClearAllPools();
             }
         }
         catch (Exception ex)
