@@ -3,12 +3,16 @@
 # (loopback only, Xvfb for the windows) and ends with a line "N passed, N failed".
 set -u
 cd "$(dirname "$0")"
-# The tests share this machine's ProgramData folder and Mono's registry: one run at a time.
+# The tests share this machine's ProgramData folder and Mono's user registry: one run at a time.
 exec 9>/tmp/elratro-tests.lock && flock 9
 dotnet build ElraTro.slnx -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=tests/ElraTro.Tests/bin/Debug/net48
+# The runner beside the tests, so that Mono loads what the tests' folder holds (the service control stand-in).
+cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/* "$out/" && runner=$out/xunit.console.exe
 rm -f "$out/results.xml"
+# Mono's machine registry (where the SQL Server stand-in records its instance and services) is the run's own.
+export MONO_REGISTRY_PATH=$(mktemp -d /tmp/elratro-registry.XXXXXX)
+trap 'rm -rf "$MONO_REGISTRY_PATH"' EXIT
 unshare -n bash -c '
   ip link set lo up
   if [ -z "${DISPLAY:-}" ]; then

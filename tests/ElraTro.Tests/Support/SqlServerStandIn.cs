@@ -4,6 +4,8 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
+using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -131,6 +133,17 @@ namespace ElraTro.Tests.Support
         public void Dispose()
         {
             SqlConnection.ClearAllPools();
+            // A test that restarted its service (through the service control stand-in) left another process.
+            try
+            {
+                using (var service = new ServiceController("MSSQL$" + InstanceName))
+                    if (service.Status != ServiceControllerStatus.Stopped)
+                    {
+                        service.Stop();
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                    }
+            }
+            catch (InvalidOperationException) { }
             try
             {
                 if (!_process.HasExited)
@@ -142,6 +155,20 @@ namespace ElraTro.Tests.Support
             }
             catch (InvalidOperationException) { }
             _process.Dispose();
+            // What it registered goes with it, so that later tests detect no SQL Server.
+            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            {
+                bool last;
+                using (var names = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", true))
+                {
+                    names?.DeleteValue(InstanceName, false);
+                    last = names?.ValueCount == 0;
+                }
+                foreach (var key in new[] { @"SOFTWARE\Microsoft\Microsoft SQL Server" + (last ? "" : @"\MSSQL16." + InstanceName), @"SYSTEM\CurrentControlSet\Services\MSSQL$" + InstanceName, @"SYSTEM\CurrentControlSet\Services\SQLBrowser" })
+                    hklm.DeleteSubKeyTree(key, false);
+            }
+            foreach (var record in new[] { "mssql$" + InstanceName.ToLowerInvariant(), "sqlbrowser" })
+                File.Delete(Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "services", record));
             try { if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true); }
             catch (IOException) { }
         }
