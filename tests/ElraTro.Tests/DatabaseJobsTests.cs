@@ -111,7 +111,7 @@ namespace ElraTro.Tests
             var install = Path.Combine(Path.GetTempPath(), "elratro-install-" + Guid.NewGuid().ToString("N"));
             var name = "Shop_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var named = name + "_files";
-            var instance = new SqlInstance { Name = _sql.InstanceName, Version = "16.0.1000.6", ServiceStatus = "running" };
+            var instance = SqlServerSetup.DetectInstances().Single(i => i.Name == _sql.InstanceName);
             var lines = new List<string>();
             try
             {

@@ -220,6 +220,87 @@ namespace ElraTro.Tests
             Assert.Contains("\"version\":\"2.3.0\"", LanProfileStore.ReadAsync(_sql.ConnectionString(db)).Result["Client:Counter-1"]);
         }
 
+        /// <summary>
+        /// A context as the pages before ProgressPage leave it with a database on this PC: SQL Server as the
+        /// Database page finds it (the stand-in, registered as SQL Server's setup leaves it), sa signed in.
+        /// </summary>
+        private SetupContext LocalContext(InstallMode mode, string database)
+        {
+            var ctx = new SetupContext { Mode = mode, InstallFolder = _folder, DatabaseName = database };
+            ctx.SqlInstance = ctx.SqlTask.Result.Single(i => i.Name == _sql.InstanceName);
+            ctx.SqlAdmin = new SqlLogin(ctx.SqlInstance.ServerName, "sa", _sql.SaPassword);
+            ctx.TargetVersion = Feed.AllVersions(ctx.FeedTask.Result.Manifest)[0];
+            return ctx;
+        }
+
+        /// <summary>Runs the plan; true when it reached the Finish page.</summary>
+        private static void RunToFinish(SetupContext ctx) => UiThread.Run(async () =>
+        {
+            var page = await RunPlan(ctx);
+            Assert.True(page.Title == "Installation complete", string.Join(Environment.NewLine, UiThread.Texts(page)));
+            page.FindForm().Close();
+        }, 90);
+
+        private static void SignsIn(SqlLogin login, string database) =>
+            login.OpenAsync(database).Result.Dispose();
+
+        [Fact]
+        public void StandaloneInstallWithALocalDatabaseRunsToTheFinishPage()
+        {
+            var db = "Standalone_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var ctx = LocalContext(InstallMode.Standalone, db);
+            Assert.Equal(("localhost\\SQLEXPRESS", "running"), (ctx.SqlInstance.ServerName, ctx.SqlInstance.ServiceStatus));
+            RunToFinish(ctx);
+
+            Assert.NotEqual(DBNull.Value, _sql.Execute("SELECT DB_ID(N'" + db + "')"));
+            Assert.Equal("elratro_app", ctx.AppSql.User);
+            SignsIn(ctx.AppSql, db);
+            Assert.Equal("2.4.1", AppInstaller.InstalledVersion(ctx.InstalledExe));
+            var setup = LicenseJson.Deserialize<SetupInfo>(File.ReadAllText(LicenseEndpoints.SetupFilePath));
+            Assert.Equal(("Standalone", "localhost\\SQLEXPRESS", db, "elratro_app"), (setup.RunMode, setup.SqlServer, setup.DatabaseName, setup.SqlUser));
+        }
+
+        /// <summary>The LAN server turns on TCP/IP in SQL Server's settings, which takes a restart of its service.</summary>
+        [Fact]
+        public void LanServerInstallRestartsSqlServerAndSharesTheDatabase()
+        {
+            var db = "LanServer_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var ctx = LocalContext(InstallMode.LanServer, db);
+            var log = new FileInfo(SetupLog.FilePath).Length;
+            RunToFinish(ctx);
+
+            Assert.Contains("Restarting MSSQL$SQLEXPRESS", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(SetupLog.FilePath).Skip((int)log).ToArray()));
+            using (var tcp = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\MSSQL16.SQLEXPRESS\MSSQLServer\SuperSocketNetLib\Tcp"))
+                Assert.Equal(1, tcp.GetValue("Enabled"));
+            SignsIn(new SqlLogin(ctx.SqlInstance.ServerName, LanServerSetup.LanLogin, ctx.LanKey), db);
+            Assert.Equal(ctx.LanKey, LanServerSetup.NormalizeKey(File.ReadAllLines(LanServerSetup.ConnectionFile).First(l => l.StartsWith("Connection key:")).Substring(15)));
+            Assert.Equal("LanServer", LicenseJson.Deserialize<SetupInfo>(File.ReadAllText(LicenseEndpoints.SetupFilePath)).RunMode);
+        }
+
+        /// <summary>A reinstallation brings the data back from a backup and installs the version that made it.</summary>
+        [Fact]
+        public void ReinstallationRestoresTheBackupAndRunsToTheFinishPage()
+        {
+            var source = _sql.NewDatabase("Books");
+            _sql.Execute("CREATE TABLE dbo.Companies (Id INT NOT NULL PRIMARY KEY, Name NVARCHAR(200) NOT NULL, Gstin NVARCHAR(15) NULL, State NVARCHAR(100) NULL, FinancialYearFrom DATE NULL)", source);
+            _sql.Execute("INSERT dbo.Companies (Id, Name) VALUES (1, N'Sharma Traders')", source);
+            LanProfileStore.WriteAsync(_sql.ConnectionString(source), new Dictionary<string, string> { [LanProfileStore.AppVersionKey] = "2.3.0" }).Wait();
+            var bak = Path.Combine(_temp, "Books.bak");
+            _sql.Execute("BACKUP DATABASE [" + source + "] TO DISK = N'" + bak + "'");
+
+            // What RestorePage leaves: the backup read under a preview name, and the name it is restored as.
+            var ctx = LocalContext(InstallMode.Standalone, source + "_back");
+            ctx.Reinstall = true;
+            ctx.Preview = DatabaseRestore.PreviewAsync(ctx.AdminSql, bak, null, n => n, null, _ => { }).Result;
+            ctx.PreviewLogin = ctx.AdminSql;
+            RunToFinish(ctx);
+
+            Assert.Equal("Sharma Traders", _sql.Execute("SELECT Name FROM dbo.Companies", ctx.DatabaseName));
+            Assert.Equal(DBNull.Value, _sql.Execute("SELECT DB_ID(N'" + ctx.Preview.PreviewDatabase + "')"));
+            Assert.Equal("2.3.0", AppInstaller.InstalledVersion(ctx.InstalledExe));
+            SignsIn(ctx.AppSql, ctx.DatabaseName);
+        }
+
         /// <summary>A failed step stops the plan with its message; Retry repeats only the steps not done.</summary>
         [Fact]
         public void RetryRepeatsOnlyTheStepsNotDone()

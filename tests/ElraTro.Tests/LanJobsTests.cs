@@ -32,7 +32,7 @@ namespace ElraTro.Tests
         {
             _sql = sql;
             _sa = new SqlLogin(sql.InstanceServer, "sa", sql.SaPassword);
-            _instance = new SqlInstance { Name = sql.InstanceName, Version = "16.0.1000.6", ServiceStatus = "running" };
+            _instance = SqlServerSetup.DetectInstances().Single(i => i.Name == sql.InstanceName);
             foreach (var file in _before.Keys.Where(File.Exists)) File.Delete(file);
         }
 

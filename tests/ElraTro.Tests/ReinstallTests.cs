@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using ElraTro.Tests.Support;
@@ -38,21 +37,18 @@ namespace ElraTro.Tests
             File.WriteAllText(file, Path.GetFileName(file));
         }
 
-        /// <summary>OldInstall's own steps that SQL Server's Windows service control keeps from running here.</summary>
-        private static Task<T> Step<T>(string name, params object[] args) =>
-            (Task<T>)typeof(OldInstall).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-
         [Fact]
         public async Task The_safety_backup_keeps_every_company_database_and_the_settings()
         {
-            var standIn = new SqlInstance { Name = _sql.InstanceName, ServiceStatus = "Running" };
-            var sa = new SqlLogin(_sql.InstanceServer, "sa", _sql.SaPassword);
+            // This PC's SQL Server as setup finds it (the stand-in), the owner signed in as sa, and one that is not running.
+            var instance = SqlServerSetup.DetectInstances().Single(i => i.Name == _sql.InstanceName);
+            var instances = new[] { instance, new SqlInstance { Name = "OLDSQL", ServiceStatus = "Stopped" } };
+            var sa = new SqlLogin(instance.ServerName, "sa", _sql.SaPassword);
+            var acme = _sql.NewDatabase("Acme");
+            _sql.Execute("CREATE TABLE dbo.Companies (Id INT NOT NULL PRIMARY KEY, Name NVARCHAR(200) NOT NULL)", acme);
+            _sql.Execute("CREATE DATABASE [" + acme + "_SyncCenter]");
+            var notOurs = _sql.NewDatabase("Plain");
             var lines = new List<string>();
-
-            // The instance the owner chose must be backed up; its service is started first - which
-            // is Windows service control, so here it stops there, before anything is removed.
-            var stopped = await Assert.ThrowsAsync<InvalidOperationException>(() => OldInstall.BackupAsync(new[] { standIn }, standIn, sa, lines.Add, CancellationToken.None));
-            Assert.StartsWith("Your data on " + standIn.ServerName + " could not be backed up (SQL Server (" + standIn.ServerName + ") is installed but its service could not be started", stopped.Message);
 
             // The settings: ProgramData without Backups, Setup and Logs, this user's AppData without Logs.
             using (var user = new UserDataFolder())
@@ -63,47 +59,25 @@ namespace ElraTro.Tests
                 Write(Path.Combine(appData, "columns-test.json"));
                 Write(Path.Combine(appData, "Logs", "app-test.log"));
 
-                var other = new SqlInstance { Name = "OLDSQL", ServiceStatus = "Stopped" };
-                var backup = await OldInstall.BackupAsync(new[] { other }, null, null, lines.Add, CancellationToken.None);
+                var backup = await OldInstall.BackupAsync(instances, instance, sa, lines.Add, CancellationToken.None);
 
                 Assert.StartsWith(Path.Combine(MachineSetup.DataFolder, "Backups", "Before-reinstall-"), backup.Folder);
-                Assert.Empty(backup.Databases);
-                Assert.True(File.Exists(Path.Combine(backup.Folder, "ProgramData", "lan-test.json")));
-                Assert.True(File.Exists(Path.Combine(backup.Folder, "AppData", "columns-test.json")));
+                // Each company database with its _SyncCenter partner, backed up and verified.
+                foreach (var database in new[] { acme, acme + "_SyncCenter" })
+                    Assert.True(File.Exists(backup.Databases.Single(d => d.StartsWith(database + " (")).Split(new[] { " -> " }, StringSplitOptions.None)[1]));
+                Assert.DoesNotContain(backup.Databases, d => d.StartsWith(notOurs));
                 Assert.Equal(new[] { "READ-ME.txt", "ProgramData/lan-test.json", "AppData/columns-test.json" }.OrderBy(f => f),
                     Directory.GetFiles(backup.Folder, "*", SearchOption.AllDirectories).Select(f => f.Substring(backup.Folder.Length + 1)).Where(f => f.Contains("test") || f == "READ-ME.txt").OrderBy(f => f));
-                var readMe = File.ReadAllText(Path.Combine(backup.Folder, "READ-ME.txt"));
-                Assert.Contains("  (no ElraTro database on this PC", readMe);
-                Assert.Contains("  localhost\\OLDSQL: not running - skipped (ElraTro did not use it).", readMe);
+                Assert.Contains("  localhost\\OLDSQL: not running - skipped (ElraTro did not use it).", File.ReadAllText(Path.Combine(backup.Folder, "READ-ME.txt")));
             }
 
-            // The databases: each company database with its _SyncCenter partner, backed up and verified.
-            var acme = _sql.NewDatabase("Acme");
-            _sql.Execute("CREATE TABLE dbo.Companies (Id INT NOT NULL PRIMARY KEY, Name NVARCHAR(200) NOT NULL)", acme);
-            _sql.Execute("CREATE DATABASE [" + acme + "_SyncCenter]");
-            var notOurs = _sql.NewDatabase("Plain");
-            var candidates = await Step<List<string>>("ErpDatabasesAsync", sa);
-            Assert.Contains(acme, candidates);
-            Assert.Contains(acme + "_SyncCenter", candidates);
-            Assert.DoesNotContain(notOurs, candidates);
-
-            var folder = Path.Combine(_temp, "Databases");
-            Directory.CreateDirectory(folder);
-            foreach (var database in new[] { acme, acme + "_SyncCenter" })
-            {
-                var line = await Step<string>("BackupDatabaseAsync", sa, database, folder, standIn);
-                var file = line.Substring(line.IndexOf(" -> ") + 4);
-                Assert.Equal(database + " (" + standIn.ServerName + ") -> " + Path.Combine(folder, database + "_"), line.Substring(0, line.Length - "yyyyMMdd_HHmmss.bak".Length));
-                Assert.True(File.Exists(file));
-            }
-
-            // A database the login may not back up stops it with SQL Server's message.
+            // A login that may back up but not verify (RESTORE VERIFYONLY needs CREATE DATABASE) stops it with SQL Server's message.
             var owner = "reinstall_" + Guid.NewGuid().ToString("N").Substring(0, 6);
             _sql.Execute("CREATE LOGIN [" + owner + "] WITH PASSWORD = N'Owner!Pass1', CHECK_POLICY = OFF");
             _sql.Execute("CREATE USER [" + owner + "] FOR LOGIN [" + owner + "]", acme);
             _sql.Execute("ALTER ROLE [db_owner] ADD MEMBER [" + owner + "]", acme);
-            var refused = await Assert.ThrowsAsync<SqlException>(() => Step<string>("BackupDatabaseAsync", new SqlLogin(_sql.InstanceServer, owner, "Owner!Pass1"), acme + "_SyncCenter", folder, standIn));
-            Assert.Contains("BACKUP DATABASE permission denied in database '" + acme + "_SyncCenter'", refused.Message);
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => OldInstall.BackupAsync(instances, instance, new SqlLogin(instance.ServerName, owner, "Owner!Pass1"), lines.Add, CancellationToken.None));
+            Assert.StartsWith("The company database '" + acme + "' on localhost\\SQLEXPRESS could not be backed up: CREATE DATABASE permission denied in database 'master'.", refused.Message);
         }
 
         /// <summary>Installs the feed's latest version with the installer stand-in, as ProgressPage does.</summary>

@@ -311,7 +311,7 @@ namespace ElraTro.Tests
                     await UiThread.Until(() => instances.Items.Count == 1, "the scan");
                     Assert.Equal(new[] { "Use SQL Server already installed on this PC" }, UiThread.All(page).OfType<RadioButton>().Where(r => r.Checked && r.Parent == page).Select(r => r.Text));
                     Assert.True(instances.Enabled);
-                    // Under Mono its service cannot be started, so there is no sign-in to go on with.
+                    // No service of that name is registered, so it cannot be started: no sign-in to go on with.
                     await UiThread.Until(() => UiThread.Texts(page).Any(t => t.StartsWith("✖ ")), "the sign-in");
                     Assert.False(Next(window).Enabled);
                 }
