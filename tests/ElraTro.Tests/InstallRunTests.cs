@@ -233,7 +233,7 @@ namespace ElraTro.Tests
             return ctx;
         }
 
-        /// <summary>Runs the plan; true when it reached the Finish page.</summary>
+        /// <summary>Runs the plan and checks that it reached the Finish page (else shows what the page says).</summary>
         private static void RunToFinish(SetupContext ctx) => UiThread.Run(async () =>
         {
             var page = await RunPlan(ctx);
