@@ -56,9 +56,8 @@ namespace System.ServiceProcess
             get
             {
                 var first = Record()[0];
-                var starting = first.StartsWith("starting ", StringComparison.Ordinal);
-                if (!IsRunning(int.Parse(starting ? first.Substring(9) : first))) return ServiceControllerStatus.Stopped;
-                return starting ? ServiceControllerStatus.StartPending : ServiceControllerStatus.Running;
+                if (!IsRunning(Pid(first))) return ServiceControllerStatus.Stopped;
+                return first.StartsWith("starting ", StringComparison.Ordinal) ? ServiceControllerStatus.StartPending : ServiceControllerStatus.Running;
             }
         }
 
@@ -81,7 +80,7 @@ namespace System.ServiceProcess
         /// <summary>Ends the service's process (SIGTERM, as a service is asked to stop).</summary>
         public void Stop()
         {
-            var pid = int.Parse(Record()[0].Replace("starting ", ""));
+            var pid = Pid(Record()[0]);
             if (!IsRunning(pid) || kill(pid, 15) != 0)
                 throw new InvalidOperationException($"Cannot stop {_name} service on computer '.'.");
         }
@@ -97,6 +96,9 @@ namespace System.ServiceProcess
         }
 
         public void Dispose() { }
+
+        /// <summary>The process id in a record's first line, "PID" or "starting PID".</summary>
+        private static int Pid(string first) => int.Parse(first.Replace("starting ", ""));
 
         /// <summary>A process that exists and has not ended (a zombie has).</summary>
         private static bool IsRunning(int pid)
