@@ -77,6 +77,10 @@ namespace ElraTro.Tests
             return page;
         }
 
+        /// <summary>What the setup log gained after it was <paramref name="length"/> bytes long.</summary>
+        private static string LogSince(long length) =>
+            System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(SetupLog.FilePath).Skip((int)length).ToArray());
+
         /// <summary>Only a runtime that is missing becomes a step; it is downloaded from the feed and then refused, as under Mono its signature cannot be checked.</summary>
         [Fact]
         public void OnlyMissingPrerequisitesBecomeSteps()
@@ -269,7 +273,7 @@ namespace ElraTro.Tests
             var log = new FileInfo(SetupLog.FilePath).Length;
             RunToFinish(ctx);
 
-            Assert.Contains("Restarting MSSQL$SQLEXPRESS", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(SetupLog.FilePath).Skip((int)log).ToArray()));
+            Assert.Contains("Restarting MSSQL$SQLEXPRESS", LogSince(log));
             using (var tcp = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\MSSQL16.SQLEXPRESS\MSSQLServer\SuperSocketNetLib\Tcp"))
                 Assert.Equal(1, tcp.GetValue("Enabled"));
             SignsIn(new SqlLogin(ctx.SqlInstance.ServerName, LanServerSetup.LanLogin, ctx.LanKey), db);
@@ -320,7 +324,7 @@ namespace ElraTro.Tests
                 var logBefore = new FileInfo(SetupLog.FilePath).Length;
                 Assert.False(await page.OnNextAsync());
                 Assert.Equal("Installation complete", page.Title);
-                var log = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(SetupLog.FilePath).Skip((int)logBefore).ToArray());
+                var log = LogSince(logBefore);
                 Assert.DoesNotContain("Step: Download", log);
                 Assert.Contains("Step: Install ElraTro", log);
                 Assert.Contains("Step: Save settings and license", log);
