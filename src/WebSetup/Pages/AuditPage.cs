@@ -127,7 +127,7 @@ internal sealed class AuditPage : WizardPage
             // the UI thread.
             var items = await Task.Run(() => HardwareAudit.Run(drive, needsSql));
 
-            items.AddRange(await SoftwareChecksAsync());
+            items.AddRange(await SoftwareChecksAsync(items));
             Ctx.Audit = items;
 
             foreach (var item in items) _list.Items.Add(ToRow(item));
@@ -177,7 +177,7 @@ internal sealed class AuditPage : WizardPage
         }
     }
 
-    private async Task<List<AuditItem>> SoftwareChecksAsync()
+    private async Task<List<AuditItem>> SoftwareChecksAsync(List<AuditItem> hardware)
     {
         var items = new List<AuditItem>();
 
@@ -241,7 +241,7 @@ internal sealed class AuditPage : WizardPage
             });
         }
 
-        var internet = items.FirstOrDefault(i => i.Check == "Network");
+        var internet = hardware.FirstOrDefault(i => i.Check == "Network");
         if (internet != null && internet.Level == AuditLevel.Fail && feed.FromLocalPackage)
         {
             internet.Level = AuditLevel.Warn;
