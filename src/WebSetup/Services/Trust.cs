@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace ElraTro.WebSetup.Services
@@ -27,8 +28,9 @@ namespace ElraTro.WebSetup.Services
                 var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(
                     System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file));
                 var subject = cert.Subject;
-                // The organization is matched as text anywhere in the subject, case-insensitively.
-                var ok = subject.IndexOf("O=" + organization, StringComparison.OrdinalIgnoreCase) >= 0;
+                // The organization must be the whole O= field of the subject, case-insensitively.
+                var ok = cert.SubjectName.Decode(System.Security.Cryptography.X509Certificates.X500DistinguishedNameFlags.UseNewLines)
+                    .Split('\n').Any(field => string.Equals(field.Trim(), "O=" + organization, StringComparison.OrdinalIgnoreCase));
                 detail = ok ? "signed by " + organization : "signed by an unexpected publisher: " + subject;
                 return ok;
             }
