@@ -12,13 +12,13 @@ namespace ElraTro.Licensing
     /// </summary>
     public sealed class AuditItem
     {
-        /// <summary>Wire field for check.</summary>
+        /// <summary>What was looked at.</summary>
         public string Check { get; set; } = string.Empty;
-        /// <summary>Wire field for found.</summary>
+        /// <summary>What was found.</summary>
         public string Found { get; set; } = string.Empty;
-        /// <summary>Wire field for required.</summary>
+        /// <summary>What is needed.</summary>
         public string Required { get; set; } = string.Empty;
-        /// <summary>Wire field for level.</summary>
+        /// <summary>How it scored.</summary>
         public AuditLevel Level { get; set; }
         /// <summary>Whether the install may go on despite this line.</summary>
         public bool CanOverride { get; set; }
@@ -54,8 +54,8 @@ namespace ElraTro.Licensing
                 ?? Environment.OSVersion.VersionString;
             // The WMI build number is used when it parses; otherwise the OSVersion build is used.
             int build = int.TryParse(MachineFingerprint.Wmi(
-                "SELECT BuildNumber FROM Win32_OperatingSystem", "BuildNumber"), out int b)
-                ? b : Environment.OSVersion.Version.Build;
+                "SELECT BuildNumber FROM Win32_OperatingSystem", "BuildNumber"), out int wmiBuild)
+                ? wmiBuild : Environment.OSVersion.Version.Build;
             bool x64 = Environment.Is64BitOperatingSystem;
             // A 32-bit OS always fails and cannot be overridden. On 64-bit, build 17763 or above
             // is Ok, 14393 to 17762 is Warn, and lower is Fail.
@@ -84,7 +84,7 @@ namespace ElraTro.Licensing
 
             // Memory.
             double ramGb = Math.Round((double.TryParse(MachineFingerprint.Wmi(
-                "SELECT TotalPhysicalMemory FROM Win32_ComputerSystem", "TotalPhysicalMemory"), out double tp) ? tp : 0)
+                "SELECT TotalPhysicalMemory FROM Win32_ComputerSystem", "TotalPhysicalMemory"), out double totalBytes) ? totalBytes : 0)
                 / 1024 / 1024 / 1024, 1, MidpointRounding.AwayFromZero);
             // With a local database the Ok bar is 8 GB, otherwise 4 GB, each with 0.3 GB slack.
             // With local SQL, 7.8 GB is Ok, 7.6 GB is Warn (at least 3.7) and 3.6 GB is Fail.

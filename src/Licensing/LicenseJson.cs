@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
@@ -21,9 +22,9 @@ namespace ElraTro.Licensing
                 // Emit UTC instants as ISO 8601 with the 'Z' UTC designator and declare AssumeUniversal |
                 // AdjustToUniversal, so the wire format is unambiguous whatever the host time zone and a
                 // round-trip preserves the exact instant (independent of the receiver's own culture/zone).
-                DateTimeFormat = new DateTimeFormat("yyyy-MM-ddTHH:mm:ss.FFFFFFFK", System.Globalization.CultureInfo.InvariantCulture)
+                DateTimeFormat = new DateTimeFormat("yyyy-MM-ddTHH:mm:ss.FFFFFFFK", CultureInfo.InvariantCulture)
                 {
-                    DateTimeStyles = System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal
+                    DateTimeStyles = DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal
                 }
             });
 

@@ -103,8 +103,8 @@ namespace ElraTro.Licensing
         [OnDeserializing]
         private void SetDefaults(StreamingContext _)
         {
-            this.Machine = new MachineIdentity();
-            this.Action = this.AppVersion = string.Empty;
+            Machine = new MachineIdentity();
+            Action = AppVersion = string.Empty;
         }
     }
 
