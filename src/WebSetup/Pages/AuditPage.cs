@@ -12,7 +12,7 @@ namespace ElraTro.WebSetup.Pages;
 internal sealed class AuditPage : WizardPage
 {
     private bool _checking;
-    private bool _anyFail;
+    private bool _blockingFail;
     private bool _belowMinimum;
 
     private readonly ListView _list = new ListView
@@ -69,7 +69,7 @@ internal sealed class AuditPage : WizardPage
     /// Next needs a finished check, no blocking failure and the confirm box ticked. Below minimum,
     /// the override box must also be ticked.
     /// </summary>
-    public override bool CanGoNext => !_checking && !_anyFail && _confirm.Checked
+    public override bool CanGoNext => !_checking && !_blockingFail && _confirm.Checked
                                       && (!_belowMinimum || _override.Checked);
 
     public override Task<bool> OnNextAsync()
@@ -136,10 +136,10 @@ internal sealed class AuditPage : WizardPage
             // A failed item that allows override counts as below minimum, not as blocking, and
             // below minimum is only set when nothing blocks. Either state shows the Fail banner,
             // but only a blocking failure keeps the confirm box disabled.
-            _anyFail = items.Any(i => i.Level == AuditLevel.Fail && !i.CanOverride);
-            _belowMinimum = !_anyFail && items.Any(i => i.Level == AuditLevel.Fail);
+            _blockingFail = items.Any(i => i.Level == AuditLevel.Fail && !i.CanOverride);
+            _belowMinimum = !_blockingFail && items.Any(i => i.Level == AuditLevel.Fail);
             var warnings = items.Count(i => i.Level == AuditLevel.Warn);
-            if (_anyFail)
+            if (_blockingFail)
             {
                 _summary.Show(AuditLevel.Fail, "ElraTro cannot be installed on this computer yet", "Fix the items marked \"Not enough\" (for example free up disk space or connect to the internet) and click Check again.");
             }
@@ -162,13 +162,13 @@ internal sealed class AuditPage : WizardPage
             SetupLog.Error("Audit failed", ex);
             // A check that could not finish does not block. The confirm box is enabled and the
             // user may continue.
-            _anyFail = false;
+            _blockingFail = false;
             _summary.Show(AuditLevel.Warn, "The system check could not finish", ex.Message + "  You can still continue at your own risk.");
         }
         finally
         {
             _checking = false;
-            _confirm.Enabled = !_anyFail;
+            _confirm.Enabled = !_blockingFail;
             _override.Visible = _belowMinimum;
             _rescan.Enabled = true;
             // The override box may have changed visibility, so the layout is redone.

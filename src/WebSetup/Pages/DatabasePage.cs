@@ -165,7 +165,7 @@ internal sealed class DatabasePage : WizardPage
             if (string.IsNullOrWhiteSpace(_user.Text)) _user.Text = "sa";
             // Focus is deferred until the current radio event has finished, so the radio button
             // does not keep it. The password box is focused when empty, otherwise the user box.
-            BeginInvoke(() => (string.IsNullOrEmpty(_password.Text) ? (Control)_password : _user).Focus());
+            BeginInvoke(() => (string.IsNullOrEmpty(_password.Text) ? _password : _user).Focus());
             RaiseStateChanged();
         };
         _user.TextChanged += (_, _) => CredentialsEdited();
@@ -369,10 +369,10 @@ internal sealed class DatabasePage : WizardPage
 
     private void UpdateEnabled()
     {
-        var restore = _useDb.Checked && _useDb.Visible;
-        _databases.Enabled = restore;
-        _newName.Enabled = !restore;
-        _nameCaption.Enabled = !restore;
+        var useExisting = _useDb.Checked && _useDb.Visible;
+        _databases.Enabled = useExisting;
+        _newName.Enabled = !useExisting;
+        _nameCaption.Enabled = !useExisting;
     }
 
     public override async void OnEnter()

@@ -130,7 +130,7 @@ namespace ElraTro.WebSetup.Pages
             if (_launch.Checked && Ctx.InstalledExe != null)
             {
                 SetupLog.Info("Starting " + Ctx.InstalledExe);
-                Services.MachineSetup.LaunchAsDesktopUser(Ctx.InstalledExe);
+                MachineSetup.LaunchAsDesktopUser(Ctx.InstalledExe);
             }
             // Always true: Finish never keeps the wizard open, even when nothing is launched.
             return Task.FromResult(true);

@@ -62,22 +62,22 @@ namespace ElraTro.WebSetup.Pages
             if (existing != null && !Ctx.UninstallOld)
             {
                 // "No" is the default button, so pressing Enter does not agree to uninstall.
-                var ok = System.Windows.Forms.MessageBox.Show(this,
-                    "ElraTro " + existing.Version + " is already installed on this PC (" + existing.Folder + ")." + System.Environment.NewLine
-                    + System.Environment.NewLine + "Before installing, setup will:"
-                    + System.Environment.NewLine + @"  1. back up all your data - every ElraTro company database (verified), the licence and the settings - into"
-                    + System.Environment.NewLine + @"      " + System.IO.Path.Combine(Services.MachineSetup.DataFolder, "Backups") + @"\Before-reinstall-(date and time)"
-                    + System.Environment.NewLine + "  2. uninstall ElraTro " + existing.Version + " - program files only. Your company databases, data folder, licence and settings are NOT touched."
-                    + System.Environment.NewLine + "  3. install the new version."
-                    + System.Environment.NewLine + System.Environment.NewLine + "If the backup fails, nothing is uninstalled. ElraTro is closed while this runs - save open work first."
-                    + System.Environment.NewLine + System.Environment.NewLine + "Back up and uninstall the old version?",
+                var answer = MessageBox.Show(this,
+                    "ElraTro " + existing.Version + " is already installed on this PC (" + existing.Folder + ")." + Environment.NewLine
+                    + Environment.NewLine + "Before installing, setup will:"
+                    + Environment.NewLine + @"  1. back up all your data - every ElraTro company database (verified), the licence and the settings - into"
+                    + Environment.NewLine + @"      " + Path.Combine(MachineSetup.DataFolder, "Backups") + @"\Before-reinstall-(date and time)"
+                    + Environment.NewLine + "  2. uninstall ElraTro " + existing.Version + " - program files only. Your company databases, data folder, licence and settings are NOT touched."
+                    + Environment.NewLine + "  3. install the new version."
+                    + Environment.NewLine + Environment.NewLine + "If the backup fails, nothing is uninstalled. ElraTro is closed while this runs - save open work first."
+                    + Environment.NewLine + Environment.NewLine + "Back up and uninstall the old version?",
                     "ElraTro is already installed",
-                    System.Windows.Forms.MessageBoxButtons.YesNo,
-                    System.Windows.Forms.MessageBoxIcon.Exclamation,
-                    System.Windows.Forms.MessageBoxDefaultButton.Button2);
+                    MessageBoxButtons.YesNo,
+                    MessageBoxIcon.Exclamation,
+                    MessageBoxDefaultButton.Button2);
                 // Anything but Yes, including closing the dialog, keeps the wizard on this page
                 // and nothing is removed.
-                if (ok != System.Windows.Forms.DialogResult.Yes)
+                if (answer != DialogResult.Yes)
                 {
                     _existing.Show(AuditLevel.Fail, "ElraTro " + existing.Version + " must be removed first",
                         "Setup continues only after you agree to back up the data and uninstall the old version (click Next again), or remove it yourself from Windows Settings > Apps and start setup again.");

@@ -103,7 +103,7 @@ namespace ElraTro.WebSetup.Pages
             // assigned and before the constructor ends, so an early event must not reach the code
             // below.
             if (!_built) return;
-            var Latest = _version.Items.Count > 0 ? (VersionEntry)_version.Items[0] : null;
+            var latest = _version.Items.Count > 0 ? (VersionEntry)_version.Items[0] : null;
             bool hasOlder = ChoosesVersion && _version.Items.Count > 1;
             _otherVersion.Visible = hasOlder;
             if (!hasOlder && _otherVersion.Checked)
@@ -113,7 +113,7 @@ namespace ElraTro.WebSetup.Pages
                 { _version.SelectedIndex = 0; return; }      // the handler brings Refresh back
             // SelectedItem is null before the list is filled or while nothing is selected. The
             // note then falls back to the first entry.
-            var v = _version.SelectedItem as VersionEntry ?? Latest;
+            var v = _version.SelectedItem as VersionEntry ?? latest;
             var existing = Ctx.Existing;
             // The tests run in this order. Until the feed has answered, the note shows the load
             // error or the waiting text. After that, LAN client and reinstall wording win over any
@@ -123,9 +123,9 @@ namespace ElraTro.WebSetup.Pages
                     ? "The same version as the LAN server - setup reads it from the server on the next step and downloads it."
                 : Ctx.Reinstall
                     ? "The version that matches your data - setup reads it from your backup and shows it before restoring."
-                      + (Latest != null ? " (Latest: " + Latest.Version + ".)" : string.Empty)
+                      + (latest != null ? " (Latest: " + latest.Version + ".)" : string.Empty)
                 : v == null ? "The latest ElraTro."
-                : !ReferenceEquals(v, Latest)
+                : !ReferenceEquals(v, latest)
                     ? "ElraTro " + v.Version + " (an earlier version)"
                       + (existing == null ? string.Empty : VersionChange(existing.Version, v.Version))
                       + ". Use it only when support asked you to."

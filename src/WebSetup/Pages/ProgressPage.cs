@@ -62,7 +62,7 @@ internal sealed class ProgressPage : WizardPage
         Gap = 2;
         for (var i = 0; i < MaxSteps; i++)
         {
-            _glyphs[i] = new Label { Width = 26, Height = 24, Font = new Font("Segoe UI Symbol", 11F), TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Margin = new Padding(0), UseMnemonic = false };
+            _glyphs[i] = new Label { Width = 26, Height = 24, Font = new Font("Segoe UI Symbol", 11F), TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0), UseMnemonic = false };
             _texts[i] = new Label { AutoSize = true, Font = Ui.Body, ForeColor = Ui.Soft, Margin = new Padding(0, 3, 0, 0), UseMnemonic = false };
             _rows[i] = Ui.Row(26, _glyphs[i], _texts[i]);
             _rows[i].Visible = false;

@@ -80,14 +80,14 @@ namespace ElraTro.WebSetup.Pages
             long totalBytes = 0;
             // With no chosen target version, the first entry listed by AllVersions is used for the
             // name and size.
-            var installer = Ctx.TargetVersion ?? Feed.AllVersions(feed.Manifest).FirstOrDefault();
-            DownloadItem item = installer?.Installer;
-            if (item != null)
+            var version = Ctx.TargetVersion ?? Feed.AllVersions(feed.Manifest).FirstOrDefault();
+            DownloadItem installer = version?.Installer;
+            if (installer != null)
             {
                 // For example, 157,286,400 bytes shows as "(150 MB)". A size of 0 or less shows no
                 // size.
-                downloading.Add("ElraTro " + installer.Version + (item.Size > 0 ? $" ({item.Size / 1024.0 / 1024.0:0} MB)" : string.Empty));
-                totalBytes += item.Size;
+                downloading.Add("ElraTro " + version.Version + (installer.Size > 0 ? $" ({installer.Size / 1024.0 / 1024.0:0} MB)" : string.Empty));
+                totalBytes += installer.Size;
             }
             // Only prerequisites with no installed version are listed and counted.
             foreach (Prerequisite prerequisite in Feed.PrerequisitesOf(feed.Manifest).Where(x => Prerequisites.InstalledVersion(x) == null))

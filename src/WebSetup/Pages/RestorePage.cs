@@ -89,7 +89,7 @@ namespace ElraTro.WebSetup.Pages
 
             _choose.Width = 150;
             _choose.Margin = new Padding(0);
-            _choose.Click += async (_, __) => await ChooseAsync();
+            _choose.Click += async (_, _) => await ChooseAsync();
             Controls.Add(Ui.Row(36, _choose, _file));
             Controls.Add(_hint);
             Controls.Add(_status);
@@ -125,12 +125,12 @@ namespace ElraTro.WebSetup.Pages
             _previewBox.Visible = false;
             Controls.Add(_previewBox);
 
-            _name.TextChanged += (_, __) =>
+            _name.TextChanged += (_, _) =>
             {
                 CheckName();
                 RaiseStateChanged();
             };
-            _confirm.CheckedChanged += (_, __) => RaiseStateChanged();
+            _confirm.CheckedChanged += (_, _) => RaiseStateChanged();
         }
 
         public override string StepName { get { return "Your data"; } }
@@ -251,7 +251,7 @@ namespace ElraTro.WebSetup.Pages
             // The source database name is kept only when it is valid and not a preview name;
             // otherwise the base is "ElraTro". `FreeName` then steers clear of names in `_taken`.
             string name = source != null && CompanyDatabases.IsValidName(source)
-                && !source.StartsWith("ElraTro_Preview_", StringComparison.OrdinalIgnoreCase)
+                && !source.StartsWith(DatabaseRestore.PreviewPrefix, StringComparison.OrdinalIgnoreCase)
                 ? source : "ElraTro";
             return CompanyDatabases.FreeName(_taken, name);
         }
@@ -285,7 +285,7 @@ namespace ElraTro.WebSetup.Pages
                 if (Ctx.Mode == InstallMode.LanServer)
                 {
                     // An existing SA password is kept, so a second attempt uses the same one.
-                    Ctx.SaPassword = Ctx.SaPassword ?? LanServerSetup.NewSaPassword();
+                    Ctx.SaPassword ??= LanServerSetup.NewSaPassword();
                 }
                 var progress = new Progress<DownloadProgress>(p =>
                 {
@@ -330,9 +330,7 @@ namespace ElraTro.WebSetup.Pages
         private void ShowPreview(BackupPreview p)
         {
             var db = p.Data;
-            var version = DatabaseRestore.VersionForData(Ctx.FeedTask.Result.Manifest, db, Ctx.Existing);
-            _version = version.Item1;
-            _versionProblem = version.Item2;
+            (_version, _versionProblem) = DatabaseRestore.VersionForData(Ctx.FeedTask.Result.Manifest, db, Ctx.Existing);
             Ctx.TargetVersion = _version;
             var rows = new List<Tuple<string, string>>();
             rows.Add(Tuple.Create("Backup", string.Format("{0}  ·  {1}  ·  {2:0.0} MB", Path.GetFileName(p.Source), p.Kind, p.SizeBytes / 1048576d)));
@@ -371,9 +369,9 @@ namespace ElraTro.WebSetup.Pages
                     c.Name,
                     c.Gstin ?? "-",
                     c.State ?? "-",
-                    (c.FinancialYearFrom != null ? c.FinancialYearFrom.Value.ToString("dd-MMM-yy") : null) ?? "-",
-                    (c.Vouchers != null ? c.Vouchers.Value.ToString("N0") : null) ?? "-",
-                    (c.LastVoucherDate != null ? c.LastVoucherDate.Value.ToString("dd-MMM-yy") : null) ?? "-",
+                    c.FinancialYearFrom?.ToString("dd-MMM-yy") ?? "-",
+                    c.Vouchers?.ToString("N0") ?? "-",
+                    c.LastVoucherDate?.ToString("dd-MMM-yy") ?? "-",
                 }));
             }
             _companies.EndUpdate();
@@ -427,11 +425,10 @@ namespace ElraTro.WebSetup.Pages
         private static string Migration(string id)
         {
             // 20260513150742_AddLockedEdit -> "13-May-2026 (AddLockedEdit)"
-            DateTime stamp;
             // The id needs 14 digits, an underscore at index 14 and at least one more character.
             // Anything else, or a stamp that does not parse, is returned unchanged.
             if (id.Length > 15 && id[14] == '_'
-                && DateTime.TryParseExact(id.Substring(0, 14), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out stamp))
+                && DateTime.TryParseExact(id.Substring(0, 14), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var stamp))
             {
                 return string.Format("{0:dd-MMM-yyyy} ({1})", stamp, id.Substring(15));
             }
@@ -445,7 +442,7 @@ namespace ElraTro.WebSetup.Pages
             if (!CompanyDatabases.IsValidName(name)) return "Letters, digits, _ and - only (not starting with a digit).";
             // The preview prefix is refused here just as in `NameFor`, so a preview name can never
             // become the target.
-            if (name.StartsWith("ElraTro_Preview_", StringComparison.OrdinalIgnoreCase)) return "Choose another name.";
+            if (name.StartsWith(DatabaseRestore.PreviewPrefix, StringComparison.OrdinalIgnoreCase)) return "Choose another name.";
             if (_taken.Contains(name)) return "A database with this name already exists on this SQL Server.";
             return null;
         }

@@ -46,10 +46,10 @@ namespace ElraTro.WebSetup.Pages
 
         private static Label Caption(string text)
         {
-            var l = Ui.Text(text, Ui.Small, Ui.Muted);
-            l.Font = new Font("Segoe UI Semibold", 8.5f);
-            l.Margin = new Padding(2, 4, 0, 6);
-            return l;
+            var label = Ui.Text(text, Ui.Small, Ui.Muted);
+            label.Font = new Font("Segoe UI Semibold", 8.5f);
+            label.Margin = new Padding(2, 4, 0, 6);
+            return label;
         }
 
         public override string StepName => "Computer role";
@@ -61,7 +61,7 @@ namespace ElraTro.WebSetup.Pages
         /// A selected card that OnEnter disabled blocks Next, as well as having no selection at
         /// all.
         /// </summary>
-        public override bool CanGoNext => _group.SelectedCard is { Enabled: true } && true;
+        public override bool CanGoNext => _group.SelectedCard is { Enabled: true };
 
         public override void OnEnter()
         {
