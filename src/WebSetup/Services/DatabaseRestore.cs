@@ -298,15 +298,15 @@ internal static class DatabaseRestore
 
     /// <summary>
     /// Counts what the preview holds. The company data lives in the desktop program's own tables;
-    /// no file of setup names them, so these are the plain names (as CompanyDatabases.CompanyTable) dbo.Companies (Id, Name, Gstin,
+    /// no file of setup names them, so these are the plain names (as in CompanyDatabases.CompanyTable): dbo.Companies (Id, Name, Gstin,
     /// State, FinancialYearFrom), dbo.Vouchers (CompanyId, VoucherDate, CreatedAt), dbo.Ledgers,
     /// dbo.StockItems and dbo.Users (IsActive). A table that is missing leaves its figure null.
     /// </summary>
-    static async Task MeasureAsync(SqlLogin login, BackupPreview p)
+    static async Task MeasureAsync(SqlLogin login, BackupPreview preview)
     {
-        p.Data = await CompanyDatabases.DescribeAsync(login, p.PreviewDatabase)
-            ?? throw new InvalidOperationException($"{Path.GetFileName(p.Source)} is not an ElraTro database: it has no company table.");
-        using var c = await login.OpenAsync(p.PreviewDatabase, 30);
+        preview.Data = await CompanyDatabases.DescribeAsync(login, preview.PreviewDatabase)
+            ?? throw new InvalidOperationException($"{Path.GetFileName(preview.Source)} is not an ElraTro database: it has no company table.");
+        using var c = await login.OpenAsync(preview.PreviewDatabase, 30);
         try
         {
             var perCompany = new Dictionary<long, (int Count, DateTime? Last)>();
@@ -315,9 +315,9 @@ internal static class DatabaseRestore
                 using (var r = await ReaderAsync(c, "SELECT COUNT(*), MAX(VoucherDate), MAX(CreatedAt) FROM dbo.Vouchers"))
                 {
                     await r.ReadAsync();
-                    p.Vouchers = Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture);
-                    p.LastVoucherDate = Date(r.GetValue(1));
-                    p.LastEnteredAt = Date(r.GetValue(2));
+                    preview.Vouchers = Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture);
+                    preview.LastVoucherDate = Date(r.GetValue(1));
+                    preview.LastEnteredAt = Date(r.GetValue(2));
                 }
                 using (var r = await ReaderAsync(c, "SELECT CompanyId, COUNT(*), MAX(VoucherDate) FROM dbo.Vouchers GROUP BY CompanyId"))
                 {
@@ -333,22 +333,22 @@ internal static class DatabaseRestore
                 {
                     var id = Convert.ToInt64(r.GetValue(0), CultureInfo.InvariantCulture);
                     var known = perCompany.TryGetValue(id, out var v);
-                    p.Companies.Add(new PreviewCompany
+                    preview.Companies.Add(new PreviewCompany
                     {
                         Name = Text(r.GetValue(1)) ?? string.Empty,
                         Gstin = Text(r.GetValue(2)),
                         State = Text(r.GetValue(3)),
                         FinancialYearFrom = Date(r.GetValue(4)),
                         // No voucher table: unknown; a company without vouchers: 0.
-                        Vouchers = p.Vouchers == null ? null : known ? v.Count : 0,
+                        Vouchers = preview.Vouchers == null ? null : known ? v.Count : 0,
                         LastVoucherDate = known ? v.Last : null
                     });
                 }
             }
 
-            p.Ledgers = await CountAsync(c, "dbo.Ledgers", "SELECT COUNT(*) FROM dbo.Ledgers");
-            p.StockItems = await CountAsync(c, "dbo.StockItems", "SELECT COUNT(*) FROM dbo.StockItems");
-            p.Users = await CountAsync(c, "dbo.Users", "SELECT COUNT(*) FROM dbo.Users WHERE IsActive = 1");
+            preview.Ledgers = await CountAsync(c, "dbo.Ledgers", "SELECT COUNT(*) FROM dbo.Ledgers");
+            preview.StockItems = await CountAsync(c, "dbo.StockItems", "SELECT COUNT(*) FROM dbo.StockItems");
+            preview.Users = await CountAsync(c, "dbo.Users", "SELECT COUNT(*) FROM dbo.Users WHERE IsActive = 1");
         }
         finally
         {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using ElraTro.Desktop.Setup;
@@ -67,7 +69,7 @@ namespace ElraTro.WebSetup.Services
                 }
                 else
                 {
-                    text = System.IO.File.ReadAllText(System.IO.Path.Combine(feed, "installer.json"));
+                    text = File.ReadAllText(Path.Combine(feed, "installer.json"));
                 }
 
                 var manifest = Parse(text);
@@ -95,12 +97,12 @@ namespace ElraTro.WebSetup.Services
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             try
             {
-                var manifestPath = System.IO.Path.Combine(dir, "installer.json");
+                var manifestPath = Path.Combine(dir, "installer.json");
                 // A manifest beside setup wins over bare installer files, because only it carries
                 // the version list and the checksums.
-                if (System.IO.File.Exists(manifestPath))
+                if (File.Exists(manifestPath))
                 {
-                    var manifest = Parse(System.IO.File.ReadAllText(manifestPath));
+                    var manifest = Parse(File.ReadAllText(manifestPath));
                     SetupLog.Info("Using the offline package next to setup: version " + manifest.Version);
                     return new FeedResult { Manifest = manifest, BaseLocation = dir, FromLocalPackage = true };
                 }
@@ -108,14 +110,14 @@ namespace ElraTro.WebSetup.Services
                 // Without a manifest, the highest x.y.z in a ElraTro-Setup-*.exe name wins.
                 // Version compares numerically, so 2.10.0 beats 2.9.3. Names without x.y.z are
                 // skipped.
-                var local = System.IO.Directory.GetFiles(dir, "ElraTro-Setup-*.exe")
+                var local = Directory.GetFiles(dir, "ElraTro-Setup-*.exe")
                     .Select(f => new { File = f, Version = VersionFromName(f) })
                     .Where(x => x.Version != null)
                     .OrderByDescending(x => x.Version)
                     .FirstOrDefault();
                 if (local != null)
                 {
-                    SetupLog.Warn("Using " + System.IO.Path.GetFileName(local.File) + " next to setup (no installer.json, so no checksum).");
+                    SetupLog.Warn("Using " + Path.GetFileName(local.File) + " next to setup (no installer.json, so no checksum).");
                     // The Url is a bare file name, so Resolve joins it to BaseLocation. With no
                     // Versions, Prerequisites or SqlExpress here, the defaults above apply.
                     return new FeedResult
@@ -125,8 +127,8 @@ namespace ElraTro.WebSetup.Services
                             Version = local.Version.ToString(3),
                             Installer = new DownloadItem
                             {
-                                Url = System.IO.Path.GetFileName(local.File),
-                                FileName = System.IO.Path.GetFileName(local.File)
+                                Url = Path.GetFileName(local.File),
+                                FileName = Path.GetFileName(local.File)
                             }
                         },
                         BaseLocation = dir,
@@ -192,7 +194,7 @@ namespace ElraTro.WebSetup.Services
                     && entries.All(x => LanProfileStore.CompareVersions(x.Version, v.Version) != 0))
                     entries.Add(v);
             // Unparsable version strings sort as 0.0, which puts them last.
-            return entries.OrderByDescending(v => { Version parsed; return Version.TryParse(v.Version, out parsed) ? parsed : new Version(0, 0); }).ToList();
+            return entries.OrderByDescending(v => Version.TryParse(v.Version, out var parsed) ? parsed : new Version(0, 0)).ToList();
         }
 
         /// <summary>
@@ -216,7 +218,7 @@ namespace ElraTro.WebSetup.Services
             return AllVersions(m)
                 .Where(v => !string.IsNullOrWhiteSpace(v.LastMigration)
                             && string.CompareOrdinal(v.LastMigration, migrationId) >= 0)
-                .OrderBy(v => { Version p; return Version.TryParse(v.Version, out p) ? p : new Version(0, 0); })
+                .OrderBy(v => Version.TryParse(v.Version, out var parsed) ? parsed : new Version(0, 0))
                 .FirstOrDefault();
         }
 
@@ -249,8 +251,8 @@ namespace ElraTro.WebSetup.Services
         {
             // Absolute URLs and rooted paths pass through unchanged. A relative one is joined to
             // the base in the way that matches the base's kind.
-            if (IsWeb(url) || System.IO.Path.IsPathRooted(url)) return url;
-            if (!IsWeb(baseLocation)) return System.IO.Path.Combine(baseLocation, url);
+            if (IsWeb(url) || Path.IsPathRooted(url)) return url;
+            if (!IsWeb(baseLocation)) return Path.Combine(baseLocation, url);
             return Combine(baseLocation, url);
         }
 
@@ -265,7 +267,7 @@ namespace ElraTro.WebSetup.Services
         {
             // Takes the first x.y.z run in the file name; a fourth part is ignored, so
             // Setup-1.2.3.4.exe gives 1.2.3.
-            var m = System.Text.RegularExpressions.Regex.Match(System.IO.Path.GetFileName(file), @"(\d+\.\d+\.\d+)");
+            var m = Regex.Match(Path.GetFileName(file), @"(\d+\.\d+\.\d+)");
             return m.Success && Version.TryParse(m.Groups[1].Value, out var v) ? v : null;
         }
 

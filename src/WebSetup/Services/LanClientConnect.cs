@@ -56,9 +56,9 @@ namespace ElraTro.WebSetup.Services
             {
                 // Exceptions that are not SqlException count as number 0 and get the reachability
                 // message. Only 18456 is reported as a key problem.
-                var n = (ex as SqlException)?.Number ?? 0;
-                SetupLog.Warn(string.Format("LAN connect {0} failed: {1} {2}", c.Server, n, ex.Message));
-                return n == 18456
+                var errorNumber = (ex as SqlException)?.Number ?? 0;
+                SetupLog.Warn(string.Format("LAN connect {0} failed: {1} {2}", c.Server, errorNumber, ex.Message));
+                return errorNumber == 18456
                     ? Fail("The server refused the connection key",
                         "Check the key shown on the server PC (Setup finish page, or ProgramData\\ElraTro Pro\\LAN-Connection.txt there).")
                     : Fail("Cannot reach " + c.Server,
@@ -78,16 +78,16 @@ namespace ElraTro.WebSetup.Services
             }
             // A missing key leaves the value null, which the version logic below treats as not
             // reported.
-            profile.TryGetValue("ServerVersion", out var serverVersion);
-            profile.TryGetValue("ServerMachine", out var serverMachine);
-            profile.TryGetValue("SharedSettings", out var shared);
+            profile.TryGetValue(LanProfileStore.ServerVersionKey, out var serverVersion);
+            profile.TryGetValue(LanProfileStore.ServerMachineKey, out var serverMachine);
+            profile.TryGetValue(LanProfileStore.SharedSettingsKey, out var shared);
             c.ServerVersion = serverVersion;
             c.ServerMachine = serverMachine;
             c.SharedSettings = shared;
             c.SharedSettingsCount = CountSettings(shared);
 
             // Client name already used by another PC?
-            if (profile.TryGetValue("Client:" + c.ClientName, out var clientJson))
+            if (profile.TryGetValue(LanProfileStore.ClientKeyPrefix + c.ClientName, out var clientJson))
             {
                 // An unreadable record does not block the name. The same machine may reuse its own
                 // name.
@@ -109,7 +109,7 @@ namespace ElraTro.WebSetup.Services
                 // it, match it; otherwise use the database's last applied
                 // migration, and only then fall back to the newest feed
                 // version.
-                if (profile.TryGetValue("AppVersion", out var appVersion))
+                if (profile.TryGetValue(LanProfileStore.AppVersionKey, out var appVersion))
                 {
                     // AppVersion counts only when the feed still offers that exact version.
                     // Otherwise the migration is tried.
@@ -228,7 +228,7 @@ namespace ElraTro.WebSetup.Services
             // The "o" format stores a round-trippable UTC timestamp as text.
             var entries = new Dictionary<string, string>
             {
-                ["Client:" + c.ClientName] = LicenseJson.Serialize(new LanClientRecord
+                [LanProfileStore.ClientKeyPrefix + c.ClientName] = LicenseJson.Serialize(new LanClientRecord
                 {
                     Machine = Environment.MachineName,
                     Version = version,

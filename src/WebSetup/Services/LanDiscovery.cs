@@ -78,15 +78,15 @@ namespace ElraTro.WebSetup.Services
             var text = Encoding.ASCII.GetString(buffer, 3, buffer.Length - 3);
             foreach (var record in text.Split(new[] { ";;" }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var f = record.Split(';');
-                var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var fields = record.Split(';');
+                var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // Reads pairs two at a time, so a trailing name without a value is dropped.
                 // Example: ServerName;PC1;InstanceName;SQLEXPRESS;Version;16.0.1000.6 gives
                 // PC1\SQLEXPRESS with 2022.
-                for (int i = 0; i + 1 < f.Length; i += 2) d[f[i]] = f[i + 1];
-                if (!d.TryGetValue("ServerName", out var name) || string.IsNullOrWhiteSpace(name)) continue;
-                d.TryGetValue("InstanceName", out var instance);
-                d.TryGetValue("Version", out var version);
+                for (int i = 0; i + 1 < fields.Length; i += 2) values[fields[i]] = fields[i + 1];
+                if (!values.TryGetValue("ServerName", out var name) || string.IsNullOrWhiteSpace(name)) continue;
+                values.TryGetValue("InstanceName", out var instance);
+                values.TryGetValue("Version", out var version);
                 // The default instance MSSQLSERVER is addressed by the bare server name.
                 yield return new DiscoveredSqlServer
                 {
@@ -97,10 +97,10 @@ namespace ElraTro.WebSetup.Services
             }
         }
 
-        private static string FriendlyVersion(string v)
+        private static string FriendlyVersion(string version)
         {
             // Only the major part counts. An unknown major shows the raw version string.
-            switch ((v ?? string.Empty).Split('.')[0])
+            switch ((version ?? string.Empty).Split('.')[0])
             {
                 case "17": return "2025";
                 case "16": return "2022";
@@ -109,7 +109,7 @@ namespace ElraTro.WebSetup.Services
                 case "13": return "2016";
                 case "12": return "2014";
                 case "11": return "2012";
-                default: return v ?? string.Empty;
+                default: return version ?? string.Empty;
             }
         }
 

@@ -1,5 +1,6 @@
 namespace ElraTro.WebSetup.Services;
 
+using System.Data.SqlClient;
 using System.Linq;
 using System.Security.Cryptography;
 using System.ServiceProcess;
@@ -247,7 +248,7 @@ internal static class LanServerSetup
                 controller.Stop();
                 controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                 // The pooled connections ended with it; the next steps open new ones.
-                System.Data.SqlClient.SqlConnection.ClearAllPools();
+                SqlConnection.ClearAllPools();
             }
         }
         catch (Exception ex)

@@ -223,23 +223,23 @@ internal static class OldInstall
         }
     }
 
-    static string ReadMe(SafetyBackup b)
+    static string ReadMe(SafetyBackup backup)
     {
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"ElraTro safety backup - made by ElraTro Setup on {DateTime.Now:dd-MMM-yyyy HH:mm} before removing the old version.");
         sb.AppendLine("Nothing was deleted: your company databases and settings are still in place. This folder is an extra copy.");
         sb.AppendLine();
         sb.AppendLine("Company databases (SQL Server backups - restore them with ElraTro Setup > Reinstallation, or SQL Server Management Studio):");
-        if (b.Databases.Count == 0) sb.AppendLine("  (no ElraTro database on this PC - e.g. a LAN client or an online / VPS installation)");
-        foreach (var d in b.Databases) sb.AppendLine($"  {d}");
+        if (backup.Databases.Count == 0) sb.AppendLine("  (no ElraTro database on this PC - e.g. a LAN client or an online / VPS installation)");
+        foreach (var d in backup.Databases) sb.AppendLine($"  {d}");
         sb.AppendLine();
         sb.AppendLine("ProgramData  = licence, setup choices and LAN settings (C:\\ProgramData\\ElraTro Pro)");
         sb.AppendLine("AppData      = this Windows user's ElraTro settings (AppData\\Local\\ElraTro Pro)");
-        if (b.Notes.Count > 0)
+        if (backup.Notes.Count > 0)
         {
             sb.AppendLine();
             sb.AppendLine("Notes:");
-            foreach (var n in b.Notes) sb.AppendLine($"  {n}");
+            foreach (var n in backup.Notes) sb.AppendLine($"  {n}");
         }
         return sb.ToString();
     }
@@ -279,7 +279,7 @@ internal static class OldInstall
 
         if (code != 0)
         {
-            throw new InvalidOperationException($"The uninstaller of ElraTro {existing.Version} stopped (exit code {code}). Close ElraTro if it is open " + $"and click Retry. Your data was backed up and is not affected. Details: {log}");
+            throw new InvalidOperationException($"The uninstaller of ElraTro {existing.Version} stopped (exit code {code}). Close ElraTro if it is open and click Retry. Your data was backed up and is not affected. Details: {log}");
         }
 
         // Inno Setup returns before Windows has finished removing the folder's contents.
@@ -303,17 +303,17 @@ internal static class OldInstall
     /// </summary>
     static bool StillInstalled(ExistingInstall existing)
     {
-        if (File.Exists(Path.Combine(existing.Folder, "ElraTro.Desktop.App.exe"))) return true;
+        if (File.Exists(Path.Combine(existing.Folder, AppInstaller.AppExe))) return true;
         try
         {
-            using var b = RegistryKey.OpenBaseKey(existing.PerUser ? RegistryHive.CurrentUser : RegistryHive.LocalMachine, existing.PerUser ? RegistryView.Default : RegistryView.Registry64);
-            using var k = b.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{E6805D97-4B52-474F-A162-8E303B718131}_is1");
-            if (k is not null) return true;
+            using var baseKey = RegistryKey.OpenBaseKey(existing.PerUser ? RegistryHive.CurrentUser : RegistryHive.LocalMachine, existing.PerUser ? RegistryView.Default : RegistryView.Registry64);
+            using var entry = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{E6805D97-4B52-474F-A162-8E303B718131}_is1");
+            if (entry is not null) return true;
             if (existing.PerUser) return false;
 
-            using var b32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            using var k32 = b32.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{E6805D97-4B52-474F-A162-8E303B718131}_is1");
-            return k32 is not null;
+            using var baseKey32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            using var entry32 = baseKey32.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{E6805D97-4B52-474F-A162-8E303B718131}_is1");
+            return entry32 is not null;
         }
         catch { return false; }
     }
@@ -324,8 +324,8 @@ internal static class OldInstall
     /// </summary>
     static async Task<List<string>> ErpDatabasesAsync(SqlLogin login)
     {
-        var bases = await CompanyDatabases.ListAsync(login);
-        var erp = bases.Select(d => d.Name).Where(n => !n.StartsWith("ElraTro_Preview_", StringComparison.OrdinalIgnoreCase)).ToList();
+        var databases = await CompanyDatabases.ListAsync(login);
+        var erp = databases.Select(d => d.Name).Where(n => !n.StartsWith(DatabaseRestore.PreviewPrefix, StringComparison.OrdinalIgnoreCase)).ToList();
 
         // plus the background-sync databases of those companies (name_SyncCenter)
         var all = new List<string>();

@@ -49,8 +49,7 @@ internal static class Prerequisites
         }
 
         status($"Installing {p.Name}...");
-        int code;
-        code = await ProcessRunner.RunAsync(file, string.IsNullOrWhiteSpace(p.Args) ? "/install /quiet /norestart" : p.Args).ConfigureAwait(false);
+        var code = await ProcessRunner.RunAsync(file, string.IsNullOrWhiteSpace(p.Args) ? "/install /quiet /norestart" : p.Args).ConfigureAwait(false);
 
         // Codes such as 3010 and 1638 count as success here, and the reboot flag is not used.
         if (!ProcessRunner.IsSuccess(code, out _))

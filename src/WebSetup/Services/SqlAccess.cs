@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.IO;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 
@@ -69,7 +70,7 @@ namespace ElraTro.WebSetup.Services
             using (SqlConnection connection = await admin.OpenAsync("master", 30))
             {
                 object id = await ScalarAsync(connection, "SELECT DB_ID(@u)", database);
-                if (id != null && !(id is DBNull))
+                if (id != null && id is not DBNull)
                 {
                     SetupLog.Info("Database " + database + " already exists on " + admin.Server);
                     return false;
@@ -80,8 +81,8 @@ namespace ElraTro.WebSetup.Services
                 string sql = "CREATE DATABASE " + Quote(database);
                 if (!string.IsNullOrWhiteSpace(dataFolder))
                 {
-                    string mdf = System.IO.Path.Combine(dataFolder, database + ".mdf");
-                    string ldf = System.IO.Path.Combine(dataFolder, database + "_log.ldf");
+                    string mdf = Path.Combine(dataFolder, database + ".mdf");
+                    string ldf = Path.Combine(dataFolder, database + "_log.ldf");
                     sql += " ON PRIMARY (NAME = N'" + EscapeLiteral(database) + "', FILENAME = N'" + EscapeLiteral(mdf) + "')" +
                            " LOG ON (NAME = N'" + EscapeLiteral(database + "_log") + "', FILENAME = N'" + EscapeLiteral(ldf) + "')";
                 }
@@ -104,7 +105,7 @@ namespace ElraTro.WebSetup.Services
                 // SUSER_ID returns NULL, read as DBNull, when no such login exists.
                 object id = await ScalarAsync(connection,
                     "SELECT SUSER_ID(@u)", login);
-                bool exists = id != null && !(id is DBNull);
+                bool exists = id != null && id is not DBNull;
 
                 if (windowsLogin)
                 {
@@ -115,7 +116,7 @@ namespace ElraTro.WebSetup.Services
                 {
                     // Policy and expiration checks are off so that a later expiry cannot lock the
                     // site out.
-                    string passwordClause = "PASSWORD = N'" + Escape(password) + "', " +
+                    string passwordClause = "PASSWORD = N'" + EscapeLiteral(password) + "', " +
                                             "CHECK_POLICY = OFF, CHECK_EXPIRATION = OFF";
                     await ExecAsync(connection, exists
                         ? "ALTER LOGIN " + Quote(login) + " WITH " + passwordClause
@@ -139,10 +140,9 @@ namespace ElraTro.WebSetup.Services
                 if (user == null)
                 {
                     // A user left behind by an earlier attempt keeps the name and only needs the login.
-                    object orphan = await ScalarAsync(connection,
+                    string orphanName = await ScalarAsync(connection,
                         "SELECT name FROM sys.database_principals " +
-                        "WHERE name = @u AND type IN ('S', 'U')", login);
-                    string orphanName = orphan as string;
+                        "WHERE name = @u AND type IN ('S', 'U')", login) as string;
                     await ExecAsync(connection, orphanName != null
                         ? "ALTER USER " + Quote(orphanName) + " WITH LOGIN = " + Quote(login)
                         : "CREATE USER " + Quote(login) + " FOR LOGIN " + Quote(login), 60);
@@ -161,13 +161,13 @@ namespace ElraTro.WebSetup.Services
             }
         }
 
-        private static async Task<object> ScalarAsync(SqlConnection connection, string sql, string login)
+        private static async Task<object> ScalarAsync(SqlConnection connection, string sql, string value)
         {
             using (SqlCommand command = new SqlCommand(sql, connection) { CommandTimeout = 60 })
             {
                 // Only lookups are parameterized. DDL cannot take parameters, so names there go
                 // through Quote.
-                command.Parameters.AddWithValue("@u", login);
+                command.Parameters.AddWithValue("@u", value);
                 return await command.ExecuteScalarAsync();
             }
         }
@@ -201,15 +201,10 @@ namespace ElraTro.WebSetup.Services
             return "[" + name.Replace("]", "]]") + "]";
         }
 
-        private static string Escape(string value)
-        {
-            // Quotes are doubled, so O'Brien becomes O''Brien.
-            return value.Replace("'", "''");
-        }
-
         /// <summary>Makes a string safe to place between single quotes inside a script literal.</summary>
         internal static string EscapeLiteral(string value)
         {
+            // Quotes are doubled, so O'Brien becomes O''Brien.
             return value.Replace("'", "''");
         }
     }

@@ -181,14 +181,14 @@ namespace ElraTro.WebSetup.Services
                 var target = Path.Combine(mediaFolder, string.IsNullOrWhiteSpace(media.FileName) ? "SQLEXPR_x64_ENU.exe" : media.FileName);
                 try
                 {
-                    status.Invoke("Downloading SQL Server 2022 Express (about 250 MB - this can take several minutes)...");
+                    status("Downloading SQL Server 2022 Express (about 250 MB - this can take several minutes)...");
                     await Downloader.DownloadAsync(Feed.Resolve(baseLocation, media.Url), target, media.Sha256, progress, ct).ConfigureAwait(false);
                     // Besides downloading, the file must carry a valid signature whose subject
                     // organization is Microsoft Corporation; otherwise it is deleted.
-                    if (!Trust.IsSignedBy(target, "Microsoft Corporation", out var d))
+                    if (!Trust.IsSignedBy(target, "Microsoft Corporation", out var detail))
                     {
                         Downloader.TryDelete(target);
-                        throw new InvalidOperationException("not a genuine Microsoft file (" + d + ")");
+                        throw new InvalidOperationException("not a genuine Microsoft file (" + detail + ")");
                     }
                     package = target;
                 }
@@ -208,7 +208,7 @@ namespace ElraTro.WebSetup.Services
                 // Fallback: Microsoft's downloader (trusted publisher + SHA-256 checked).
                 // "Core" media type = the engine only.
                 var ssePath = Path.Combine(workFolder, string.IsNullOrWhiteSpace(ssei.FileName) ? "SQL2022-SSEI-Expr.exe" : ssei.FileName);
-                status.Invoke("Downloading the Microsoft SQL Server Express installer...");
+                status("Downloading the Microsoft SQL Server Express installer...");
                 await Downloader.DownloadWithFallbackAsync(baseLocation, ssei.Url, ssei.FallbackUrl, ssePath, ssei.Sha256, progress, ct).ConfigureAwait(false);
                 if (!Trust.IsSignedBy(ssePath, "Microsoft Corporation", out var ssDetail))
                 {
@@ -221,7 +221,7 @@ namespace ElraTro.WebSetup.Services
                 for (var attempt = 1; attempt <= 2 && package == null; attempt++)
                 {
                     ct.ThrowIfCancellationRequested();
-                    status.Invoke(attempt == 1 ? "Downloading SQL Server 2022 Express from Microsoft (about 260 MB)..."
+                    status(attempt == 1 ? "Downloading SQL Server 2022 Express from Microsoft (about 260 MB)..."
                         : "The download from Microsoft stopped moving - trying once more...");
                     Directory.CreateDirectory(mediaFolder);
                     // The media folder's size is the progress signal. A null result is reported to
@@ -239,7 +239,7 @@ namespace ElraTro.WebSetup.Services
                             progress.Report(new DownloadProgress(bytes, ExpressCoreBytes,
                                 elapsed.TotalSeconds > 1 ? bytes / elapsed.TotalSeconds : 0));
                             // Whole MB are shown, e.g. 135,000,000 / 1,048,576 = 128.
-                            status.Invoke(string.Format("Downloading SQL Server 2022 Express from Microsoft: {0} of about {1} MB ({2})...",
+                            status(string.Format("Downloading SQL Server 2022 Express from Microsoft: {0} of about {1} MB ({2})...",
                                 bytes / 1048576, 257, Minutes(elapsed)));
                         }, () => FolderBytes(mediaFolder), TimeSpan.FromMinutes(10)).ConfigureAwait(false);
                     package = FindPackage(mediaFolder);
@@ -255,7 +255,7 @@ namespace ElraTro.WebSetup.Services
             // An already extracted setup.exe is reused, so a rerun skips unpacking.
             if (!File.Exists(setupExe))
             {
-                status.Invoke("Unpacking SQL Server Express...");
+                status("Unpacking SQL Server Express...");
                 ct.ThrowIfCancellationRequested();
                 // Success is judged by setup.exe existing, not by the exit code, which only goes
                 // into the message.
@@ -263,7 +263,7 @@ namespace ElraTro.WebSetup.Services
                 if (!File.Exists(setupExe))
                     throw new InvalidOperationException(string.Format("SQL Server Express could not be unpacked (exit code {0}).", unpackRc));
             }
-            status.Invoke("Installing SQL Server 2022 Express (this usually takes 5-15 minutes - please keep the PC on)...");
+            status("Installing SQL Server 2022 Express (this usually takes 5-15 minutes - please keep the PC on)...");
             ct.ThrowIfCancellationRequested();
             // Blank entries are dropped and duplicates removed case-insensitively. Each account is
             // quoted so a name with spaces stays one argument. An empty list leaves
@@ -292,7 +292,7 @@ namespace ElraTro.WebSetup.Services
             // Unlike the media download, no stall limit is passed here. A missing exit code
             // becomes -1.
             var rc = (await ProcessRunner.RunWatchedAsync(setupExe, args,
-                elapsed => status.Invoke("Installing SQL Server 2022 Express - " + Minutes(elapsed) + " so far"
+                elapsed => status("Installing SQL Server 2022 Express - " + Minutes(elapsed) + " so far"
                     + (SetupPhase(bootstrapLog) is string phase ? " (" + phase + ")" : string.Empty)
                     + (elapsed > TimeSpan.FromMinutes(20)
                         ? ". This PC is slow or busy (Windows Update?) - please wait, do not restart."
@@ -310,7 +310,7 @@ namespace ElraTro.WebSetup.Services
                     + (reason != null ? Environment.NewLine + "SQL Server says: " + reason : string.Empty)
                     + Environment.NewLine + "Details: " + summaryPath);
             }
-            status.Invoke("Finishing SQL Server setup...");
+            status("Finishing SQL Server setup...");
             // The instance is detected again so the returned object carries the edition, version
             // and service status read from the registry.
             var instance = DetectInstances().FirstOrDefault(i => i.Name.Equals(instanceName, StringComparison.OrdinalIgnoreCase))
@@ -380,7 +380,7 @@ namespace ElraTro.WebSetup.Services
             // busy. Cancellation throws from Task.Delay.
             while (IsWindowsInstallerBusy() && DateTime.UtcNow - started < TimeSpan.FromMinutes(30))
             {
-                status.Invoke("Waiting for another installation (often Windows Update) to finish - " + Minutes(DateTime.UtcNow - started) + "...");
+                status("Waiting for another installation (often Windows Update) to finish - " + Minutes(DateTime.UtcNow - started) + "...");
                 await Task.Delay(5000, ct).ConfigureAwait(false);
             }
             // Logged only when the wait took more than 5 seconds.
@@ -393,10 +393,9 @@ namespace ElraTro.WebSetup.Services
         {
             try
             {
-                Mutex mutex;
                 // Synchronize access is enough to open the mutex. If it cannot be found, the
                 // installer is treated as idle.
-                if (!Mutex.TryOpenExisting(@"Global\_MSIExecute", System.Security.AccessControl.MutexRights.Synchronize, out mutex))
+                if (!Mutex.TryOpenExisting(@"Global\_MSIExecute", System.Security.AccessControl.MutexRights.Synchronize, out var mutex))
                     return false;
                 // The handle is opened only to test that the mutex exists, so it is released at
                 // once.
@@ -420,9 +419,9 @@ namespace ElraTro.WebSetup.Services
             // Both an unknown size (0) and anything up to 4096 bytes leave the registry untouched.
             if (bytes <= 4096) return;
             using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (var dev = hklm.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\stornvme\Parameters\Device"))
+            using (var device = hklm.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\stornvme\Parameters\Device"))
             {
-                var current = dev?.GetValue("ForcedPhysicalSectorSizeInBytes") as string[];
+                var current = device?.GetValue("ForcedPhysicalSectorSizeInBytes") as string[];
                 // Matches the exact value this method writes, so a run after the restart continues
                 // instead of writing it again.
                 if (current != null && current.Any(v => v.Trim() == "* 4095"))
@@ -431,7 +430,7 @@ namespace ElraTro.WebSetup.Services
                     SetupLog.Warn(string.Format("Disk {0} reports {1}-byte sectors; the 4 KB fix is set (needs a restart to work) - continuing.", drive, bytes));
                     return;
                 }
-                status.Invoke("This PC's disk needs a Windows setting for SQL Server...");
+                status("This PC's disk needs a Windows setting for SQL Server...");
                 using (var write = hklm.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\stornvme\Parameters\Device", true))
                     write.SetValue("ForcedPhysicalSectorSizeInBytes", new[] { "* 4095" }, RegistryValueKind.MultiString);
             }
@@ -490,11 +489,11 @@ namespace ElraTro.WebSetup.Services
             return null;
         }
 
-        private static string FindPackage(string media)
+        private static string FindPackage(string mediaFolder)
         {
-            if (!Directory.Exists(media)) return null;
+            if (!Directory.Exists(mediaFolder)) return null;
             // Searches subfolders too and returns whichever match the enumeration yields first.
-            return Directory.GetFiles(media, "SQLEXPR*.exe", SearchOption.AllDirectories).FirstOrDefault();
+            return Directory.GetFiles(mediaFolder, "SQLEXPR*.exe", SearchOption.AllDirectories).FirstOrDefault();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 
 namespace ElraTro.WebSetup.Services
 {
@@ -25,11 +26,11 @@ namespace ElraTro.WebSetup.Services
                     detail = string.Format("signature check failed (0x{0:X8})", result);
                     return false;
                 }
-                var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(
-                    System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file));
+                var cert = new X509Certificate2(
+                    X509Certificate.CreateFromSignedFile(file));
                 var subject = cert.Subject;
                 // The organization must be the whole O= field of the subject, case-insensitively.
-                var ok = cert.SubjectName.Decode(System.Security.Cryptography.X509Certificates.X500DistinguishedNameFlags.UseNewLines)
+                var ok = cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines)
                     .Split('\n').Any(field => string.Equals(field.Trim(), "O=" + organization, StringComparison.OrdinalIgnoreCase));
                 detail = ok ? "signed by " + organization : "signed by an unexpected publisher: " + subject;
                 return ok;
