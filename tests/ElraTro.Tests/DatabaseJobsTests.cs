@@ -12,7 +12,7 @@ using Xunit;
 namespace ElraTro.Tests
 {
     /// <summary>
-    /// The database jobs (issue 5) against the SQL Server stand-in: connecting as DatabasePage does,
+    /// The database jobs against the SQL Server stand-in: connecting as DatabasePage does,
     /// listing the company databases, and creating the database with ElraTro's access as
     /// ProgressPage's steps do.
     /// </summary>

@@ -15,7 +15,7 @@ using Xunit;
 namespace ElraTro.Tests
 {
     /// <summary>
-    /// The install run (issue 7): ProgressPage's plan from the first step to FinishPage, through the
+    /// The install run: ProgressPage's plan from the first step to FinishPage, through the
     /// feed and installer stand-ins (stubs/Installer), begun behind the licence page.
     /// </summary>
     [Collection(SqlServerCollection.Name)]

@@ -14,7 +14,7 @@ using Xunit;
 namespace ElraTro.Tests
 {
     /// <summary>
-    /// The LAN jobs (issue 5) against the SQL Server stand-in: sharing the database as a LAN server,
+    /// The LAN jobs against the SQL Server stand-in: sharing the database as a LAN server,
     /// connecting and registering a client, and finding servers by broadcast.
     /// </summary>
     [Collection(SqlServerCollection.Name)]

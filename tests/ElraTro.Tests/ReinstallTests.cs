@@ -12,7 +12,7 @@ using Xunit;
 namespace ElraTro.Tests
 {
     /// <summary>
-    /// Reinstall over an existing ElraTro (issue 6): finding it, the safety backup and removing it,
+    /// Reinstall over an existing ElraTro: finding it, the safety backup and removing it,
     /// through the installer stand-in (stubs/Installer and its feed) and the SQL Server stand-in.
     /// </summary>
     [Collection(SqlServerCollection.Name)]

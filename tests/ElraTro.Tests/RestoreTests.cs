@@ -15,7 +15,7 @@ using Xunit;
 namespace ElraTro.Tests
 {
     /// <summary>
-    /// Reinstall from a backup (issue 6): reading a backup under a preview name, confirming or
+    /// Reinstall from a backup: reading a backup under a preview name, confirming or
     /// discarding it, and which ElraTro opens its data.
     /// </summary>
     [Collection(SqlServerCollection.Name)]

@@ -14,7 +14,7 @@ using Xunit;
 namespace ElraTro.Tests
 {
     /// <summary>
-    /// Issue 4, behind the licence page: the pages are created with a SetupContext of their own
+    /// Behind the licence page, the pages are created with a SetupContext of their own
     /// (no licence is made) and shown in the setup window, one page at a time.
     /// </summary>
     public class WizardPageTests : IDisposable

@@ -12,7 +12,7 @@ using Xunit;
 namespace ElraTro.Tests
 {
     /// <summary>
-    /// Issue 4: ElraTro Setup builds and starts. The window and its licence page run against the
+    /// ElraTro Setup builds and starts. The window and its licence page run against the
     /// licence server stand-in (which refuses everything); no licence is ever made.
     /// </summary>
     public class WizardTests : IClassFixture<LicenseServerStandIn>, IDisposable
