@@ -403,10 +403,10 @@ static partial class Engine
             {
                 var cannot = new SqlError(3156, 16, $"File '{logical}' cannot be restored to '{file}'. Use WITH MOVE to identify a valid location for the file.") { Next = planning };
                 CheckFolder(file, cannot);
-                var user = c.State.Databases.FirstOrDefault(d => d != existing &&
+                var holder = c.State.Databases.FirstOrDefault(d => d != existing &&
                     (Same(d.DataFile, file) || Same(d.LogFile, file)));
-                if (user != null)
-                    throw new SqlError(1834, 16, $"The file '{file}' cannot be overwritten.  It is being used by database '{user.Name}'.") { Next = cannot };
+                if (holder != null)
+                    throw new SqlError(1834, 16, $"The file '{file}' cannot be overwritten.  It is being used by database '{holder.Name}'.") { Next = cannot };
                 if (existing == null && !replace && File.Exists(file))
                     throw new SqlError(3142, 16, $"File \"{logical}\" cannot be restored over the existing \"{file}\". Reissue the RESTORE statement using WITH REPLACE to overwrite pre-existing files, or WITH MOVE to identify an alternate location.") { Next = planning };
             }

@@ -139,7 +139,7 @@ sealed class Translator
 
     static void Append(StringBuilder sb, string s)
     {
-        if (sb.Length > 0 && sb[^1] != '(' && s != ")" && s != "," && s != "." && !(sb[^1] == '.')) sb.Append(' ');
+        if (sb.Length > 0 && sb[^1] != '(' && s != ")" && s != "," && s != "." && sb[^1] != '.') sb.Append(' ');
         sb.Append(s);
     }
 

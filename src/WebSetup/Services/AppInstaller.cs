@@ -32,12 +32,12 @@ internal static class AppInstaller
     /// </summary>
     public static string? NormaliseFolder(string? text)
     {
-        var s = (text ?? string.Empty).Trim().Trim('"').Trim().Replace('/', '\\');
-        if (s.Length < 2 || !(s[0] is >= 'A' and <= 'Z' or >= 'a' and <= 'z') || s[1] != ':') return null;
-        if (s.Length > 2 && s[2] != '\\') return null;
+        var path = (text ?? string.Empty).Trim().Trim('"').Trim().Replace('/', '\\');
+        if (path.Length < 2 || path[0] is not (>= 'A' and <= 'Z' or >= 'a' and <= 'z') || path[1] != ':') return null;
+        if (path.Length > 2 && path[2] != '\\') return null;
 
         var parts = new List<string>();
-        foreach (var part in s.Substring(2).Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
+        foreach (var part in path.Substring(2).Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var name = part.TrimEnd(' ');
             if (name.Length == 0 || name == ".") continue;
@@ -48,7 +48,7 @@ internal static class AppInstaller
             }
             parts.Add(name);
         }
-        return char.ToUpperInvariant(s[0]) + ":\\" + string.Join("\\", parts);
+        return char.ToUpperInvariant(path[0]) + ":\\" + string.Join("\\", parts);
     }
 
     /// <summary>True when the folder is on the drive Windows is installed on.</summary>

@@ -195,8 +195,8 @@ internal static class DatabaseRestore
     /// <summary>Null when the server does not report it (DBNull reads as null).</summary>
     static async Task<string?> DefaultDataPathAsync(SqlConnection c)
     {
-        using var q = new SqlCommand("SELECT CAST(SERVERPROPERTY('InstanceDefaultDataPath') AS NVARCHAR(4000))", c);
-        var path = await q.ExecuteScalarAsync() as string;
+        using var cmd = new SqlCommand("SELECT CAST(SERVERPROPERTY('InstanceDefaultDataPath') AS NVARCHAR(4000))", c);
+        var path = await cmd.ExecuteScalarAsync() as string;
         return string.IsNullOrWhiteSpace(path) ? null : path;
     }
 
@@ -332,7 +332,7 @@ internal static class DatabaseRestore
                 while (await r.ReadAsync())
                 {
                     var id = Convert.ToInt64(r.GetValue(0), CultureInfo.InvariantCulture);
-                    var known = perCompany.TryGetValue(id, out var v);
+                    var known = perCompany.TryGetValue(id, out var vouchers);
                     preview.Companies.Add(new PreviewCompany
                     {
                         Name = Text(r.GetValue(1)) ?? string.Empty,
@@ -340,8 +340,8 @@ internal static class DatabaseRestore
                         State = Text(r.GetValue(3)),
                         FinancialYearFrom = Date(r.GetValue(4)),
                         // No voucher table: unknown; a company without vouchers: 0.
-                        Vouchers = preview.Vouchers == null ? null : known ? v.Count : 0,
-                        LastVoucherDate = known ? v.Last : null
+                        Vouchers = preview.Vouchers == null ? null : known ? vouchers.Count : 0,
+                        LastVoucherDate = known ? vouchers.Last : null
                     });
                 }
             }

@@ -132,8 +132,8 @@ internal static class Downloader
                 case WebException { Status: WebExceptionStatus.TrustFailure or WebExceptionStatus.SecureChannelFailure }:
                 case System.Security.Authentication.AuthenticationException:
                     return "the secure connection failed - check the PC's date and time";
-                case WebException { Response: HttpWebResponse r }:
-                    return $"HTTP {(int)r.StatusCode} {r.StatusDescription}";
+                case WebException { Response: HttpWebResponse response }:
+                    return $"HTTP {(int)response.StatusCode} {response.StatusDescription}";
                 case FileNotFoundException or DirectoryNotFoundException:
                     return e.Message.TrimEnd('.');
             }

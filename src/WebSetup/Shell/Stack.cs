@@ -91,17 +91,17 @@ internal class Stack : Panel
             if (!child.Visible) continue;
             if (!first) y += _gap;
             first = false;
-            var m = child.Margin;
-            var avail = Math.Max(1, inner - m.Horizontal);
+            var margin = child.Margin;
+            var avail = Math.Max(1, inner - margin.Horizontal);
             var size = Measure(child, avail);
             if (place)
             {
-                child.SetBounds(_inset.Left + m.Left + scroll.X, y + m.Top + scroll.Y, size.Width, size.Height);
+                child.SetBounds(_inset.Left + margin.Left + scroll.X, y + margin.Top + scroll.Y, size.Width, size.Height);
             }
-            y += m.Top + size.Height + m.Bottom;
+            y += margin.Top + size.Height + margin.Bottom;
         }
         y += _inset.Bottom;
-        if (place && !AutoScroll && Height != y && Parent is not null && !(Dock == DockStyle.Fill))
+        if (place && !AutoScroll && Height != y && Parent is not null && Dock != DockStyle.Fill)
             Height = y;
         if (place && AutoScroll) AutoScrollMinSize = new Size(0, y);
         return y;
